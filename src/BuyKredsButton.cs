@@ -1,5 +1,5 @@
 using UnityEngine;
-using Tracking;
+using static Tracking;
 using Slash.Unity.DataBind.Core.Presentation;
 
 /// <summary>

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using Slash.Unity.DataBind.Core.Data;
-using ICL;
 using MIDEVIA;
 using Lean;
-using I2.Tiling;
 using UnityEngine;
 
 /// <summary>

@@ -40,7 +40,7 @@ public class FTUEContext : Context {
 
         // A save already past the tutorial unlocks everything at once, before the first Update
         // runs.
-        if (manager.CurrentStep >= FTUEManager.Step.FTUELength) {
+        if (manager.CurrentStep >= FTUEManager.Step.Part1Completed) {
             completeIntroduction();
         }
     }
@@ -123,7 +123,7 @@ public class FTUEContext : Context {
     public void Update(float elapsed) {
         // Recomputed every frame, even when the step is unchanged, so a skip takes effect on the
         // next frame.
-        TutorialIncomplete = currentStep < FTUEManager.Step.FTUELength && !SkippedTutorial;
+        TutorialIncomplete = currentStep < FTUEManager.Step.Part1Completed && !SkippedTutorial;
         if (currentStep != manager.CurrentStep) {
             currentStep = manager.CurrentStep;
             CurrentStep = (int)currentStep;
@@ -210,11 +210,11 @@ public class FTUEContext : Context {
             }
             // These compare enum order, so the Start steps must stay ordered after the tutorial
             // steps for the features to unlock in sequence.
-            ResearchBlocked = currentStep < FTUEManager.Step.StartResearch;
-            VendorsBlocked = currentStep < FTUEManager.Step.StartVendors;
-            BlueprintsBlocked = currentStep < FTUEManager.Step.StartBlueprints;
-            AutoBuildBlocked = currentStep < FTUEManager.Step.StartAutoBuild;
-            ExpeditionsBlocked = currentStep < FTUEManager.Step.StartExpeditions;
+            ResearchBlocked = currentStep < FTUEManager.Step.ResearchUnlocked;
+            VendorsBlocked = currentStep < FTUEManager.Step.VendorsUnlocked;
+            BlueprintsBlocked = currentStep < FTUEManager.Step.BlueprintsUnlocked;
+            AutoBuildBlocked = currentStep < FTUEManager.Step.AutoBuildUnlocked;
+            ExpeditionsBlocked = currentStep < FTUEManager.Step.ExpeditionsUnlocked;
         }
     }
 

@@ -1,8 +1,6 @@
 using DG.Tweening;
 using Slash.Unity.DataBind.Core.Data;
-using ICL;
 using MIDEVIA;
-using I2.Tiling;
 using System;
 using UnityEngine;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using MIDEVIA;
-using Tracking;
+using static Tracking;
 using UnityEngine;
 
 /// <summary>
@@ -301,7 +301,7 @@ public class FactoryModel : IResourceSource, IResourceTarget
 	public bool IsBuilt { get { return SaveData.Level >= 1; } }
 
 	[JsonIgnore]
-	public bool IsOre { get { return Template.Type == FactoryType.Resource && (Template.Tags?.Contains("Ore")) == true; } }
+	public bool IsOre { get { return Template.Type == FactoryTemplate.ItemType.Ore && (Template.Tags?.Contains("Ore")) == true; } }
 
 	[JsonIgnore]
 	public double AdditionalAmountOnSpeedup { get { return Math.Round(FullProductionAmount * (gameModel.BonusManager.GetMultiplier(BonusEffects.Click_Output) - 1), MidpointRounding.AwayFromZero); } }

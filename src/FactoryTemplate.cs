@@ -10,6 +10,7 @@ public class FactoryTemplate : IResourceTemplate {
 		SemiProduct,
 		EarlyProduct,
 		LateProduct,
+		Blueprint,
 	}
 
 	//Fields:
@@ -38,8 +39,7 @@ public class FactoryTemplate : IResourceTemplate {
 		}
 	}
 	/// <summary>
-	/// Board background per tier. Ore maps to r_bg1, so r_bg0 is reached only by a Type value
-	/// outside the enum.
+	/// Board background per tier. Ore maps to r_bg1, so r_bg0 is reached only by Blueprint.
 	/// </summary>
 	public string Background {
 		get {

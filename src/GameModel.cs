@@ -269,7 +269,7 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
     {
         if (GameType.Equals("CoreGame"))
         {
-            if (FTUEManager.CurrentStep >= FTUEManager.Step.HobbyShackBuildingBuild)
+            if (FTUEManager.CurrentStep >= FTUEManager.Step.BuyClub)
             {
                 var pointsToLore = MetaManager.Instance.GetPointsToLore();
                 if (pointsToLore == 10 && (Score.Level < 12 || !Updater.IsSOLVETRA))

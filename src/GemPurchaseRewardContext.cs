@@ -1,5 +1,4 @@
-using FTUE;
-using Tracking;
+using static Tracking;
 
 /// <summary>
 /// Spends premium currency for a reward, either waiting for the server's answer or applying the

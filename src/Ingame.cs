@@ -5,8 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Slash.Unity.DataBind.Core.Data;
 using Slash.Unity.DataBind.Core.Presentation;
-using Tracking;
-using I2.Loc;
+using static Tracking;
 using UnityEngine.EventSystems;
 using Newtonsoft.Json;
 using MIDEVIA;
@@ -182,7 +181,7 @@ public class Ingame: Context {
 		            }
 				}
 				if (!CoreGameViewContext.FTUEContext.ExpeditionsBlocked && EventOverlayContext.ShowReady) {
-					Tracking.Manager.TrackEvent(Tracking.Events.EventReadyScreen.ToString(), Tracking.EventCategories.General.ToString()); 
+					Tracking.Manager.TrackEvent("EventReadyScreen", "General"); 
 				}
 		    }
 			// The model swap above runs even when the name is unchanged. The Init methods rely on

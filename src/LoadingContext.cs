@@ -1,4 +1,3 @@
-using GameLoading;
 using Slash.Unity.DataBind.Core.Data;
 using UnityEngine;
 
@@ -84,9 +83,9 @@ public class LoadingContext : Context {
         if (Updater.Instance != null && Updater.Instance.PlatformManager != null && Updater.Instance.PlatformManager.UserId != null && !Updater.Instance.PlatformManager.UserId.Equals(UserId))
             UserId = Updater.Instance.PlatformManager.UserId;
 
-        // Only the states strictly between NotLoaded and Loaded animate the dots; a failed load
-        // (NotLoaded) or a finished one stops them, and the dots keep growing with no cap.
-        if (gameLoader.CurrentState < GameLoader.LoadingState.Loaded && gameLoader.CurrentState!=GameLoader.LoadingState.NotLoaded) {
+        // Only the states strictly between Error and Running animate the dots; a failed load
+        // (Error) or a finished one stops them, and the dots keep growing with no cap.
+        if (gameLoader.CurrentState < GameLoader.LoadingState.Running && gameLoader.CurrentState!=GameLoader.LoadingState.Error) {
             timeToNextLoadingPoints += elapsed;
             // One dot is appended every time more than 2 seconds have accumulated; the remainder
             // is discarded, so at 30 fps a dot lands after about 61 frames.
@@ -101,7 +100,7 @@ public class LoadingContext : Context {
             CurrentLoadingStepText = gameLoader.IsSaveLoaded ? gameLoader.CurrentState.ToString() : GameLoader.LoadingState.LoadingFromServer.ToString();
             loadingTime += elapsed;
             return;
-        } else if (gameLoader.CurrentState == GameLoader.LoadingState.NotLoaded && !ShowErrorScreen) {
+        } else if (gameLoader.CurrentState == GameLoader.LoadingState.Error && !ShowErrorScreen) {
             ShowErrorScreen = true;
             ErrorMessage = gameLoader.LastError;
             return;
@@ -121,6 +120,11 @@ public class LoadingContext : Context {
         else if (!ShowLoadingScreen && gameLoader.CurrentState != GameLoader.LoadingState.Running)
             if (!gameLoader.HandlesGuestLogsIn || gameLoader.CurrentState == GameLoader.LoadingState.WaitingForOverrideGameConfirmation)
                 ShowLoadingScreen = true;
+        // The chooser between the local and the server game shows while the loader waits for it.
+        bool waitingForOverride = gameLoader.CurrentState == GameLoader.LoadingState.WaitingForOverrideGameConfirmation;
+        if (ShowExistingGameFoundScreen != waitingForOverride)
+            ShowExistingGameFoundScreen = waitingForOverride;
+        updateGuestWarning(elapsed);
         // Once in-game with FTUE progressed, the save context takes over the status; otherwise the
         // step text is derived, empty while Running.
         if (gameLoader.CurrentState == GameLoader.LoadingState.Running && Ingame.Instance != null && Ingame.Instance.CoreModel != null && Ingame.Instance.CoreModel.FTUEManager.FTUEProgressed)
@@ -129,11 +133,60 @@ public class LoadingContext : Context {
             CurrentLoadingStepText = gameLoader.CurrentState == GameLoader.LoadingState.Running ? "" : (gameLoader.CurrentState == GameLoader.LoadingState.IngameInit && !gameLoader.IsSaveLoaded ? GameLoader.LoadingState.LoadingFromServer.ToString() : (gameLoader.CurrentState == GameLoader.LoadingState.Connecting && !Application.isMobilePlatform && !Application.isEditor ? "ConnectToKongregate" : gameLoader.CurrentState.ToString()));
     }
 
+    /// <summary>
+    /// A guest's game is not saved on the server: the icon tells so while a guest plays, and the
+    /// warning comes up again after NO_SAVE_WARNING_TIME seconds of guest play.
+    /// </summary>
+    private void updateGuestWarning(float elapsed) {
+        bool guestPlaying = gameLoader.IsGuest && gameLoader.CurrentState == GameLoader.LoadingState.Running;
+        if (ShowNoSaveAsGuestIcon != guestPlaying)
+            ShowNoSaveAsGuestIcon = guestPlaying;
+        if (!guestPlaying) {
+            if (ShowNoSaveAsGuestScreen)
+                ShowNoSaveAsGuestScreen = false;
+        } else if (!ShowNoSaveAsGuestScreen) {
+            timeSinceGuestPopup += elapsed;
+            if (timeSinceGuestPopup > NO_SAVE_WARNING_TIME)
+                showNoSaveAsGuestScreen();
+        }
+    }
+
+    private void showNoSaveAsGuestScreen() {
+        ShowNoSaveAsGuestScreen = true;
+        Tracking.Manager.TrackEvent(Tracking.Events.GuestNoSaveWarning.ToString(), Tracking.EventCategories.UserSessions.ToString());
+    }
+
     #region Click events
-    public void ConfirmOverrideLocal() { }
-    public void ConfirmOverrideRemote() { }
-    public void OnCloseNoSaveAsGuestScreen() { }
-    public void OnLevelupAsGuest() { }
+    /// <summary>
+    /// The local game is replaced by the server's.
+    /// </summary>
+    public void ConfirmOverrideLocal() {
+        ShowExistingGameFoundScreen = false;
+        Tracking.Manager.TrackEvent(Tracking.Events.GuestOverrideLocal.ToString(), Tracking.EventCategories.UserSessions.ToString());
+        gameLoader.OverrideLocalWithServer();
+    }
+
+    /// <summary>
+    /// The server's game is replaced by the local one.
+    /// </summary>
+    public void ConfirmOverrideRemote() {
+        ShowExistingGameFoundScreen = false;
+        Tracking.Manager.TrackEvent(Tracking.Events.GuestOverrideRemote.ToString(), Tracking.EventCategories.UserSessions.ToString());
+        gameLoader.OverrideServerWithLocal();
+    }
+
+    public void OnCloseNoSaveAsGuestScreen() {
+        ShowNoSaveAsGuestScreen = false;
+        timeSinceGuestPopup = 0;
+        Tracking.Manager.TrackEvent(Tracking.Events.GuestContinueAfterWarning.ToString(), Tracking.EventCategories.UserSessions.ToString());
+    }
+
+    /// <summary>
+    /// A guest's level-up is not saved on the server either, so the guest is warned first.
+    /// </summary>
+    public void OnLevelupAsGuest() {
+        showNoSaveAsGuestScreen();
+    }
 
     /// <summary>
     /// On mobile the error button quits, signalling loss of focus first; on desktop it retries

@@ -4,7 +4,7 @@ using System.Linq;
 using MIDEVIA;
 using Lean;
 using Slash.Unity.DataBind.Core.Data;
-using Tracking;
+using static Tracking;
 using UnityEngine;
 
 public class MetaContext : Context

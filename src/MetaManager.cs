@@ -667,7 +667,7 @@ public class MetaManager
         return expeditionName.Contains("Core") ? Ingame.Instance.CoreModel : Ingame.Instance.EventModel;
     }
 
-    public void SaveOptions(OnServerAnswerCallback answerCallback)
+    public void SaveOptions(OnServerAnswerCallback answerCallback = null)
     {
         // Nothing pending: the caller gets success at once without a server call. The change flags
         // are cleared before the answer arrives, so a failed save does not re-mark them.

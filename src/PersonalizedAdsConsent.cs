@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Tracking;
+using static Tracking;
 using MIDEVIA;
 
 public class PersonalizedAdsConsent : MonoBehaviour

@@ -2,7 +2,7 @@ using System;
 using GooglePlayGames;
 using GooglePlayGames.BasicApi;
 using UnityEngine;
-using Tracking;
+using static Tracking;
 
 public class PlayGamesAuthProvider : MonoBehaviour, SocialAuthProvider
 {

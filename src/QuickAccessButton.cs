@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using DG.Tweening;
-using DG.Tweening.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ItemShopContext = PremiumTabContext;
 using Slash.Unity.DataBind.Core.Presentation;
 using Slash.Unity.DataBind.Foundation.Setters;
 
@@ -88,7 +86,7 @@ public class QuickAccessButton : SingleSetter<ItemShopContext.PremiumTabContextW
             foreach (Button button in currentButtons)
             {
                 ContextHolder contextHolder = button.GetComponent<ContextHolder>();
-                var context = contextHolder != null ? contextHolder.Context as ItemShopContext.BaseItemEntry : null;
+                var context = contextHolder != null ? contextHolder.Context as PremiumTabContext.BaseItemEntry : null;
                 if (context == null) continue;
 
                 bool newPressed = isPressedState(button);
@@ -258,10 +256,10 @@ public class QuickAccessButton : SingleSetter<ItemShopContext.PremiumTabContextW
             {
                 ContextHolder contextHolder = hit.GetComponent<ContextHolder>();
                 
-                var context = contextHolder != null ? contextHolder.Context as ItemShopContext.BaseItemEntry : null;
+                var context = contextHolder != null ? contextHolder.Context as PremiumTabContext.BaseItemEntry : null;
                 if (context != null)
                 {
-                    var premium = context as ItemShopContext.PremiumItemEntry;
+                    var premium = context as PremiumTabContext.PremiumItemEntry;
                     if (premium != null)
                     {
                         premium.UseInCurrentTab();

@@ -89,7 +89,23 @@ public class RatingContext : Context {
 	private readonly Property<int> stepProperty = new Property<int>(0);
 	private readonly Property<bool> showNotAgainProperty = new Property<bool>(false);
 	
+	/// <summary>
+	/// The spin-off builds ask about fewer strengths, since they have no meta game or events.
+	/// </summary>
 	public RatingContext() {
+		Stars = new Collection<StarContext>();
+		for (int i = 1; i <= 5; i++) {
+			Stars.Add(new StarContext(this, i));
+		}
+		Negatives = new Collection<OptionContext>();
+		foreach (string negative in Updater.IsSOLVETRA ? NEGATIVES : NEGATIVES_SPINOFF) {
+			Negatives.Add(new OptionContext(this, negative));
+		}
+		Positives = new Collection<OptionContext>();
+		foreach (string positive in Updater.IsSOLVETRA ? POSITIVES : POSITIVES_SPINOFF) {
+			Positives.Add(new OptionContext(this, positive));
+		}
+		CurrentOptions = Negatives;
 	}
 
 	public Collection<OptionContext> Negatives
@@ -174,8 +190,24 @@ public class RatingContext : Context {
 		}
 	}
 
+	/// <summary>
+	/// Opens the rating popup instead of the reset for a player who has not answered yet, at most
+	/// once per level; the next reset at that level goes ahead. Returns true when it opened.
+	/// </summary>
 	public bool OnBeforeReset(string rolledReward) {
-		return false;
+		int level = Ingame.Instance.CoreModel.Score.Level;
+		if ((model.BetaRating != Options.RatingValue.NeverSeen && model.BetaRating != Options.RatingValue.Postponed) || level == lastLevelShown) {
+			return false;
+		}
+		lastLevelShown = level;
+		// The "never" choice is offered from the second time on.
+		ShowNotAgain = model.BetaRating == Options.RatingValue.Postponed;
+		model.BetaRating = Options.RatingValue.Postponed;
+		Step = 0;
+		CurrentOptions = Negatives;
+		Tracking.Manager.TrackEvent(Tracking.Events.RatingPopupStart.ToString(), Tracking.EventCategories.UserSessions.ToString(), rolledReward);
+		Ingame.Instance.MetaContext.RatingPopup = true;
+		return true;
 	}
 
 	public void OnSendFeedback() {

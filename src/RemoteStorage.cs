@@ -850,7 +850,7 @@ public class RemoteStorage : MonoBehaviour {
             return false;
         }
 
-        bool success = MetaManager.Instance.ReplaceCoreGame(coreModel, eventModel, 0, 0, onlyVisuals: true);
+        bool success = MetaManager.Instance.ReplaceCoreGame(coreModel, eventModel, 0, 0, force: true);
         Debug.Log("Core game undo done: " + !success);
         return !success;
     }

@@ -727,9 +727,9 @@ public class ResearchContext : Context
             }
         }
 
-        // The badge shows only from the TimeWarp tutorial step on, while at most one research
+        // The badge shows only from the ResearchUnlocked tutorial step on, while at most one research
         // point is owned and the next point can be afforded.
-        bool badgeVisible = model.FTUEManager.CurrentStep >= FTUEStep.TimeWarp && ResearchPointCount <= 1 && HasEnoughMoney;
+        bool badgeVisible = model.FTUEManager.CurrentStep >= FTUEManager.Step.ResearchUnlocked && ResearchPointCount <= 1 && HasEnoughMoney;
         if (badgeVisible != ShowBadge)
         {
             ShowBadge = badgeVisible;

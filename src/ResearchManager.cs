@@ -45,8 +45,8 @@ public class ResearchManager
 
     public int ResearchPoints
     {
-        get { return gameModel.Obfuscator.GetInt(H4X.ResearchPoints); }
-        set { gameModel.Obfuscator.SetInt(H4X.ResearchPoints, value); }
+        get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.ResearchPoints); }
+        set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.ResearchPoints, value); }
     }
 
     [Newtonsoft.Json.JsonIgnore]

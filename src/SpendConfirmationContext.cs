@@ -1,6 +1,6 @@
 using System;
 using Slash.Unity.DataBind.Core.Data;
-using Tracking;
+using static Tracking;
 
 /// <summary>
 /// Either asks before running a spend action or runs it at once, depending on the remote

@@ -3,7 +3,7 @@ using MIDEVIA;
 using Slash.Unity.DataBind.Core.Presentation;
 using UnityEngine;
 using UnbiasedTimeManager;
-using Tracking;
+using static Tracking;
 
 /*! \brief Connects the game with one storage.
  * Provides the missing glue between the game and its Kongregate integration or local storage. */
@@ -59,7 +59,7 @@ public class Updater : MonoBehaviour {
     }
 
     void OnApplicationQuit() {
-        if (gameLoader.CurrentState != GameLoader.LoadingState.NotLoadedYet) {
+        if (gameLoader.CurrentState != GameLoader.LoadingState.Initialization) {
             Debug.Log("Application ending after " + Time.time + " seconds");
             gameLoader.Suspend();
         }
@@ -217,11 +217,11 @@ public class Updater : MonoBehaviour {
         // timeout then counts frames, and a few slow frames cannot trip it.
         gameLoader.TimeSinceLastStateChange += Math.Min(Time.deltaTime, 0.1f);
 
-        // Only stages between NotLoadedYet and Running can time out; a loader that has not started
+        // Only stages between Initialization and Running can time out; a loader that has not started
         // or is already running never does.
         if (gameLoader.TimeSinceLastStateChange > TIMEOUT_THRESHOLD
             && gameLoader.CurrentState < GameLoader.LoadingState.Running
-            && gameLoader.CurrentState != GameLoader.LoadingState.NotLoadedYet) {
+            && gameLoader.CurrentState != GameLoader.LoadingState.Initialization) {
             gameLoader.Timeout();
         }
 
@@ -229,7 +229,7 @@ public class Updater : MonoBehaviour {
 
         gameLoader.TimeToRetry -= elapsed;
 
-        if (gameLoader.CurrentState == GameLoader.LoadingState.NotLoadedYet) {
+        if (gameLoader.CurrentState == GameLoader.LoadingState.Initialization) {
             loadingContext.Update(elapsed);
             // Once storage is chosen the loader moves on through its own states, so returning here
             // would stall it.
@@ -274,7 +274,7 @@ public class Updater : MonoBehaviour {
             } else
             if (MetaManager.HasError && MetaManager.CurrentError.Contains("Code 403")) {
                 if (Application.isMobilePlatform || Application.isEditor) {
-                    this.PlatformManager.ForceNewUser();
+                    this.PlatformManager.ForceNewUser(null, null);
                     MetaManager.Instance.Refresh();
                     return;
                 }

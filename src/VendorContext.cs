@@ -1,6 +1,4 @@
 using System;
-using FTUE;
-using MIDEVIA.ShopMenu;
 using Slash.Unity.DataBind.Core.Data;
 using UnityEngine;
 using Collection = Slash.Unity.DataBind.Core.Data.Collection;
@@ -132,9 +130,9 @@ public class VendorContext : Slash.Unity.DataBind.Core.Data.Context
 			this.UpdatePriceForBuyMode( this.BuyContext.CurrentBuyMode );
 		}
 
-		// The badge shows only after the first-run step, with at most 3 vendors, and when the hire
+		// The badge shows only from the VendorsUnlocked step on, with at most 3 vendors, and when the hire
 		// is affordable.
-		var showBadge = this.model.FTUEManager.CurrentStep >= StepFirstRun.Instance && this.VendorCount <= 3 && this.HasEnoughMoney;
+		var showBadge = this.model.FTUEManager.CurrentStep >= FTUEManager.Step.VendorsUnlocked && this.VendorCount <= 3 && this.HasEnoughMoney;
 		if(showBadge != this.ShowBadge)
 		{
 			this.ShowBadge = showBadge;

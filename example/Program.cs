@@ -1,0 +1,73 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+
+/// <summary>
+/// The start: builds the scene, steps the frame loop and takes one command a line on standard input.
+/// </summary>
+public static class Program
+{
+    const string HELP = @"commands (a path starts at Ingame, Loading or a scene object's name; collections index by number):
+  get PATH               print the value at PATH
+  call PATH.METHOD [ARG ...]  call a command method, as a button's binding does
+  set PATH VALUE         set a bound value, as a toggle or slider does
+  press ShowAdButton|BuyKredsButton PATH   press a button bound to the context at PATH
+  key KEYCODE            press a key for one frame (Escape is the back button)
+  wait SECONDS           let time pass with the game running
+  away SECONDS           pause, let time pass, resume
+  pause | resume | quit";
+
+    public static int Main(string[] args)
+    {
+        var scene = Scene.Build();
+        Console.WriteLine(scene.RunUntilLoaded() ? "loaded: Running" : "loaded: " + scene.Get("Loading.ErrorMessage"));
+        string line;
+        while (!Engine.QuitRequested && (line = Console.ReadLine()) != null) {
+            var words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) continue;
+            try {
+                Run(scene, words);
+            } catch (Exception e) {
+                Console.WriteLine("error: " + (e.InnerException ?? e).Message);
+            }
+        }
+        return 0;
+    }
+
+    static string show(object value)
+    {
+        if (value == null) return "null";
+        if (value is IEnumerable && !(value is string))
+            return "[" + string.Join(", ", ((IEnumerable)value).Cast<object>().Select(v => v == null ? "null" : v.ToString())) + "]";
+        return Convert.ToString(value, CultureInfo.InvariantCulture);
+    }
+
+    static void Run(Scene scene, string[] words)
+    {
+        switch (words[0]) {
+            case "get": Console.WriteLine(show(scene.Get(words[1]))); return;
+            case "call":
+                var result = scene.Call(words[1], words.Skip(2).ToArray());
+                if (result != null) Console.WriteLine(show(result));
+                break;
+            case "set": scene.Set(words[1], string.Join(" ", words.Skip(2))); break;
+            case "press": scene.Press(words[1], words[2]); break;
+            case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), words[1])); break;
+            case "wait": Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture)); return;
+            case "away":
+                Engine.SendFocus(false);
+                Engine.SendPause(true);
+                Engine.Skip(double.Parse(words[1], CultureInfo.InvariantCulture));
+                Engine.SendPause(false);
+                Engine.SendFocus(true);
+                break;
+            case "pause": Engine.SendFocus(false); Engine.SendPause(true); break;
+            case "resume": Engine.SendPause(false); Engine.SendFocus(true); break;
+            case "quit": Engine.SendQuit(); Application.Quit(); return;
+            default: Console.WriteLine(HELP); return;
+        }
+        Engine.Step();
+    }
+}

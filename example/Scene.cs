@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using Slash.Unity.DataBind.Core.Presentation;
+using UnityEngine;
+
+/// <summary>
+/// Builds the objects the game's scene would hold and reads, calls and sets values at context paths,
+/// as the UI does through data binding.
+/// </summary>
+public class Scene
+{
+    public Updater Updater;
+    public PlatformManager PlatformManager;
+    public BaseStorage BaseStorage;
+    public ContextHolder LoadingContextHolder;
+
+    public static Scene Build()
+    {
+        var scene = new Scene();
+        var storage = new GameObject("Storage");
+        scene.BaseStorage = storage.AddComponent<BaseStorage>();
+        storage.AddComponent<RemoteStorage>();
+
+        scene.PlatformManager = new GameObject("Platform").AddComponent<PlatformManager>();
+
+        var tracking = new GameObject("Tracking");
+        var trackingComponent = tracking.AddComponent<Tracking>();
+        trackingComponent.GoogleAnalytics = tracking.AddComponent<GoogleAnalyticsV4>();
+        trackingComponent.PlatformManager = scene.PlatformManager;
+
+        new GameObject("AssetBundles").AddComponent<SOLVETRAAssetBundlesLoader>();
+
+        var consent = new GameObject("Consent");
+        var popup = new GameObject("ConsentPopup");
+        popup.transform.SetParent(consent.transform);
+        consent.AddComponent<PersonalizedAdsConsent>().ConsentPopup = popup;
+
+        var loading = new GameObject("LoadingUI");
+        scene.LoadingContextHolder = loading.AddComponent<ContextHolder>();
+        loading.SetActive(false);
+
+        var transport = new GameObject("Transport").AddComponent<AnimatedTransportItemsSetter>();
+
+        var root = new GameObject("Updater");
+        root.AddComponent<ContextHolder>();
+        scene.Updater = root.AddComponent<Updater>();
+        scene.Updater.PlatformManager = scene.PlatformManager;
+        scene.Updater.BaseStorage = scene.BaseStorage;
+        scene.Updater.LoadingContextHolder = scene.LoadingContextHolder;
+        scene.Updater.TransportItemsSetter = transport;
+        return scene;
+    }
+
+    public bool IsRunning { get { return Updater.IsGameRunning; } }
+
+    /// <summary>Runs frames until the game is running or the loading screen shows an error.</summary>
+    public bool RunUntilLoaded(float maxSeconds = 120f)
+    {
+        return Engine.RunUntil(() => IsRunning || (LoadingContextHolder.Context as LoadingContext)?.ShowErrorScreen == true, maxSeconds) && IsRunning;
+    }
+
+    object root(string name)
+    {
+        switch (name) {
+            case "Ingame": return Ingame.Instance;
+            case "Loading": return LoadingContextHolder.Context;
+        }
+        var go = Engine.Objects.FirstOrDefault(o => o.name == name);
+        if (go == null) throw new ArgumentException("no root " + name);
+        return go;
+    }
+
+    static object member(object obj, string name)
+    {
+        if (obj == null) throw new NullReferenceException("null before " + name);
+        int index;
+        if (int.TryParse(name, out index) && obj is IEnumerable)
+            return ((IEnumerable)obj).Cast<object>().ElementAt(index);
+        if (obj is GameObject) {
+            var component = ((GameObject)obj).GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == name);
+            if (component != null) return component;
+        }
+        const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+        var property = obj.GetType().GetProperty(name, flags);
+        if (property != null) return property.GetValue(obj);
+        var field = obj.GetType().GetField(name, flags);
+        if (field != null) return field.GetValue(obj);
+        throw new MissingMemberException(obj.GetType().Name, name);
+    }
+
+    public object Get(string path)
+    {
+        var parts = path.Split('.');
+        object obj = root(parts[0]);
+        foreach (var part in parts.Skip(1)) obj = member(obj, part);
+        return obj;
+    }
+
+    static object convert(string text, Type type)
+    {
+        if (text == "null") return null;
+        if (type.IsEnum) return Enum.Parse(type, text);
+        return Convert.ChangeType(text, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Calls the command method at the path, as a button's binding does.</summary>
+    public object Call(string path, params string[] args)
+    {
+        int dot = path.LastIndexOf('.');
+        object target = Get(path.Substring(0, dot));
+        string name = path.Substring(dot + 1);
+        var method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+            .First(m => m.Name == name && m.GetParameters().Count(p => !p.IsOptional) <= args.Length && m.GetParameters().Length >= args.Length);
+        var parameters = method.GetParameters();
+        var values = parameters.Select((p, i) => i < args.Length ? convert(args[i], p.ParameterType) : p.DefaultValue).ToArray();
+        return method.Invoke(target, values);
+    }
+
+    /// <summary>Sets the bound value at the path, as a toggle or slider does.</summary>
+    public void Set(string path, string value)
+    {
+        int dot = path.LastIndexOf('.');
+        object target = Get(path.Substring(0, dot));
+        var property = target.GetType().GetProperty(path.Substring(dot + 1));
+        property.SetValue(target, convert(value, property.PropertyType));
+    }
+
+    /// <summary>Presses a button component bound to the context at the path.</summary>
+    public void Press(string button, string path)
+    {
+        var go = new GameObject(button);
+        go.AddComponent<ContextHolder>().Context = Get(path);
+        if (button == "ShowAdButton") {
+            go.AddComponent<ShowAdButton>().OnClick();
+        } else if (button == "BuyKredsButton") {
+            var buy = go.AddComponent<BuyKredsButton>();
+            buy.PlatformManager = PlatformManager;
+            buy.OnClick();
+        } else {
+            throw new ArgumentException("unknown button " + button);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MIDEVIA
+{
+	/// <summary>
+	/// An end a transport takes its goods from.
+	/// </summary>
+	public interface IResourceSource
+	{
+		string TransportIdentifier { get; }
+
+		void SendResources(string resourceName, double amount);
+	}
+}

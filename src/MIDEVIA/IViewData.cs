@@ -1,0 +1,9 @@
+namespace MIDEVIA
+{
+	/// <summary>
+	/// Data a view item is made from.
+	/// </summary>
+	public interface IViewData
+	{
+	}
+}

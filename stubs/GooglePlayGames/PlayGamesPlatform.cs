@@ -1,0 +1,99 @@
+// Stand-in for the Google Play Games plugin (GooglePlayGames, old API): signs in one local player whose id is kept under persistentDataPath.
+using System;
+using System.IO;
+using UnityEngine;
+using GooglePlayGames.BasicApi;
+
+namespace GooglePlayGames.BasicApi
+{
+    public struct PlayGamesClientConfiguration
+    {
+        internal bool requestIdToken;
+
+        public class Builder
+        {
+            bool requestIdToken;
+
+            public Builder RequestIdToken()
+            {
+                requestIdToken = true;
+                return this;
+            }
+
+            public PlayGamesClientConfiguration Build()
+            {
+                return new PlayGamesClientConfiguration { requestIdToken = requestIdToken };
+            }
+        }
+    }
+}
+
+namespace GooglePlayGames
+{
+    public class PlayGamesPlatform
+    {
+        static PlayGamesPlatform instance;
+        PlayGamesClientConfiguration config;
+        string playerId;
+
+        public static PlayGamesPlatform Instance
+        {
+            get { return instance ?? (instance = new PlayGamesPlatform()); }
+        }
+
+        public static void InitializeInstance(PlayGamesClientConfiguration configuration)
+        {
+            Instance.config = configuration;
+        }
+
+        public static PlayGamesPlatform Activate()
+        {
+            return Instance;
+        }
+
+        public bool IsAuthenticated()
+        {
+            return playerId != null;
+        }
+
+        public string GetUserDisplayName()
+        {
+            return playerId != null ? "Player " + playerId.Substring(0, 6) : string.Empty;
+        }
+
+        public string GetIdToken()
+        {
+            return playerId != null && config.requestIdToken ? "local-id-token-" + playerId : null;
+        }
+
+        public void Authenticate(Action<bool> callback)
+        {
+            Authenticate(callback, false);
+        }
+
+        // The local player is created on the first sign-in and signs in again on every later one.
+        public void Authenticate(Action<bool> callback, bool silent)
+        {
+            string file = Path.Combine(Application.persistentDataPath, "playgames-player.txt");
+            if (!File.Exists(file)) File.WriteAllText(file, Guid.NewGuid().ToString("N"));
+            playerId = File.ReadAllText(file).Trim();
+            Debug.Log("PlayGames: signed in " + GetUserDisplayName());
+            callback(true);
+        }
+
+        public void SignOut()
+        {
+            playerId = null;
+        }
+
+        public void ShowAchievementsUI()
+        {
+            Debug.Log("PlayGames: achievements UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
+        }
+
+        public void ShowLeaderboardUI()
+        {
+            Debug.Log("PlayGames: leaderboard UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
+        }
+    }
+}

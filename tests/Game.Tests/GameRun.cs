@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs the start (example/) as the README does, against the game-server stand-in on a loopback port,
+/// with one player's data folder, and gives back what it printed.
+/// </summary>
+public class GameRun
+{
+    static readonly int port = startServer();
+    public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+
+    static int startServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        new GameServer.Server().Start(free);
+        return free;
+    }
+
+    /// <summary>Starts the game, runs the commands, and returns the printed lines (the first is the load result).</summary>
+    public List<string> Play(params string[] commands)
+    {
+        var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll")) {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        info.Environment["PERSISTENT_DATA_PATH"] = DataPath;
+        info.Environment["WEB_HOST_MAP"] = "api.gamebackend.example=http://127.0.0.1:" + port;
+        var process = Process.Start(info);
+        process.ErrorDataReceived += (s, e) => { };
+        process.BeginErrorReadLine();
+        foreach (var command in commands) process.StandardInput.WriteLine(command);
+        process.StandardInput.Close();
+        var lines = new List<string>();
+        string line;
+        while ((line = process.StandardOutput.ReadLine()) != null) lines.Add(line);
+        Assert.True(process.WaitForExit(120000), "the game did not end");
+        return lines;
+    }
+
+    /// <summary>Runs the commands and returns the printed lines after the load line.</summary>
+    public List<string> Loaded(params string[] commands)
+    {
+        var lines = Play(commands);
+        Assert.Equal("loaded: Running", lines[0]);
+        return lines.Skip(1).ToList();
+    }
+}
