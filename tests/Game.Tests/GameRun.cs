@@ -28,6 +28,9 @@ public class GameRun
         return free;
     }
 
+    /// <summary>Exceptions that escaped the game's scripts in the last run.</summary>
+    public List<string> ScriptErrors = new List<string>();
+
     /// <summary>Starts the game, runs the commands, and returns the printed lines (the first is the load result).</summary>
     public List<string> Play(params string[] commands)
     {
@@ -37,7 +40,8 @@ public class GameRun
         info.Environment["PERSISTENT_DATA_PATH"] = DataPath;
         info.Environment["WEB_HOST_MAP"] = "api.gamebackend.example=http://127.0.0.1:" + port;
         var process = Process.Start(info);
-        process.ErrorDataReceived += (s, e) => { };
+        var errors = new List<string>();
+        process.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("[Error] System.")) lock (errors) errors.Add(e.Data); };
         process.BeginErrorReadLine();
         foreach (var command in commands) process.StandardInput.WriteLine(command);
         process.StandardInput.Close();
@@ -45,6 +49,8 @@ public class GameRun
         string line;
         while ((line = process.StandardOutput.ReadLine()) != null) lines.Add(line);
         Assert.True(process.WaitForExit(120000), "the game did not end");
+        process.WaitForExit();
+        ScriptErrors = errors;
         return lines;
     }
 
@@ -53,6 +59,7 @@ public class GameRun
     {
         var lines = Play(commands);
         Assert.Equal("loaded: Running", lines[0]);
+        Assert.Empty(ScriptErrors);
         return lines.Skip(1).ToList();
     }
 }
