@@ -65,7 +65,7 @@ public static class Program
                 break;
             case "pause": Engine.SendFocus(false); Engine.SendPause(true); break;
             case "resume": Engine.SendPause(false); Engine.SendFocus(true); break;
-            case "quit": Engine.SendQuit(); Application.Quit(); return;
+            case "quit": Application.Quit(); return;
             default: Console.WriteLine(HELP); return;
         }
         Engine.Step();

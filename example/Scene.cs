@@ -103,6 +103,10 @@ public class Scene
     {
         if (text == "null") return null;
         if (type.IsEnum) return Enum.Parse(type, text);
+        if (type == typeof(Vector3) || type == typeof(Vector2)) {
+            var xyz = text.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).Concat(new[] { 0f, 0f }).ToArray();
+            return type == typeof(Vector3) ? (object)new Vector3(xyz[0], xyz[1], xyz[2]) : new Vector2(xyz[0], xyz[1]);
+        }
         return Convert.ChangeType(text, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
     }
 

@@ -185,7 +185,7 @@ public class BonusSelectionContext : Context
 		// The speed entry goes only into RemainingTimeEntries, not BonusEntries, so it shows a
 		// timer without being listed as a choice.
 		BonusEntry bonusEntry = new BonusEntry(this, Ingame.Instance.MetaContext.IAPPopupContext);
-		bonusEntry.BonusName = "SpeedEntry";
+		bonusEntry.BonusName = "SpeedBonus";
 		SpeedEntry = bonusEntry;
 		RemainingTimeEntries.Add(bonusEntry);
 		// An update with zero elapsed time seeds lastRemainingSpeedTime, which starts at 0, so a
@@ -267,6 +267,10 @@ public class BonusSelectionContext : Context
 
 	public void Update(float elapsed)
 	{
+		foreach (BonusEntry entry in RemainingTimeEntries)
+		{
+			entry.RemainingTime = this.remainingBonusTime(entry.BonusName);
+		}
 		float remainingBonusTime = model.BonusManager.GetRemainingBonusTime("SpeedBonus");
 		// This is true only on the update where remaining speed time drops from 720 or more to
 		// below 720, so the offer fires once per crossing. It is not true on every update spent

@@ -264,6 +264,11 @@ public class EventOverlayContext : Context {
             }
             SetEventGoals();
             setRulesText();
+            // The start bundles read their prices again, since the inventory comes with the meta.
+            if (constsInitialized) {
+                SmallStartBundle.UpdateProductName(SmallStartBundle.ProductName);
+                LargeStartBundle.UpdateProductName(LargeStartBundle.ProductName);
+            }
         }
 
         // Event stuff
@@ -356,7 +361,7 @@ public class EventOverlayContext : Context {
         if (Ingame.Instance.MetaContext.HasNoInternetConnection()) {
             return;
         }
-        if (Ingame.Instance.MetaContext.NeedsUpdateForEvent() && !SOLVETRAAssetBundlesLoader.Instance.LoadEventBundle()) {
+        if (Ingame.Instance.MetaContext.NeedsUpdateForEvent(false) && !SOLVETRAAssetBundlesLoader.Instance.LoadEventBundle()) {
             Ingame.Instance.MetaContext.NeedsUpdateForEvent(true);
             return;
         }

@@ -879,4 +879,9 @@ public class FactoryModel : IResourceSource, IResourceTarget
         AmountInStorage = Math.Max(AmountInStorage + lastOfflineStored, 0);
         lastOfflineStored = 0;
     }
+
+    public void ClearOfflineStored()
+    {
+        lastOfflineStored = 0;
+    }
 }

@@ -345,10 +345,6 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
 
     public void BigUpdate(float elapsed, bool isTimeWarp = false)
     {
-        // The zero-length Update runs the empty-game guards (first factory visible and researched,
-        // money topped up to 20) and refreshes per-frame state before the catch-up starts.
-        Update(0);
-
         var secondsLeft = elapsed;
         Debug.Log("Processing " + (isTimeWarp ? "time warp" : "offline") + " progress for " + elapsed + " seconds!");
 
@@ -358,6 +354,11 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
         // big update logic
         do
         {
+            // The zero-length Update runs the empty-game guards (first factory visible and researched,
+            // money topped up to 20) and refreshes per-frame state, such as the factories' boosted
+            // durations, before each step of the catch-up.
+            Update(0);
+
             // Outside time warp, each step ends at the next bonus expiry (capped at secondsLeft),
             // so production never runs a stretch at a bonus rate after that bonus ran out. Time
             // warp takes the whole span in one step.
@@ -447,6 +448,11 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
     public void ClearOfflineData()
     {
         LastOfflineData = null;
+        lastOfflineRevenue = 0;
+        foreach (var factory in Factories)
+        {
+            factory.ClearOfflineStored();
+        }
     }
 
     void scheduleNotification(int id, float hours)

@@ -135,7 +135,7 @@ public class LoadingContext : Context {
 
     /// <summary>
     /// A guest's game is not saved on the server: the icon tells so while a guest plays, and the
-    /// warning comes up again after NO_SAVE_WARNING_TIME seconds of guest play.
+    /// warning comes up again after NO_SAVE_WARNING_TIME seconds as a guest.
     /// </summary>
     private void updateGuestWarning(float elapsed) {
         bool guestPlaying = gameLoader.IsGuest && gameLoader.CurrentState == GameLoader.LoadingState.Running;

@@ -97,6 +97,7 @@ public class MetaContext : Context
         // Update.
         UpdateTooManyBlueprints();
         ActivePremiumTab = "DailyDeal";
+        buildPrivacyString();
     }
 
     public string Version { get; private set; }

@@ -806,6 +806,9 @@ public class MetaManager
 
     public void ExecuteHardReset(OnServerAnswerCallback answerCallback)
     {
+        // A guest's game is only local: wipe it here, as no server call follows.
+        if (IsGuest)
+            storage.LocalStorage.ClearLocalData();
         if (handleGuest(answerCallback))
             return;
 

@@ -999,11 +999,11 @@ public class MoveAlongContext : Context
 		}
 
 		var currentRewardIndex = this.currentRewardIndex;
-		bool rewardIndexUpdated = pastRewardIndex != currentRewardIndex || levelUpdated;
+		bool rewardIndexUpdated = pastRewardIndex != currentRewardIndex || levelUpdated || (metaUpdated && currentRewardIndex < 0);
 		if (rewardIndexUpdated)
 		{
-			// A level change or a cleared index rebuilds the whole bar. A plain index change only
-			// needs new chances.
+			// A level change, or new meta (its reward table) or a cleared index before a roll,
+			// rebuilds the whole bar. A plain index change only needs new chances.
 			if (levelUpdated || currentRewardIndex < 0)
 			{
 				initRewards();
@@ -1047,6 +1047,7 @@ public class MoveAlongContext : Context
 			this.currentInventoryVersion = currentInventoryVersion;
 			StartBoost.UpdateProduct();
 			SkipReset.UpdateProduct();
+			RerollReset.UpdateProduct();
 		}
 		VideoAvailable = Updater.Instance.PlatformManager.IsAdAvailableForPlacement("Level_Start");
 		// && binds tighter than ||. The bonus is offered when it is not active and either the

@@ -147,21 +147,18 @@ public class OptionsContext : Context
     }
 
     /// <summary>
-    /// The toggles are read again whenever another Options object is in use.
+    /// The toggles follow the Options in use, which the game may change too (the tutorial sets Music).
     /// </summary>
     public void Update(float elapsed)
     {
-        if (Ingame.Instance.Options != model)
-        {
-            model = Ingame.Instance.Options;
-            Music = model.Music;
-            Sound = model.Sound;
-            Tooltips = model.Tooltips;
-            ShowDependencies = model.ShowDependencies;
-            ShowAnimations = model.ShowAnimations;
-            SaveEnergy = model.SaveEnergy;
-            OneClickBuy = model.OneClickBuy;
-        }
+        model = Ingame.Instance.Options;
+        Music = model.Music;
+        Sound = model.Sound;
+        Tooltips = model.Tooltips;
+        ShowDependencies = model.ShowDependencies;
+        ShowAnimations = model.ShowAnimations;
+        SaveEnergy = model.SaveEnergy;
+        OneClickBuy = model.OneClickBuy;
 
         // A language set from elsewhere only updates the choice shown here.
         string currentLanguage = Lean.LeanLocalization.Instance.CurrentLanguage;

@@ -6,8 +6,10 @@ namespace MIDEVIA
 {
 	/// <summary>
 	/// Keeps the registered asset bundles and loads assets by their asset path
-	/// ("Assets/Items/BaseProducts/Factories.json") from the Assets folder. The bundles are local,
-	/// so a bundle counts as loaded once it is registered.
+	/// ("Assets/Items/BaseProducts/Factories.json") from the Assets folder. A bundle counts as loaded
+	/// once it is registered. A bundle from the server is the folder Assets/AssetBundles/PATH
+	/// holding the same asset paths; it serves the assets of its folder (bundle "eventproducts":
+	/// Items/EventProducts).
 	/// </summary>
 	public class AssetBundleLoader : MonoBehaviour
 	{
@@ -19,7 +21,7 @@ namespace MIDEVIA
 
 		private const string ASSETS_PREFIX = "Assets/";
 
-		// Bundle name to its path.
+		// Bundle name to its folder below Assets ("" for a local bundle).
 		private static readonly Dictionary<string, string> bundles = new Dictionary<string, string>();
 
 		public static bool AreAllBundlesLoaded
@@ -28,18 +30,26 @@ namespace MIDEVIA
 		}
 
 		/// <summary>
-		/// Registers a bundle under its name, replacing one of the same name.
+		/// Registers a bundle under its name, replacing one of the same name; false when a server
+		/// bundle is not there.
 		/// </summary>
 		public bool AddAssetBundle(string name, LocationType location, string path, string version, uint crc)
 		{
-			bundles[name] = path;
+			string folder = location == LocationType.LocalOnly ? string.Empty : Path.Combine("AssetBundles", path);
+			if (folder.Length > 0 && !Directory.Exists(Path.Combine(Application.dataPath, folder)))
+			{
+				return false;
+			}
+			bundles[name] = folder;
 			return true;
 		}
 
 		private static string filePath(string assetPath)
 		{
 			string relative = assetPath.StartsWith(ASSETS_PREFIX) ? assetPath.Substring(ASSETS_PREFIX.Length) : assetPath;
-			return Path.Combine(Application.dataPath, relative);
+			string folder;
+			bundles.TryGetValue(Path.GetFileName(Path.GetDirectoryName(relative)).ToLowerInvariant(), out folder);
+			return Path.Combine(Application.dataPath, folder ?? string.Empty, relative);
 		}
 
 		/// <summary>

@@ -21,6 +21,7 @@ namespace GameServer {
             public int RewardIndex = -1;
             public JObject Rewards;
             [JsonIgnore] public int MinReward;
+            [JsonIgnore] public string Game;
         }
 
         class Friend {
@@ -78,7 +79,10 @@ namespace GameServer {
             listener.Close();
         }
 
-        static double Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0; } }
+        /// <summary>Seconds added to the real clock: a test moves the server's time with it, as the game's `away` moves the game's.</summary>
+        public static double TimeOffset;
+
+        static double Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 + TimeOffset; } }
 
         void loop() {
             while (listener.IsListening) {
@@ -123,7 +127,7 @@ namespace GameServer {
                 return;
             }
             if (op == "register") {
-                reply(ctx, 200, register(req, ctx.Request.Headers["username"]));
+                reply(ctx, 200, register(req, ctx.Request.Headers["username"], ctx.Request.Headers["userid"], ctx.Request.Headers["gameauthtoken"]));
                 return;
             }
             if (op == "gamecenterauth") {
@@ -229,11 +233,13 @@ namespace GameServer {
             u.CurrentLore = u.AlltimeLore = 0;
         }
 
-        string register(JObject req, string userName) {
+        string register(JObject req, string userName, string id, string token) {
             string identId = (string)req["IdentId"];
-            User u = string.IsNullOrEmpty(identId) ? null : users.Values.FirstOrDefault(x => x.IdentId == identId);
+            // A registered caller (the userid and token headers) links the identity to its own account.
+            User u;
+            if (id != null && users.TryGetValue(id, out u) && u.Token == token) u.IdentId = identId;
+            else u = string.IsNullOrEmpty(identId) ? null : users.Values.FirstOrDefault(x => x.IdentId == identId);
             if (u == null) {
-                string id;
                 do { id = (++counter).ToString(); } while (users.ContainsKey(id));
                 users[id] = u = newUser(id, Guid.NewGuid().ToString("N"));
                 u.IdentId = identId;
@@ -264,7 +270,7 @@ namespace GameServer {
         #endregion
 
         #region answers
-        string meta(User u, bool withSave) {
+        string meta(User u, bool withSave, JObject save = null) {
             double now = Now;
             foreach (Friend f in u.Friends.Values) {
                 f.TimeToNextDay = (long)(f.NextDay - now);
@@ -277,14 +283,15 @@ namespace GameServer {
                 ["BoosterPacks"] = new JObject(u.Packs.Select(p => new JProperty(p.Key, p.Value.Template))),
                 ["Friends"] = JObject.FromObject(u.Friends),
                 ["ActiveEventData"] = eventData(),
+                ["EventBundleInfo"] = eventData()["BundleInfo"],
                 ["CoreGameMeta"] = JObject.FromObject(u.Core),
                 ["EventGameMeta"] = JObject.FromObject(u.Event),
                 ["PointsToLore"] = u.PointsToLore,
                 ["AlltimeLore"] = u.AlltimeLore,
                 ["CurrentLore"] = u.CurrentLore
             };
-            if (withSave && u.Save != null) {
-                m["SavegameData"] = savegame(u);
+            if (save != null || (withSave && u.Save != null)) {
+                m["SavegameData"] = save ?? savegame(u);
             }
             return m.ToString(Formatting.None);
         }
@@ -324,10 +331,11 @@ namespace GameServer {
             };
         }
 
-        /// <summary>The event's times in data.json are seconds relative to the server's start.</summary>
+        /// <summary>The event's times in data.json are seconds relative to the server's start; once its review ends, the
+        /// next event follows. BundleInfo ("path|version|crc") names the asset bundle that holds a newer event.</summary>
         JObject eventData() {
-            JObject e = (JObject)data["Event"].DeepClone();
             double elapsed = Now - started;
+            JObject e = (JObject)data[(double)data["Event"]["TimeToEndReview"] > elapsed ? "Event" : "NextEvent"].DeepClone();
             foreach (string key in new[] { "TimeToStartPreview", "TimeToStart", "TimeToEnd", "TimeToEndReview" }) {
                 e[key] = (double)e[key] - elapsed;
             }
@@ -573,6 +581,7 @@ namespace GameServer {
                     if (gm.RewardIndex < 0) {
                         gm.MinReward = (int?)req["MinRewardIndex"] ?? 0;
                         gm.RewardIndex = roll(gm.MinReward);
+                        gm.Game = (string)req["WrappedSave"]?[isEvent ? "EventGame" : "CoreGame"];
                     }
                     return meta(u, false);
                 case "Reroll":
@@ -597,10 +606,41 @@ namespace GameServer {
                         gm.Points = 0;
                         gm.RewardIndex = -1;
                         gm.MinReward = 0;
-                        return meta(u, false);
+                        if (bonus == "Skip" || gm.Game == null) return meta(u, false);
+                        // The client froze the game it sent with the roll and takes this reset copy in its place.
+                        string key = isEvent ? "EventGame" : "CoreGame", now = ((long)(Now * 1000)).ToString();
+                        JObject save = new JObject { ["CurrentTime"] = now, ["LastModified"] = now, [key] = resetLevel(JObject.Parse(unzip(gm.Game)), bonus != "None") };
+                        gm.Game = null;
+                        if (u.Save != null) {
+                            u.Save[key] = save[key];
+                            u.Save[isEvent ? "LastModifiedEvent" : "LastModified"] = now;
+                        }
+                        return meta(u, false, save);
                     }
             }
             return null;
+        }
+
+        /// <summary>What the client's own reset does to a game (GameModel.DoLocalReset): every factory unbuilt, the first one
+        /// researched at level 0, money 20, and with a boost 15 minutes more of the click and research bonuses.</summary>
+        static string resetLevel(JObject game, bool boost) {
+            bool first = true;
+            foreach (JProperty f in ((JObject)game["factorySaveData"]).Properties()) {
+                JObject d = (JObject)f.Value;
+                d["Level"] = first ? 0 : -2;
+                d["AmountInStorage"] = 0.0;
+                d["PlacedVendors"] = 0;
+                d["Flags"] = (int)d["Flags"] & ~(1 | 256);
+                if (!first) d["ResearchPointsInvested"] = 0.0;
+                first = false;
+            }
+            game["Money"] = 20.0;
+            game["Score"]["SecondsSinceLastReset"] = 0.0;
+            JObject times = (JObject)game["BonusManager"]["RemainingBonusTimes"];
+            foreach (string bonus in boost ? new[] { "ClickBonus", "ResearchBonus" } : new string[0]) {
+                times[bonus] = ((double?)times[bonus] ?? 0) + 15 * 60;
+            }
+            return game.ToString(Formatting.None);
         }
 
         /// <summary>Converts all-time lore into a better points-to-lore rate; Default goes back to level 1, Premium keeps all but
@@ -688,6 +728,11 @@ namespace GameServer {
             return meta(u, false);
         }
         #endregion
+
+        static string unzip(string text) {
+            using (GZipStream gzip = new GZipStream(new MemoryStream(Convert.FromBase64String(text)), CompressionMode.Decompress))
+            using (StreamReader reader = new StreamReader(gzip, Encoding.UTF8)) return reader.ReadToEnd();
+        }
 
         static string zip(string text) {
             using (MemoryStream output = new MemoryStream()) {

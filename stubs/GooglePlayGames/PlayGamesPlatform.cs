@@ -46,9 +46,16 @@ namespace GooglePlayGames
             Instance.config = configuration;
         }
 
+        // As the plugin does, the platform becomes Unity's Social back end: its player is Social.localUser.
         public static PlayGamesPlatform Activate()
         {
+            Social.localUser = new LocalPlayer();
             return Instance;
+        }
+
+        class LocalPlayer : UnityEngine.SocialPlatforms.ILocalUser
+        {
+            public bool authenticated { get { return Instance.IsAuthenticated(); } }
         }
 
         public bool IsAuthenticated()
@@ -88,12 +95,12 @@ namespace GooglePlayGames
 
         public void ShowAchievementsUI()
         {
-            Debug.Log("PlayGames: achievements UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
+            Console.WriteLine("PlayGames: achievements UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
         }
 
         public void ShowLeaderboardUI()
         {
-            Debug.Log("PlayGames: leaderboard UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
+            Console.WriteLine("PlayGames: leaderboard UI" + (IsAuthenticated() ? string.Empty : " (not signed in)"));
         }
     }
 }

@@ -57,8 +57,10 @@ namespace UnityEngine
 
         public static void Quit()
         {
+            if (Engine.QuitRequested) return;
             Engine.QuitRequested = true;
             Console.WriteLine("Application.Quit");
+            Engine.SendQuit();
         }
     }
 

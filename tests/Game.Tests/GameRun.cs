@@ -16,6 +16,7 @@ using Xunit;
 public class GameRun
 {
     static readonly int port = startServer();
+    public static int Port { get { return port; } }
     public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 
     static int startServer()
@@ -27,6 +28,16 @@ public class GameRun
         new GameServer.Server().Start(free);
         return free;
     }
+
+    const string F = "Ingame.CoreGameViewContext.FactoryContexts.";
+
+    /// <summary>The tutorial's first part as a player plays it (tap, sell, build wood, club and arrows, earning while away),
+    /// after which the guest is registered with the server.</summary>
+    public static readonly string[] Registered = {
+        "call " + F + "0.ProductionContext.OnSpeedup", "wait 3", "call " + F + "0.StorageContext.Sell", "call " + F + "0.ConstructionContext.BuyContext.OnClick",
+        "away 300", "call " + F + "0.StorageContext.Sell", "wait 0.2", "call " + F + "1.OnSelect", "call " + F + "1.ConstructionContext.BuyContext.OnClick",
+        "away 300", "call " + F + "0.StorageContext.Sell", "wait 0.2", "call " + F + "2.OnSelect", "call " + F + "2.ConstructionContext.BuyContext.OnClick",
+        "wait 3" };
 
     /// <summary>Exceptions that escaped the game's scripts in the last run.</summary>
     public List<string> ScriptErrors = new List<string>();

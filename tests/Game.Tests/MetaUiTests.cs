@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>Back button, options, ad consent, rating popup and spend confirmation.</summary>
+public class MetaUiTests
+{
+    const string Meta = "Ingame.MetaContext";
+    const string Opt = "Ingame.MetaContext.OptionsContext";
+    const string Rate = "Ingame.MetaContext.RatingContext";
+    const string Spend = "Ingame.MetaContext.SpendConfirmationContext";
+    const string Move = "Ingame.CoreGameViewContext.MoveAlongContext";
+    const string Consent = "Consent.PersonalizedAdsConsent";
+    const string Gems = "get Ingame.MetaContext.IAPPopupContext.PremiumCurrency";
+    const string Level = "get Ingame.CoreModel.Score.Level";
+
+    /// <summary>Commands that answer the tutorial's consent popup and register the player (past the tutorial's first part).</summary>
+    static readonly string[] registered = { "call " + Consent + ".OnNoAds", "set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "wait 3" };
+
+    static string[] cmds(string[] first, params string[] more) => first.Concat(more).ToArray();
+
+    /// <summary>Runs with a copy of the game's Assets folder, changed by the caller.</summary>
+    static T withAssets<T>(Action<string> change, Func<T> run)
+    {
+        string source = Environment.GetEnvironmentVariable("GAME_ASSETS_PATH");
+        foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+            for (var d = new DirectoryInfo(start); string.IsNullOrEmpty(source) && d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "Assets"))) source = Path.Combine(d.FullName, "Assets");
+        string copy = Path.Combine(Path.GetTempPath(), "game-assets-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories)) {
+            string target = Path.Combine(copy, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        change(copy);
+        string old = Environment.GetEnvironmentVariable("GAME_ASSETS_PATH");
+        Environment.SetEnvironmentVariable("GAME_ASSETS_PATH", copy);
+        try {
+            return run();
+        } finally {
+            Environment.SetEnvironmentVariable("GAME_ASSETS_PATH", old);
+            Directory.Delete(copy, true);
+        }
+    }
+
+    [Fact]
+    public void BackClosesPopupsLayerByLayerThenHintsThenQuits()
+    {
+        var game = new GameRun();
+        var output = game.Loaded("call " + Consent + ".OnNoAds",
+            "call " + Meta + ".OnOptionsClicked", "wait 0.2", "set " + Opt + ".Sound True", "call " + Meta + ".OnPrivacy", "call " + Meta + ".ShowTransactionMessage NoInternetError",
+            "key Escape", "get " + Meta + ".TransactionPopup", "get " + Meta + ".PrivacyPopup",
+            "key Escape", "get " + Meta + ".PrivacyPopup", "get " + Meta + ".OptionsPopup",
+            "key Escape", "get " + Meta + ".OptionsPopup", "get " + Meta + ".BlockGameInput", "get " + Meta + ".ShowQuitWithBack",
+            "call " + Meta + ".OnOpenAchievements", "key Escape", "get Ingame.CoreGameViewContext.PopupContext.AchievementsPopup", "get " + Meta + ".ShowQuitWithBack",
+            "key Escape", "get " + Meta + ".ShowQuitWithBack", "key Escape", "get " + Meta + ".ShowQuitWithBack");
+        Assert.Equal(new[] { "False", "True", "False", "True", "False", "False", "False", "False", "False", "True", "Application.Quit" }, output);
+        // Closing the options with Back saved them.
+        Assert.Equal(new[] { "True" }, game.Loaded("get Ingame.Options.Sound"));
+    }
+
+    [Fact]
+    public void QuitHintLapsesAfterTwoSeconds()
+    {
+        var output = new GameRun().Loaded("call " + Consent + ".OnNoAds",
+            "key Escape", "wait 2.5", "get " + Meta + ".ShowQuitWithBack",
+            "key Escape", "get " + Meta + ".ShowQuitWithBack", "wait 1.5", "key Escape", "get " + Meta + ".ShowQuitWithBack");
+        Assert.Equal(new[] { "False", "True", "Application.Quit" }, output);
+    }
+
+    [Fact]
+    public void OptionsTogglesAreSavedOnCloseAndThePopupOffersPrivacyRestoreAndSupport()
+    {
+        var game = new GameRun();
+        var output = game.Loaded("call " + Consent + ".OnNoAds", "call " + Meta + ".OnOptionsClicked", "wait 0.2",
+            "set " + Opt + ".Sound True", "set " + Opt + ".SaveEnergy True",
+            "call " + Meta + ".OnPrivacy", "get " + Meta + ".PrivacyText", "call " + Meta + ".OnPrivacyWeb", "call " + Meta + ".OnClosePrivacy",
+            "call " + Meta + ".OnRestorePurchasesClicked", "call " + Opt + ".OnSupportClicked", "call " + Opt + ".OnFAQClicked",
+            "call " + Meta + ".OnOptionsClosed", "get " + Meta + ".OptionsPopup");
+        Assert.StartsWith("PrivacyPreamble<br>", output[0]);
+        Assert.Equal("OpenURL: http://www.game-studio.example/privacy.html", output[1]);
+        Assert.Equal("OpenURL: mailto:support@gamestudio.example?subject=Support&body=%0A%0AVersion%3A%201.0.0.1%0AUser%3A%200%0APlatform%3A%20Android", output[2]);
+        Assert.StartsWith("OpenURL: http://www.game-studio.example/faq.html?data=Version%3A%201.0.0.1", output[3]);
+        Assert.Equal("False", output[4]);
+        // The next session has them; the toggles also follow what the game changes (the tutorial's end turns music off).
+        output = game.Loaded("get Ingame.Options.Sound", "get Ingame.Options.SaveEnergy", "wait 0.2", "get " + Opt + ".Sound", "get " + Opt + ".Music",
+            "set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "set Ingame.CoreModel.Money 20000", "wait 1", "get " + Opt + ".Music");
+        Assert.Equal(new[] { "True", "True", "True", "True", "False" }, output);
+    }
+
+    [Fact]
+    public void ChoosingALanguageSwitchesThePhrasesAndRebuildsThePrivacyText()
+    {
+        var output = withAssets(assets => {
+                var phrases = JObject.Parse(File.ReadAllText(Path.Combine(assets, "Localization", "English.json")));
+                phrases["NoInternetError"] = "Keine Internetverbindung.";
+                phrases["PrivacyPreamble"] = "Vorwort";
+                File.WriteAllText(Path.Combine(assets, "Localization", "Deutsch.json"), phrases.ToString());
+            },
+            () => new GameRun().Loaded("call " + Consent + ".OnNoAds", "get " + Opt + ".Languages.1.Language", "get " + Opt + ".Language",
+                "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".Languages.0.OnSelect", "wait 0.2",
+                "get " + Opt + ".Language", "get " + Opt + ".Languages.0.Selected", "get " + Opt + ".Languages.1.Selected",
+                "call " + Meta + ".ShowTransactionMessage NoInternetError", "get " + Meta + ".TransactionMessage", "get " + Meta + ".PrivacyText"));
+        Assert.Equal(new[] { "English", "English", "Deutsch", "True", "False", "Keine Internetverbindung." }, output.Take(6));
+        Assert.StartsWith("Vorwort<br>", output[6]);
+    }
+
+    [Fact]
+    public void ConsentPopupAtTheTutorialStartKeepsAGenericChoice()
+    {
+        var game = new GameRun();
+        var output = game.Loaded("get ConsentPopup.activeSelf", "call " + Consent + ".OnGenericAds", "get ConsentPopup.activeSelf",
+            "get Ingame.Running", "get Ingame.Options.ConsentTime");
+        Assert.Equal(new[] { "True", "False", "True", "null" }, output);
+        // Generic counts as an answer in later sessions: the tutorial and an ad do not ask again.
+        output = game.Loaded("get ConsentPopup.activeSelf",
+            "press ShowAdButton Ingame.CoreGameViewContext.OfflinePopupContext.StartBoost", "get ConsentPopup.activeSelf");
+        Assert.Equal(new[] { "False", "False" }, output);
+    }
+
+    [Fact]
+    public void NoAdsAsksBeforeEveryAdTailoredIsSavedOnTheServerAndOptionsAskAgain()
+    {
+        var game = new GameRun();
+        var output = game.Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+            // Refused: the ad does not play, so the reset with the video bonus does not happen.
+            "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnNoAds", "wait 2", Level,
+            "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnTailoredAds", "wait 2", Level,
+            "get ConsentPopup.activeSelf"));
+        Assert.Equal(new[] { "True", "1", "True", "2", "False" }, output);
+        // The server has the consent time: without the local options it comes back from there.
+        File.Delete(Path.Combine(game.DataPath, "options.dat"));
+        output = game.Loaded("get Ingame.Options.ConsentTime", "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".OnConsentClicked",
+            "get ConsentPopup.activeSelf", "call " + Consent + ".OnGenericAds", "get Ingame.Options.ConsentTime");
+        Assert.NotEqual("null", output[0]);
+        Assert.Equal(new[] { "True", "null" }, output.Skip(1));
+    }
+
+    [Fact]
+    public void RatingPopupComesBeforeTheFirstResetAndFiveStarsOpenTheStore()
+    {
+        var output = new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", "get " + Meta + ".RatingPopup", "get " + Rate + ".ShowNotAgain", Level,
+            "call " + Rate + ".OnStartQuestions", "get " + Rate + ".CurrentOptions.0.Label", "call " + Rate + ".CurrentOptions.2.OnSelect",
+            "get " + Rate + ".CurrentOptions.0.Label", "call " + Rate + ".CurrentOptions.0.OnSelect", "get " + Rate + ".Step",
+            "call " + Rate + ".Stars.4.OnSelect", "get " + Rate + ".Step", "call " + Rate + ".OnRateGame",
+            "get " + Meta + ".RatingPopup", "get Ingame.Options.BetaRating",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", "get " + Meta + ".RatingPopup", Level));
+        Assert.Equal(new[] { "True", "False", "1", "BadStability", "GoodConcept", "3", "6", "OpenURL: market://details?id=com.example.factorygame",
+            "False", "Star5AndRated", "False", "2" }, output);
+    }
+
+    [Fact]
+    public void RatingNotNowLetsTheNextResetGoAndNeverEndsTheAsking()
+    {
+        var output = new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "call " + Rate + ".OnNotNow", "get Ingame.Options.BetaRating",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", Level, "get " + Meta + ".RatingPopup",
+            // At the next level it asks again, now offering "never".
+            "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
+            "get " + Meta + ".RatingPopup", "get " + Rate + ".ShowNotAgain", Level, "call " + Rate + ".OnNever", "get " + Meta + ".RatingPopup",
+            "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
+            "get " + Meta + ".RatingPopup", Level, "get Ingame.Options.BetaRating"));
+        Assert.Equal(new[] { "Postponed", "2", "False", "True", "True", "2", "False", "False", "3", "Rejected" }, output);
+    }
+
+    [Fact]
+    public void RatingBelowFiveStarsOffersFeedbackAndIsKeptForLaterSessions()
+    {
+        var game = new GameRun();
+        var output = game.Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "call " + Rate + ".OnStartQuestions",
+            "call " + Rate + ".CurrentOptions.0.OnSelect", "call " + Rate + ".CurrentOptions.0.OnSelect", "call " + Rate + ".Stars.2.OnSelect",
+            "get " + Rate + ".Step", "call " + Rate + ".OnSendFeedback", "get " + Meta + ".RatingPopup", "get Ingame.Options.BetaRating", "wait 181"));
+        Assert.Equal("5", output[0]);
+        Assert.StartsWith("OpenURL: mailto:feedback@gamestudio.example?subject=Feedback&body=", output[1]);
+        Assert.Equal(new[] { "False", "Star3" }, output.Skip(2));
+        output = game.Loaded("get Ingame.Options.BetaRating", "call " + Move + ".ExecuteRollReward", "wait 1",
+            "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", "get " + Meta + ".RatingPopup", Level);
+        Assert.Equal(new[] { "Star3", "False", "2" }, output);
+    }
+
+    [Fact]
+    public void SpendConfirmationAsksBeforeARerollAndSpendsOnlyOnConfirm()
+    {
+        var output = new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1", Gems,
+            "call " + Move + ".RerollReset.OnPurchaseClicked", "get " + Spend + ".Enabled", "get " + Spend + ".ProductName",
+            "get " + Spend + ".Description", "get " + Spend + ".Price", "call " + Spend + ".OnAbort", "get " + Spend + ".Enabled", "wait 1", Gems,
+            "call " + Move + ".RerollReset.OnPurchaseClicked", "call " + Spend + ".OnConfirm", "get " + Spend + ".Enabled", "wait 1", Gems,
+            "call " + Spend + ".OnConfirm", "wait 1", Gems));
+        Assert.Equal(new[] { "500", "True", "Reroll", "RerollText", "10", "False", "500", "False", "490", "490" }, output);
+    }
+
+    [Fact]
+    public void WithoutTheRemoteConfirmationFlagASpendRunsAtOnce()
+    {
+        var output = withAssets(assets => {
+                string file = Path.Combine(assets, "Settings", "Constants.json");
+                var settings = JObject.Parse(File.ReadAllText(file));
+                settings["RemoteConfig"]["ConfirmationNeeded"] = false;
+                File.WriteAllText(file, settings.ToString());
+            },
+            () => new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+                "call " + Move + ".RerollReset.OnPurchaseClicked", "get " + Spend + ".Enabled", "wait 1", Gems)));
+        Assert.Equal(new[] { "False", "490" }, output);
+    }
+}

@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>Jobs 18-24: move along, meta reset, offline popup, boosts, expeditions, tutorial, score and multipliers.</summary>
+public class ProgressTests
+{
+    const string MOVE = "Ingame.GameViewContext.MoveAlongContext";
+    const string META = "Updater.Updater.gameLoader.metaManager.CurrentMetaData";
+
+    /// <summary>Plays the tutorial's first part through the board and the research panel; the guest registers after it.</summary>
+    internal static readonly string[] Registered = {
+        "call Ingame.GameViewContext.FactoryContexts.0.ProductionContext.OnSpeedup", "wait 3",
+        "call Ingame.GameViewContext.FactoryContexts.0.StorageContext.Sell", "wait 1",
+        "call Ingame.GameViewContext.FactoryContexts.0.ConstructionContext.BuyContext.OnClick",
+        "call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
+        "call Ingame.GameViewContext.ResearchContext.Researchs.0.OnButtonClicked", "wait 1",
+        "call Ingame.GameViewContext.ResearchContext.Researchs.0.OnButtonClicked", "wait 3",
+    };
+
+    internal static double Number(string text) { return double.Parse(text, CultureInfo.InvariantCulture); }
+
+    [Fact]
+    public void MoveAlongAsGuestResetsTheWorkshopAndTheVideoBoostAddsClickAndResearchTime()
+    {
+        var output = new GameRun().Loaded("call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
+            "get " + MOVE + ".EnoughXP", "get " + MOVE + ".LevelAfterReset",
+            "call Consent.PersonalizedAdsConsent.OnGenericAds", "press ShowAdButton " + MOVE + ".StartBoost", "wait 1",
+            "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Ingame.CoreModel.Factories.1.Level",
+            "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ClickBonus",
+            "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ResearchBonus");
+        Assert.Equal(new[] { "True", "2", "2" }, output.Take(3));
+        Assert.True(Number(output[3]) < 1000, output[3]);
+        Assert.True(Number(output[4]) <= 0);
+        Assert.InRange(Number(output[5]), 800, 900);
+        Assert.InRange(Number(output[6]), 800, 900);
+    }
+
+    [Fact]
+    public void MoveAlongAsRegisteredPlayerRollsRerollsResetsAndSkips()
+    {
+        var output = new GameRun().Loaded(Registered.Concat(new[] {
+            "get Storage.BaseStorage.IsGuest", "call Ingame.CoreModel.Factories.3.Upgrade 1 0",
+            "call " + MOVE + ".ExecuteRollReward", "wait 1",
+            "get " + META + ".CoreGameMeta.RewardIndex", "get Ingame.CoreModel.Factories.0.AmountInStorage", "wait 5",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage",
+            "call " + MOVE + ".RerollReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnConfirm", "wait 1",
+            "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNotNow",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2",
+            "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Ingame.CoreModel.Factories.3.Level",
+            "get " + MOVE + ".ShowResetSummary",
+            "call Ingame.CoreModel.ChangeMoney 1000000000000", "wait 1", "call " + MOVE + ".ExecuteRollReward", "wait 1",
+            "call " + MOVE + ".SkipReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnConfirm", "wait 2",
+            "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
+        }).ToArray());
+        Assert.Equal("False", output[0]);
+        Assert.InRange(Number(output[1]), 0, 60);
+        Assert.Equal(output[2], output[3]);
+        Assert.Equal("490", output[4]);
+        Assert.Equal(new[] { "2", "20", "-2", "True" }, output.Skip(5).Take(4));
+        Assert.Equal("3", output[9]);
+        Assert.True(Number(output[10]) > 1e12);
+        Assert.True(Number(output[11]) <= 440);
+    }
+
+    [Fact]
+    public void MetaResetConvertsLoreAndSendsThePlayerBackToLevelOne()
+    {
+        var output = new GameRun().Loaded(Registered.Concat(new[] {
+            "call " + MOVE + ".ExecuteRollReward", "wait 1",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNotNow",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2", "get Ingame.CoreModel.Score.Level",
+            "set Ingame.ActiveGameTab Dynasty", "call Ingame.MetaContext.OnMetaResetClicked", "wait 1",
+            "get Ingame.MetaContext.MetaResetPopup", "get Ingame.MetaContext.MetaResetPopupContext.ShowLevelTooLow",
+            "get Ingame.MetaContext.MetaResetPopupContext.CurrentLevel",
+            "call Ingame.MetaContext.MetaResetPopupContext.ExecuteMetaReset", "wait 2",
+            "get " + META + ".CoreGameMeta.Level", "get Ingame.CoreModel.Score.Level", "get Ingame.MetaContext.TransactionInProgress",
+        }).ToArray());
+        Assert.Equal(new[] { "2", "True", "True", "2", "1", "1", "False" }, output.Skip(output.Count - 7));
+    }
+
+    [Fact]
+    public void OfflinePopupShowsTheSummaryAndTheVideoDoublesIt()
+    {
+        var output = new GameRun().Loaded("call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
+            "call " + MOVE + ".ExecuteRollReward", "wait 2",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage", "away 600",
+            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.GameViewContext.OfflinePopupContext.HeaderLocaKey",
+            "get Ingame.GameViewContext.OfflinePopupContext.TimeSinceLastSession", "get Ingame.GameViewContext.OfflinePopupContext.ShowDoubleBonusOffer",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage",
+            "call Consent.PersonalizedAdsConsent.OnGenericAds", "press ShowAdButton Ingame.GameViewContext.OfflinePopupContext.StartBoost", "wait 0.1",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage", "get Ingame.GameViewContext.OfflinePopupContext.ShowDoubleBonusOffer",
+            "get Ingame.GameViewContext.OfflinePopupContext.TimeSinceLastSession",
+            "call Ingame.GameViewContext.PopupContext.OnCloseAllPopups",
+            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.CoreModel.LastOfflineData");
+        Assert.Equal(new[] { "True", "WelcomeBack", "10m 0s", "True" }, output.Skip(1).Take(4));
+        double before = Number(output[0]), after = Number(output[5]), doubled = Number(output[6]);
+        Assert.True(after - before > 500, output[5]);
+        Assert.InRange(doubled - after, after - before - 10, after - before + 10);
+        Assert.Equal(new[] { "False", "20m 0s", "False", "null" }, output.Skip(7));
+    }
+
+    [Fact]
+    public void SpeedBoostFromTheBonusSelectionRunsFourHoursAndProlongs()
+    {
+        const string SPEED = "Ingame.GameViewContext.BonusSelectionContext.SpeedEntry";
+        var output = new GameRun().Loaded("get " + SPEED + ".RemainingTime", "call Consent.PersonalizedAdsConsent.OnGenericAds",
+            "press ShowAdButton " + SPEED, "wait 1",
+            "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime SpeedBonus", "call Ingame.CoreModel.BonusManager.GetMultiplier ProductionSpeed",
+            "get " + SPEED + ".RemainingTime", "press ShowAdButton " + SPEED, "wait 1",
+            "get Ingame.GameViewContext.BonusSelectionContext.Prolonged", "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime SpeedBonus");
+        Assert.Equal("Inactive", output[0]);
+        Assert.InRange(Number(output[1]), 14390, 14400);
+        Assert.Equal("2", output[2]);
+        Assert.Equal("<color=green>3h 59m</color>", output[3]);
+        Assert.Equal("1", output[4]);
+        Assert.InRange(Number(output[5]), 28780, 28800);
+    }
+
+    [Fact]
+    public void ExpeditionFromTheSaveCollectsProductsRanksUpAndPauses()
+    {
+        var run = new GameRun();
+        run.Play("wait 1", "quit");
+        string path = Path.Combine(run.DataPath, "savegame.dat");
+        var wrapper = JObject.Parse(File.ReadAllText(path));
+        var game = JObject.Parse(unzip((string)wrapper["CoreGame"]));
+        game["expeditionSaveData"] = JArray.Parse("[{CurrentRank:0,OriginalNeeds:{Wood:10},RemainingNeeds:{Wood:10},Flags:0,XPos:9999,YPos:9999}]");
+        wrapper["CoreGame"] = zip(game.ToString());
+        File.WriteAllText(path, wrapper.ToString());
+
+        const string EXP = "Ingame.GameViewContext.ExpeditionContexts.";
+        var output = run.Loaded("get " + EXP + "0.IsVisible", "get " + EXP + "1.IsVisible", "get " + EXP + "0.Level", "wait 30",
+            "get " + EXP + "0.Level", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + MOVE + ".PointsFromMissions",
+            "call " + EXP + "0.OnProductionDisabledToggled", "get " + EXP + "0.ProductionDisabled", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
+            "wait 20", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + EXP + "0.Position");
+        Assert.Equal(new[] { "True", "False", "1", "2" }, output.Take(4));
+        Assert.StartsWith("[[Wood, ", output[4]);
+        Assert.True(Number(output[4].Substring(8).TrimEnd(']')) < 28, output[4]);
+        Assert.Equal("1", output[5]);
+        Assert.Equal("True", output[6]);
+        Assert.Equal(output[7], output[8]);
+        Assert.Equal("(9999.0, 9999.0, 0.0)", output[9]);
+    }
+
+    [Fact]
+    public void TutorialAdvancesWithThePlayersActionsAndCanBeSkipped()
+    {
+        const string FTUE = "Ingame.GameViewContext.FTUEContext";
+        var output = new GameRun().Loaded("get " + FTUE + ".InstructionText", "get " + FTUE + ".BuyUnlocked",
+            "call Ingame.GameViewContext.FactoryContexts.0.ProductionContext.OnSpeedup", "wait 3", "get " + FTUE + ".InstructionText",
+            "call Ingame.GameViewContext.FactoryContexts.0.StorageContext.Sell", "wait 1", "get " + FTUE + ".InstructionText",
+            "call Ingame.GameViewContext.FactoryContexts.0.ConstructionContext.BuyContext.OnClick", "wait 1", "get " + FTUE + ".InstructionText",
+            "call " + FTUE + ".OnSkipTutorial", "wait 1",
+            "get " + FTUE + ".TutorialIncomplete", "get " + FTUE + ".BuyUnlocked", "get " + FTUE + ".HideResearch",
+            "get Ingame.CoreModel.FTUEManager.CurrentStep");
+        Assert.Equal(new[] { "FTUE_Speedup", "False", "FTUE_SellStorage", "FTUE_Upgrade", "FTUE_BuyClub", "False", "True", "False", "BuyClub" }, output);
+    }
+
+    [Fact]
+    public void MoneyRecordsUnlockAchievementsThatRaiseTheIncomeMultiplier()
+    {
+        const string MULT = "Ingame.GameViewContext.MultiplierContext";
+        var output = new GameRun().Loaded("get Ingame.GameViewContext.AchievementsContext.UnlockedAchievements",
+            "call Ingame.CoreModel.BonusManager.GetMultiplier Income",
+            "call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
+            "get Ingame.CoreModel.Score.Achievements.MaxMoneyBase10", "get Ingame.GameViewContext.AchievementsContext.UnlockedAchievements",
+            "call Ingame.CoreModel.BonusManager.GetMultiplier Income",
+            "get " + MULT + ".MultiplierEntries.1.MultiplierName", "get " + MULT + ".MultiplierEntries.1.MultiplierValue",
+            "call " + MULT + ".MultiplierEntries.1.ToggleDetails", "get " + MULT + ".CurrentDetails.MultiplierName",
+            "get " + MULT + ".MultiplierEntries.1.TooltipEntries.0.Name", "get " + MULT + ".MultiplierEntries.1.TooltipEntries.2.Name",
+            "call " + MULT + ".DeselectMultiplier", "get " + MULT + ".CurrentDetails", "get " + MULT + ".MultiplierEntries.1.ShowDetails");
+        Assert.Equal("1", output[1]);
+        Assert.Equal("9", output[2]);
+        Assert.True(int.Parse(output[3]) > int.Parse(output[0]));
+        Assert.True(Number(output[4]) > 1);
+        Assert.Equal(new[] { "Income", "Income", "Base", "MaxMoneyBase10", "null", "False" }, new[] { output[5], output[7], output[8], output[9], output[10], output[11] });
+        Assert.EndsWith("%", output[6]);
+    }
+
+    static string unzip(string text)
+    {
+        using (var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String(text)), CompressionMode.Decompress))
+        using (var reader = new StreamReader(gzip, Encoding.UTF8)) return reader.ReadToEnd();
+    }
+
+    static string zip(string text)
+    {
+        using (var output = new MemoryStream()) {
+            using (var gzip = new GZipStream(output, CompressionMode.Compress)) {
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                gzip.Write(bytes, 0, bytes.Length);
+            }
+            return Convert.ToBase64String(output.ToArray());
+        }
+    }
+}
+
+/// <summary>The rules the progress jobs rest on: reward chances and rolls, boost timing and offline catch-up.</summary>
+public class ProgressRuleTests
+{
+    const string MOVE = "Ingame.GameViewContext.MoveAlongContext";
+
+    [Fact]
+    public void RewardChancesFollowTheResetPointsAndRollsStayInTheWindowWhileTheGameIsFrozen()
+    {
+        var commands = ProgressTests.Registered.Concat(new[] { "get " + MOVE + ".PointsOnReset", "get " + MOVE + ".MinReward" })
+            .Concat(Enumerable.Range(0, 5).Select(i => "get " + MOVE + ".Rewards." + i + ".Chance"))
+            .Concat(new[] { "call " + MOVE + ".ExecuteRollReward", "wait 1", "get " + MOVE + ".CurrentReward", "get " + MOVE + ".MinReward",
+                "get " + MOVE + ".ShowResetSummary", "get Ingame.CoreModel.Factories.0.AmountInStorage", "wait 5", "get Ingame.CoreModel.Factories.0.AmountInStorage",
+                "call " + MOVE + ".RerollReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnAbort", "wait 1",
+                "get " + MOVE + ".CurrentReward", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency" }).ToArray();
+        var output = new GameRun().Loaded(commands);
+        int points = int.Parse(output[0]);
+        double min = ProgressTests.Number(output[1]);
+        Assert.True(points > 0);
+        Assert.Equal(Math.Min(2 * points, 60), min);
+        // Lore up to 15, gems to 25, a token to 35, a blueprint to 45, double lore to 60 (the stand-in's table).
+        int[] edges = { 0, 15, 25, 35, 45, 60 };
+        for (int i = 0; i < 5; i++) {
+            double end = Math.Min(i == 4 ? 60 + 26 : edges[i + 1], min + 25), start = Math.Max(edges[i], min);
+            Assert.Equal(Math.Max(end - start, 0) / 25, ProgressTests.Number(output[2 + i]), 3);
+        }
+        double rolled = ProgressTests.Number(output[7]);
+        Assert.InRange(rolled, min, Math.Min(min + 25, 60));
+        Assert.Equal(rolled + 1, ProgressTests.Number(output[8]));
+        Assert.Equal("False", output[9]);
+        Assert.Equal(output[10], output[11]);
+        Assert.Equal(output[7], output[12]);
+        Assert.Equal("500", output[13]);
+    }
+
+    [Fact]
+    public void OfflineCatchUpCountsASpeedBoostOnlyUntilItEnds()
+    {
+        const string BONUS = "Ingame.CoreModel.BonusManager";
+        var output = new GameRun().Loaded("call Consent.PersonalizedAdsConsent.OnGenericAds",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage", "away 600", "get Ingame.CoreModel.Factories.0.AmountInStorage",
+            "press ShowAdButton Ingame.GameViewContext.BonusSelectionContext.SpeedEntry", "wait 0.1",
+            "call " + BONUS + ".TimeToNextBonusEnd 100000", "call " + BONUS + ".TimeToNextBonusEnd 10",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage", "away 18000", "get Ingame.CoreModel.Factories.0.AmountInStorage",
+            "call " + BONUS + ".GetMultiplier ProductionSpeed", "call " + BONUS + ".TimeToNextBonusEnd 100000");
+        double rate = (ProgressTests.Number(output[1]) - ProgressTests.Number(output[0])) / 600;
+        Assert.True(rate > 0);
+        Assert.InRange(ProgressTests.Number(output[2]), 14390, 14400);
+        Assert.Equal("10", output[3]);
+        // Four boosted hours at twice the speed, then one hour at the normal speed.
+        double produced = ProgressTests.Number(output[5]) - ProgressTests.Number(output[4]);
+        Assert.InRange(produced, rate * (2 * 14400 + 3600) * 0.99, rate * (2 * 14400 + 3600) * 1.01);
+        Assert.Equal(new[] { "1", "100000" }, output.Skip(6));
+    }
+}

@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Slash.Unity.DataBind.Core.Presentation;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The gem shop, real-money gems, the item shop, items, video ads, deals, free gems and the conversion promo.</summary>
+public class ShopTests
+{
+    const string Meta = "Ingame.MetaContext";
+    const string Iap = Meta + ".IAPPopupContext";
+    const string Shop = Meta + ".ItemShopContext";
+    const string Gems = "get " + Iap + ".PremiumCurrency";
+    const string F = "Ingame.CoreGameViewContext.FactoryContexts.";
+
+    /// <summary>Plays as a newly registered player and returns what the commands printed after that.</summary>
+    static List<string> play(GameRun game, params string[] commands)
+    {
+        var output = game.Loaded(GameRun.Registered.Concat(new[] { "get Storage.BaseStorage.IsGuest" }).Concat(commands).ToArray());
+        Assert.Equal("False", output[0]);
+        return output.Skip(1).ToList();
+    }
+
+    static double num(string value) => double.Parse(value, CultureInfo.InvariantCulture);
+
+    [Fact]
+    public void GemShopShowsThePackagesWithStorePricesBonusAndBadge()
+    {
+        var output = play(new GameRun(), "call " + Meta + ".OnIAPClicked", "get " + Meta + ".PromotionPopup", Gems,
+            "get " + Iap + ".GemPackages.0.PriceString", "get " + Iap + ".GemPackages.0.FinalRewardAmount", "get " + Iap + ".GemPackages.0.FreePercent",
+            "get " + Iap + ".GemPackages.2.PriceString", "get " + Iap + ".GemPackages.2.FinalRewardAmount", "get " + Iap + ".GemPackages.2.FreePercent",
+            "get " + Iap + ".GemPackages.2.ExtraBadge", "get " + Iap + ".GemPackages.4.PriceString", "get " + Iap + ".GemPackages.4.FreePercent",
+            "call " + Meta + ".OnIAPClosed", "get " + Meta + ".PromotionPopup");
+        Assert.Equal(new[] { "True", "500", "0.99 USD", "100", "0", "9.99 USD", "1200", "0.19", "Popular", "49.99 USD", "0.29", "False" }, output);
+    }
+
+    /// <summary>The store's payment needs a test's own call, so this one test runs the scene in this process.</summary>
+    [Fact]
+    public void BuyGemsWithRealMoneyAndTheConversionPromo()
+    {
+        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("WEB_HOST_MAP", "api.gamebackend.example=http://127.0.0.1:" + GameRun.Port);
+        Environment.SetEnvironmentVariable("GAME_ASSETS_PATH", Environment.GetEnvironmentVariable("GAME_ASSETS_PATH") ?? assets());
+        var scene = Scene.Build();
+        Assert.True(scene.RunUntilLoaded());
+        foreach (var line in GameRun.Registered) {
+            var words = line.Split(' ');
+            if (words[0] == "call") scene.Call(words[1]);
+            else if (words[0] == "wait") Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture));
+            else if (words[0] == "away") {
+                Engine.SendFocus(false); Engine.SendPause(true); Engine.Skip(double.Parse(words[1], CultureInfo.InvariantCulture)); Engine.SendPause(false); Engine.SendFocus(true);
+            }
+            Engine.Step();
+        }
+        Assert.True(Engine.RunUntil(() => !scene.BaseStorage.IsGuest, 30));
+        Func<string, object> get = scene.Get;
+        Func<bool> answered = () => (bool)get(Meta + ".TransactionPopup");
+        Action close = () => { scene.Call(Meta + ".OnCloseAllPopups"); Engine.Step(); };
+
+        // Unpaid: the store cancels, the message shows and no gems come.
+        scene.Call(Meta + ".OnIAPClicked");
+        scene.Press("BuyKredsButton", Iap + ".GemPackages.0");
+        Assert.True(Engine.RunUntil(answered, 10));
+        Assert.Equal("The purchase was cancelled.", get(Meta + ".TransactionMessage"));
+        Assert.Equal(500.0, get(Iap + ".PremiumCurrency"));
+        close();
+
+        // Paid: the server validates the order and its inventory brings the gems.
+        Store.Billing.PayNextPurchase();
+        scene.Press("BuyKredsButton", Iap + ".GemPackages.0");
+        Assert.True(Engine.RunUntil(answered, 10));
+        Assert.Equal("Thank you for your purchase!", get(Meta + ".TransactionMessage"));
+        Assert.True(Engine.RunUntil(() => (double)get(Iap + ".PremiumCurrency") == 600.0, 5));
+        close();
+
+        // A button that may offer the conversion promo offers the promoted tier instead of buying.
+        var button = new GameObject("PromoButton");
+        button.AddComponent<ContextHolder>().Context = get(Iap + ".GemPackages.0");
+        var buy = button.AddComponent<BuyKredsButton>();
+        buy.PlatformManager = scene.PlatformManager;
+        buy.CanTriggerConversionPromo = true;
+        buy.OnClick();
+        Engine.Step();
+        Assert.Equal(true, get(Meta + ".ConversionPromoPopup"));
+        Assert.Equal(false, get(Meta + ".TransactionInProgress"));
+        Assert.Equal("ConversionPromoTier1", get(Meta + ".ConversionPromoContext.PromotedPackage.ProductName"));
+        Assert.Equal(200.0, get(Meta + ".ConversionPromoContext.PromotedPackage.FinalRewardAmount"));
+        Assert.Equal(600.0, get(Iap + ".PremiumCurrency"));
+        Store.Billing.PayNextPurchase();
+        scene.Press("BuyKredsButton", Meta + ".ConversionPromoContext.PromotedPackage");
+        Assert.True(Engine.RunUntil(answered, 10));
+        Assert.Equal(false, get(Meta + ".ConversionPromoPopup"));
+        Assert.True(Engine.RunUntil(() => (double)get(Iap + ".PremiumCurrency") == 800.0, 5));
+        Assert.Empty(Engine.Errors);
+    }
+
+    [Fact]
+    public void ItemShopBuysAnItemWithGemsAndAPersistentUpgrade()
+    {
+        var game = new GameRun();
+        var output = play(game, "call " + Meta + ".OnItemShopClicked WorkshopItems", "get " + Meta + ".ItemShopPopup", "get " + Meta + ".ActivePremiumTab",
+            "get " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.Price", "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
+            "wait 1", "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems,
+            "get " + Shop + ".ClickBoosterUpgrade.ProductName", "get " + Shop + ".ClickBoosterUpgrade.Price", "get " + Shop + ".ClickBoosterUpgrade.PercentChange",
+            "call " + Shop + ".ClickBoosterUpgrade.OnPurchaseClicked", "wait 1", "get " + Meta + ".TransactionInProgress",
+            "get " + Shop + ".ClickBoosterUpgrade.ProductName", "get " + Shop + ".ClickBoosterUpgrade.CurrentValue", "get " + Shop + ".ClickBoosterTab.DescriptionArgument", Gems);
+        Assert.Equal(new[] { "True", "TimeWarp", "10", "1", "490", "ClickBonusEffect2", "200", "0.5", "False", "ClickBonusEffect3", "3", "3", "290" }, output);
+        // The server keeps what was bought.
+        Assert.Equal(new[] { "1", "3", "290" }, game.Loaded("get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", "get " + Shop + ".ClickBoosterUpgrade.CurrentValue", Gems));
+    }
+
+    [Fact]
+    public void UseATimeWarpABoosterAndALorePackAlsoThroughTheQuickAccessButton()
+    {
+        var game = new GameRun();
+        play(game, "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
+            "call " + Shop + ".ClickBoosterTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
+            "call " + Shop + ".LorePackTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked", "wait 1");
+        const string quick = Shop + ".ClickBoosterTabTimeRemaining";
+        var output = game.Loaded(
+            // Held on the quick access button, the item under the finger shows what it gives; released there, it is used.
+            "call " + quick + ".TabContext.OnMouseIn", "call " + quick + ".TabContext.PremiumItems.0.OnMouseIn", "wait 0.1", "get " + quick + ".QuickAccessValue",
+            "call " + quick + ".TabContext.PremiumItems.0.UseInCurrentTab", "call " + quick + ".TabContext.OnMouseOut", "wait 1.1",
+            "get " + quick + ".QuickAccessValue", "get " + quick + ".TabContext.PremiumItems.0.CurrentStock",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage", "call " + Shop + ".TimeWarpTab.PremiumItems.0.UseInCurrentTab", "wait 1",
+            "get Ingame.CoreModel.Factories.0.AmountInStorage",
+            "set Ingame.ActiveGameTab MetaGame", "wait 1", "get " + Meta + ".AvailableLore",
+            "call " + Shop + ".LorePackTab.PremiumItems.0.UseInCurrentTab", "wait 1", "get " + Meta + ".AvailableLore",
+            // A quick tap opens the item shop on the button's tab.
+            "call " + Shop + ".LorePackTabWrapper.TabContext.OpenItemShopTab", "get " + Meta + ".ItemShopPopup", "get " + Meta + ".ActivePremiumTab");
+        Assert.Equal("<color=green>+15:00</color>", output[0]);
+        Assert.Matches(@"^<color=green> 14:5\d</color>$", output[1]);
+        Assert.Equal("0", output[2]);
+        Assert.True(num(output[4]) - num(output[3]) > 1000, "the time warp produced an hour's wood");
+        Assert.Equal(new[] { "0", "100", "True", "LorePack" }, output.Skip(5));
+        // The server booked the uses: no stock is left.
+        Assert.Equal(new[] { "0", "0", "0", "465" }, game.Loaded("get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock",
+            "get " + Shop + ".ClickBoosterTab.PremiumItems.0.CurrentStock", "get " + Shop + ".LorePackTab.PremiumItems.0.CurrentStock", Gems));
+    }
+
+    [Fact]
+    public void WatchAVideoAdForABooster()
+    {
+        const string video = Shop + ".ClickBoosterTab.VideoItem.CurrentTabVideoReward";
+        var output = play(new GameRun(), "get " + Shop + ".ClickBoosterTab.VideoAvailable",
+            "press ShowAdButton " + video, "get Ingame.Running", "get Consent.PersonalizedAdsConsent.ConsentPopup.activeSelf",
+            "call Consent.PersonalizedAdsConsent.OnTailoredAds", "wait 0.5", "get Ingame.Running", "get Ingame.CoreModel.BonusManager.RemainingBonusTimes",
+            // Consent is asked once: the next ad plays at once and adds its time.
+            "press ShowAdButton " + video, "wait 0.5", "get Ingame.CoreModel.BonusManager.RemainingBonusTimes");
+        Assert.Equal(new[] { "True", "False", "True", "True" }, output.Take(4));
+        Assert.Matches(@"^\[\[ClickBonus, 89\d\.\d+\]\]$", output[4]);
+        Assert.Matches(@"^\[\[ClickBonus, 179\d\.\d+\]\]$", output[5]);
+    }
+
+    [Fact]
+    public void SpecialDealsStarterBundleCrossPromoAndGemSale()
+    {
+        const string deal = Iap + ".CurrentSpecialDeal";
+        var output = play(new GameRun(), "away 7200", "call " + F + "0.StorageContext.Sell", "call " + F + "1.StorageContext.Sell", "call " + F + "2.StorageContext.Sell",
+            "wait 2", "get Ingame.CoreModel.FTUEManager.FTUECompleted",
+            // After the tutorial the starter bundle is offered for a day, for less than its items cost.
+            "get " + deal + ".DealType", "get " + deal + ".ProductName", "get " + deal + ".Bundle.Items.Count", "get " + deal + ".PurchaseItemContext.Price",
+            "get " + deal + ".FreePercent", "get " + deal + ".RemainingTimeString",
+            "call " + deal + ".PurchaseItemContext.OnPurchaseClicked", "wait 1", Gems, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock",
+            "get " + Shop + ".LorePackTab.PremiumItems.0.CurrentStock",
+            "get " + Iap + ".CrossPromoVisible", "call " + Iap + ".OnOpenCrossPromo", "get " + Meta + ".CrossPromoPopup", "call " + Iap + ".OnCrossPromoLink",
+            "get " + Iap + ".CrossPromoVisible", "get " + Meta + ".CrossPromoPopup",
+            // A day later the bundle is gone and a gem sale gives half as many gems again.
+            "away 90000", "wait 62", "get " + deal + ".DealType", "get " + deal + ".ProductName", "get " + Iap + ".GemPackages.0.FinalRewardAmount",
+            "get " + Iap + ".GemPackages.0.RewardIdentifier", "call " + deal + ".OnPopupClicked", "get " + Meta + ".PromotionPopup");
+        Assert.Equal(new[] { "True", "PremiumPackage", "StarterBundle", "4", "30", "0.5", "23h 59m", "470", "1", "1",
+            "True", "True", "OpenURL: https://promo.example/cicpromo", "False", "False",
+            "Sale", "GemSale", "150", "GemPackageTier1|Default|GemSale", "True" }, output);
+    }
+
+    [Fact]
+    public void DailyDealRateTheGameForATimeWarp()
+    {
+        const string deal = Iap + ".CurrentDailyDeal";
+        var output = play(new GameRun(), "get " + deal + ".ProductName", "get " + deal + ".Price", "get " + Iap + ".RemainingTimeString",
+            "call " + deal + ".OnRateClicked", "wait 1", "get " + deal, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems);
+        Assert.Equal(new[] { "DailyRate", "0", "23h 59m", "OpenURL: market://details?id=com.example.factorygame", "null", "1", "500" }, output);
+    }
+
+    [Fact]
+    public void FreeGemsComeDailyAndTheOfferWallOpens()
+    {
+        var game = new GameRun();
+        var output = play(game, "call " + Meta + ".OnPlusGemsClicked", "get " + Meta + ".ActivePremiumTab", "get " + Meta + ".ItemShopPopup",
+            "get " + Meta + ".PromotionPopup", "get " + Shop + ".DailyGemsAmount", "get " + Shop + ".TimeToNextFreeGems",
+            "get " + Shop + ".SupportsOfferWall", "call " + Shop + ".OpenOfferWall", "wait 1",
+            "get " + Shop + ".PlusOneDailyGems.Price", "call " + Shop + ".PlusOneDailyGems.OnPurchaseClicked", "wait 1", "get " + Shop + ".DailyGemsAmount", Gems);
+        Assert.Equal(new[] { "FreeGems", "True", "True", "5" }, output.Take(4));
+        Assert.StartsWith("23:59:", output[4]);
+        Assert.Equal(new[] { "True", "200", "6", "300" }, output.Skip(5));
+        GameServer.Server.TimeOffset = 86400 + 60;
+        try {
+            Assert.Equal(new[] { "306" }, game.Loaded(Gems));
+        } finally {
+            GameServer.Server.TimeOffset = 0;
+        }
+    }
+
+    [Fact]
+    public void ShortOfGemsAPurchaseIsRefusedAndTheGemShopSaysHowManyAreMissing()
+    {
+        var output = play(new GameRun(),
+            // Blocking (an upgrade for 800) and non-blocking (a lore pack for 1000): neither is sent.
+            "call " + Shop + ".PlusFiveDailyGems.OnPurchaseClicked", "get " + Meta + ".PromotionPopup", "get " + Iap + ".LastPremiumPrice",
+            "get " + Iap + ".LastPremiumPriceDifference", "get " + Meta + ".TransactionInProgress", "call " + Meta + ".OnIAPClosed",
+            "call " + Shop + ".LorePackTab.PremiumItems.3.PurchaseItemContext.OnPurchaseClicked", "wait 1", "get " + Iap + ".LastPremiumPriceDifference",
+            "get " + Shop + ".LorePackTab.PremiumItems.3.CurrentStock", Gems,
+            // Using an item with no stock: in the open shop nothing happens; else one-click buy buys and uses it.
+            "call " + Meta + ".OnCloseAllPopups", "call " + Meta + ".OnItemShopClicked WorkshopItems", "call " + Shop + ".TimeWarpTab.PremiumItems.0.UseInCurrentTab", "wait 1", Gems,
+            "call " + Meta + ".OnItemShopClosed", "set Ingame.Options.OneClickBuy True", "call " + Shop + ".TimeWarpTab.PremiumItems.0.UseInCurrentTab", "wait 1", Gems,
+            "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock");
+        Assert.Equal(new[] { "True", "800", "300", "False", "500", "0", "500", "500", "490", "0" }, output);
+    }
+
+    static string assets()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            if (Directory.Exists(Path.Combine(dir.FullName, "Assets"))) return Path.Combine(dir.FullName, "Assets");
+        return null;
+    }
+}

@@ -1,0 +1,132 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>Loading, saving (local and server), the account, sign-in and hard reset, each through the start.</summary>
+public class StorageTests
+{
+    const string BUY_WOOD = "call Ingame.CoreGameViewContext.FactoryContexts.0.ConstructionContext.OnBuy";
+    const string WOOD_LEVEL = "get Ingame.CoreGameViewContext.FactoryContexts.0.Model.Level";
+    const string PLAYTIME = "get Ingame.CoreModel.Score.SecondsAfterFirstStart";
+
+    static double number(string text) { return double.Parse(text, CultureInfo.InvariantCulture); }
+
+    static GameRun registered()
+    {
+        var run = new GameRun();
+        Assert.Equal(new[] { "False" }, run.Loaded(GameRun.Registered.Append("get Storage.BaseStorage.IsGuest").ToArray()));
+        return run;
+    }
+
+    [Fact]
+    public void LocalSaveLoadsWithItsOfflineTime()
+    {
+        var run = new GameRun();
+        run.Loaded(BUY_WOOD, "wait 181");
+        var file = Path.Combine(run.DataPath, "savegame.dat");
+        var save = JObject.Parse(File.ReadAllText(file));
+        save["LastModified"] = (long.Parse((string)save["LastModified"]) - 3600 * 1000).ToString();
+        File.WriteAllText(file, save.ToString());
+
+        var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "get Loading.ShowLoadingScreen");
+        Assert.Equal("2", output[0]);
+        Assert.InRange(number(output[1]), 3600 + 180, 3600 + 200);
+        Assert.Equal("False", output[2]);
+    }
+
+    [Fact]
+    public void CorruptLocalSaveShowsTheErrorScreenWithSupport()
+    {
+        var run = new GameRun();
+        Directory.CreateDirectory(run.DataPath);
+        File.WriteAllText(Path.Combine(run.DataPath, "savegame.dat"), "{\"LastModified\":\"1\",\"CoreGame\":\"no save\"}");
+
+        var lines = run.Play("get Loading.ShowErrorScreen", "call Loading.OnContactSupport", "call Loading.OnSavegameErrorClicked", "get Loading.ShowErrorScreen");
+        Assert.Empty(run.ScriptErrors);
+        Assert.StartsWith("loaded: Error while loading game: ", lines[0]);
+        Assert.Equal("True", lines[1]);
+        Assert.StartsWith("OpenURL: ", lines[2]);
+        Assert.Contains("message=Error%20while%20loading%20game", lines[2]);
+        // On the phone the error button quits, so the player can start again.
+        Assert.Equal(new[] { "Application.Quit" }, lines.GetRange(3, lines.Count - 3));
+    }
+
+    [Fact]
+    public void PauseSavesAndResumeCatchesUpOffline()
+    {
+        var run = new GameRun();
+        // A pause saves unless the last save is under a (wall clock) second old: the open save popup
+        // stops the game and its autosave while that time passes.
+        run.Loaded("call Ingame.MetaContext.OnSaveClicked", "wait 3000", "call Ingame.MetaContext.OnSaveClosed", BUY_WOOD, "pause");
+
+        var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "away 600", PLAYTIME, "get Ingame.CoreModel.OfflineMode");
+        Assert.Equal("2", output[0]);
+        Assert.InRange(number(output[2]) - number(output[1]), 600, 601);
+        Assert.Equal("False", output[3]);
+    }
+
+    [Fact]
+    public void GuestRegistersAfterTheTutorialsFirstPartAndUsesTheServer()
+    {
+        var run = new GameRun();
+        var output = run.Loaded(new[] { "get Storage.BaseStorage.IsGuest", "get Storage.BaseStorage.PremiumData" }.Concat(GameRun.Registered).Concat(new[] {
+            "get Storage.BaseStorage.IsGuest", "get Platform.PlatformManager.UserId", "get Storage.BaseStorage.MetaData.Platform.UserId",
+            "get Storage.BaseStorage.PremiumData.PremiumCurrency", "get Loading.SaveContext.SaveMessage" }).ToArray());
+        Assert.Equal(new[] { "True", "null", "False" }, output.GetRange(0, 3));
+        Assert.NotEqual("0", output[3]);
+        Assert.Equal(output[3], output[4]);
+        Assert.True(number(output[5]) > 0);
+        Assert.Equal("ReadyForSave", output[6]);
+
+        Assert.Equal(new[] { "False", output[3] }, run.Loaded("get Storage.BaseStorage.IsGuest", "get Storage.BaseStorage.UserId"));
+    }
+
+    [Fact]
+    public void SavePopupSavesToTheServerAndAnOlderDeviceRestoresIt()
+    {
+        var device = registered();
+        var older = new GameRun();
+        Directory.CreateDirectory(older.DataPath);
+        foreach (var file in Directory.GetFiles(device.DataPath)) File.Copy(file, Path.Combine(older.DataPath, Path.GetFileName(file)));
+
+        var output = device.Loaded("wait 100", "call Ingame.MetaContext.OnSaveClicked", "call Loading.SaveContext.OnOpenedPopup",
+            "get Loading.SaveContext.SaveMessage", "call Loading.SaveContext.OnConfirmSave", "wait 1", "get Loading.SaveContext.SaveMessage",
+            "call Ingame.MetaContext.OnSaveClosed", PLAYTIME);
+        Assert.Equal(new[] { "ReadyForSave", "SavedSuccessfully" }, output.GetRange(0, 2));
+        Assert.True(number(output[2]) > 100);
+
+        Assert.True(number(older.Loaded(PLAYTIME)[0]) >= number(output[2]));
+    }
+
+    [Fact]
+    public void GoogleSignOutAndInKeepsTheAccountAndOpensAchievementsAndLeaderboards()
+    {
+        var output = registered().Loaded("get Loading.SaveContext.AuthMethods.0.AuthName", "get Loading.SaveContext.IsSignedIn",
+            "call Loading.SaveContext.AuthMethods.0.OnAchievements", "call Loading.SaveContext.AuthMethods.0.OnLeaderboards",
+            "call Loading.SaveContext.AuthMethods.0.OnSocialSignOut", "wait 1", "get Loading.SaveContext.IsSignedIn",
+            "call Loading.SaveContext.AuthMethods.0.OnAchievements",
+            "call Loading.SaveContext.AuthMethods.0.OnSocialSignIn", "wait 1", "get Loading.SaveContext.IsSignedIn",
+            "get Platform.PlatformManager.UserId", "get Storage.BaseStorage.MetaData.Platform.UserId");
+        Assert.Equal(new[] { "Google Play", "True", "PlayGames: achievements UI", "PlayGames: leaderboard UI", "False",
+            "PlayGames: achievements UI (not signed in)", "True" }, output.GetRange(0, 7));
+        // Signing in again links the new identity to the same account.
+        Assert.Equal(output[7], output[8]);
+    }
+
+    [Fact]
+    public void HardResetStartsOverForGuestAndPlayer()
+    {
+        foreach (var run in new[] { new GameRun(), registered() }) {
+            var output = run.Loaded(BUY_WOOD, "wait 181", "call Ingame.MetaContext.OnHardResetClicked",
+                "call Ingame.MetaContext.HardResetContext.OnHardResetCheckedChanged true", "call Ingame.MetaContext.HardResetContext.OnHardReset",
+                "wait 1", "get Ingame.MetaContext.TransactionMessage", "wait 10");
+            Assert.Equal(new[] { "Your game has been reset.", "Application.Quit" }, output);
+
+            output = run.Loaded(WOOD_LEVEL, PLAYTIME);
+            Assert.Equal("1", output[0]);
+            Assert.True(number(output[1]) < 5);
+        }
+    }
+}
