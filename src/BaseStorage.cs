@@ -4,7 +4,6 @@ using System.Collections;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 
 /// <summary>
@@ -211,15 +210,13 @@ public class BaseStorage : MonoBehaviour {
     }
 
     /// <summary>
-    /// The games are serialized at once; zipping runs on a worker thread while this yields.
+    /// Fills the wrapper, then yields one frame before the caller sends it.
     /// </summary>
     public IEnumerator PopulateWrapperForSave(SaveWrapper wrapper, GameModel coreGame, GameModel eventGame) {
         string coreJson = coreGame != null ? JsonConvert.SerializeObject(coreGame) : null;
         string eventJson = eventGame != null ? JsonConvert.SerializeObject(eventGame) : null;
-        Task task = Task.Run(() => populate(wrapper, coreJson, eventJson));
-        while (!task.IsCompleted) {
-            yield return null;
-        }
+        populate(wrapper, coreJson, eventJson);
+        yield return null;
     }
 
     static void populate(SaveWrapper wrapper, string coreJson, string eventJson) {

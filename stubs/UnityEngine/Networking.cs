@@ -45,7 +45,9 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            // Sent to completion here, so requests reach the server one at a time in the order the game sends them.
             task = Task.Run(Send);
+            task.Wait();
             lock (pending) pending.Add(this);
             return new UnityWebRequestAsyncOperation(this);
         }

@@ -52,7 +52,12 @@ public class GameRun
         info.Environment["WEB_HOST_MAP"] = "api.gamebackend.example=http://127.0.0.1:" + port;
         var process = Process.Start(info);
         var errors = new List<string>();
-        process.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("[Error] System.")) lock (errors) errors.Add(e.Data); };
+        int stack = 0;
+        process.ErrorDataReceived += (s, e) => {
+            if (e.Data == null) return;
+            if (e.Data.StartsWith("[Error] System.")) stack = 8;
+            if (stack > 0 && stack-- > 0) lock (errors) errors.Add(e.Data);
+        };
         process.BeginErrorReadLine();
         foreach (var command in commands) process.StandardInput.WriteLine(command);
         process.StandardInput.Close();
@@ -70,7 +75,7 @@ public class GameRun
     {
         var lines = Play(commands);
         Assert.Equal("loaded: Running", lines[0]);
-        Assert.Empty(ScriptErrors);
+        Assert.True(ScriptErrors.Count == 0, string.Join("\n", ScriptErrors));
         return lines.Skip(1).ToList();
     }
 }

@@ -17,7 +17,7 @@ public class MetaUiTests
     const string Level = "get Ingame.CoreModel.Score.Level";
 
     /// <summary>Commands that answer the tutorial's consent popup and register the player (past the tutorial's first part).</summary>
-    static readonly string[] registered = { "call " + Consent + ".OnNoAds", "set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "wait 3" };
+    static readonly string[] registered = new[] { "call " + Consent + ".OnNoAds" }.Concat(GameRun.Registered).ToArray();
 
     static string[] cmds(string[] first, params string[] more) => first.Concat(more).ToArray();
 
@@ -85,8 +85,8 @@ public class MetaUiTests
         Assert.StartsWith("OpenURL: http://www.game-studio.example/faq.html?data=Version%3A%201.0.0.1", output[3]);
         Assert.Equal("False", output[4]);
         // The next session has them; the toggles also follow what the game changes (the tutorial's end turns music off).
-        output = game.Loaded("get Ingame.Options.Sound", "get Ingame.Options.SaveEnergy", "wait 0.2", "get " + Opt + ".Sound", "get " + Opt + ".Music",
-            "set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "set Ingame.CoreModel.Money 20000", "wait 1", "get " + Opt + ".Music");
+        output = game.Loaded(cmds(new[] { "get Ingame.Options.Sound", "get Ingame.Options.SaveEnergy", "wait 0.2", "get " + Opt + ".Sound", "get " + Opt + ".Music" },
+            cmds(GameRun.Registered, "call Ingame.CoreModel.ChangeMoney 20000", "wait 1", "get " + Opt + ".Music")));
         Assert.Equal(new[] { "True", "True", "True", "True", "False" }, output);
     }
 

@@ -18,7 +18,7 @@ public class SocialTests
     static GameRun registered(params string[] more)
     {
         var game = new GameRun();
-        var output = game.Loaded(new[] { "set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "wait 3", "get Storage.BaseStorage.IsGuest" }.Concat(more).ToArray());
+        var output = game.Loaded(GameRun.Registered.Append("get Storage.BaseStorage.IsGuest").Concat(more).ToArray());
         Assert.Equal("False", output[0]);
         return game;
     }
@@ -86,9 +86,9 @@ public class SocialTests
     {
         var game = new GameRun();
         // A day and a half earlier the event is in preview: it cannot be joined and its pack is hidden.
-        var preview = serverTime(-1.5 * DAY, () => game.Loaded("set Ingame.CoreModel.FTUEManager.CurrentStep LevelUp", "wait 3",
+        var preview = serverTime(-1.5 * DAY, () => game.Loaded(GameRun.Registered.Concat(new[] {
             "get " + Ev + ".ShowPreview", "get " + Ev + ".RemainingTime", "call " + Ev + ".JoinEvent", "wait 2", "get " + Ev + ".ShowReady",
-            "get Ingame.EventModel", "set Ingame.ActiveGameTab MetaGame", "wait 1", "get Ingame.MetaContext.BoosterPacks.0.IsVisible"));
+            "get Ingame.EventModel", "set Ingame.ActiveGameTab MetaGame", "wait 1", "get Ingame.MetaContext.BoosterPacks.0.IsVisible" }).ToArray()));
         Assert.Equal(new[] { "True", "False", "null", "False" }, preview.Where((l, i) => i != 1));
         Assert.Matches(countdown, preview[1]);
         // After its end the review shows, and the pack counts down the review.
