@@ -32,14 +32,12 @@ namespace Amazon.CognitoIdentity
             public string NewIdentityId { get; private set; }
         }
 
-        readonly string identityPoolId;
         readonly RegionEndpoint region;
         readonly Dictionary<string, string> logins = new Dictionary<string, string>();
         string lastIdentityId;
 
         public CognitoAWSCredentials(string identityPoolId, RegionEndpoint region)
         {
-            this.identityPoolId = identityPoolId;
             this.region = region;
             lastIdentityId = GetCachedIdentityId();
         }

@@ -45,12 +45,6 @@ namespace Amazon.CognitoSync.SyncManager
 
     public class SyncConflict
     {
-        internal SyncConflict(Record local, Record remote)
-        {
-            LocalRecord = local;
-            RemoteRecord = remote;
-        }
-
         public Record LocalRecord { get; private set; }
         public Record RemoteRecord { get; private set; }
         public Record ResolveWithLocalRecord() { return LocalRecord; }

@@ -1,6 +1,5 @@
 // Stands in for Data Bind for Unity (Slash.Unity.DataBind): the data side (Context, Property<T>, Collection,
 // Collection<T>) and ContextHolder, which ties a context to a GameObject.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,17 +15,10 @@ namespace Slash.Unity.DataBind.Core.Data
         public Property() { }
         public Property(T value) { this.value = value; }
 
-        public event Action ValueChanged;
-
         public T Value
         {
             get { return value; }
-            set
-            {
-                if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
-                this.value = value;
-                ValueChanged?.Invoke();
-            }
+            set { this.value = value; }
         }
 
         public override string ToString() => value?.ToString();
@@ -34,17 +26,9 @@ namespace Slash.Unity.DataBind.Core.Data
 
     public abstract class Collection : IEnumerable
     {
-        public event Action<object, int> ItemAdded;
-        public event Action<object, int> ItemRemoved;
-        public event Action Cleared;
-
         public abstract int Count { get; }
         public IEnumerator GetEnumerator() => Enumerate();
         protected abstract IEnumerator Enumerate();
-
-        protected void OnItemAdded(object item, int index) => ItemAdded?.Invoke(item, index);
-        protected void OnItemRemoved(object item, int index) => ItemRemoved?.Invoke(item, index);
-        protected void OnCleared() => Cleared?.Invoke();
     }
 
     public class Collection<T> : Collection, IEnumerable<T>
@@ -59,34 +43,11 @@ namespace Slash.Unity.DataBind.Core.Data
         public new IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         protected override IEnumerator Enumerate() => items.GetEnumerator();
 
-        public void Add(T item) => Insert(items.Count, item);
-
-        public void Insert(int index, T item)
-        {
-            items.Insert(index, item);
-            OnItemAdded(item, index);
-        }
-
-        public bool Remove(T item)
-        {
-            int index = items.IndexOf(item);
-            if (index < 0) return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        public void RemoveAt(int index)
-        {
-            T item = items[index];
-            items.RemoveAt(index);
-            OnItemRemoved(item, index);
-        }
-
-        public void Clear()
-        {
-            items.Clear();
-            OnCleared();
-        }
+        public void Add(T item) => items.Add(item);
+        public void Insert(int index, T item) => items.Insert(index, item);
+        public bool Remove(T item) => items.Remove(item);
+        public void RemoveAt(int index) => items.RemoveAt(index);
+        public void Clear() => items.Clear();
     }
 }
 

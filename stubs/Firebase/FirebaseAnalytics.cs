@@ -1,16 +1,13 @@
-// Stand-in for Firebase Analytics (Firebase.Analytics): no network; counts the events and keeps the user id and properties in memory.
+// Stand-in for Firebase Analytics (Firebase.Analytics): no network; counts the events and keeps the user properties in memory.
 using System.Collections.Generic;
 
 namespace Firebase.Analytics
 {
     public class Parameter
     {
-        internal readonly string name;
-        internal readonly object value;
-
-        public Parameter(string parameterName, string parameterValue) { name = parameterName; value = parameterValue; }
-        public Parameter(string parameterName, long parameterValue) { name = parameterName; value = parameterValue; }
-        public Parameter(string parameterName, double parameterValue) { name = parameterName; value = parameterValue; }
+        public Parameter(string parameterName, string parameterValue) { }
+        public Parameter(string parameterName, long parameterValue) { }
+        public Parameter(string parameterName, double parameterValue) { }
     }
 
     public static class FirebaseAnalytics
@@ -36,7 +33,6 @@ namespace Firebase.Analytics
 
         static readonly Dictionary<string, int> eventCounts = new Dictionary<string, int>();
         static readonly Dictionary<string, string> userProperties = new Dictionary<string, string>();
-        static string userId;
 
         public static void LogEvent(string name)
         {
@@ -62,7 +58,6 @@ namespace Firebase.Analytics
 
         public static void SetUserId(string id)
         {
-            userId = id;
         }
 
         public static void SetUserProperty(string name, string property)

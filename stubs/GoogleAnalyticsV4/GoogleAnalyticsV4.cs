@@ -25,65 +25,47 @@ public class GoogleAnalyticsV4 : MonoBehaviour
 
 public abstract class HitBuilder<T> where T : HitBuilder<T>
 {
-    readonly Dictionary<int, string> dimensions = new Dictionary<int, string>();
-    readonly Dictionary<int, string> metrics = new Dictionary<int, string>();
-
-    public T SetCustomDimension(int dimensionNumber, string value) { dimensions[dimensionNumber] = value; return (T)this; }
-    public T SetCustomMetric(int metricNumber, string value) { metrics[metricNumber] = value; return (T)this; }
+    public T SetCustomDimension(int dimensionNumber, string value) { return (T)this; }
+    public T SetCustomMetric(int metricNumber, string value) { return (T)this; }
 }
 
 public class EventHitBuilder : HitBuilder<EventHitBuilder>
 {
-    string category, action, label;
-    long value;
-
-    public EventHitBuilder SetEventCategory(string eventCategory) { category = eventCategory; return this; }
-    public EventHitBuilder SetEventAction(string eventAction) { action = eventAction; return this; }
-    public EventHitBuilder SetEventLabel(string eventLabel) { label = eventLabel; return this; }
-    public EventHitBuilder SetEventValue(long eventValue) { value = eventValue; return this; }
+    public EventHitBuilder SetEventCategory(string eventCategory) { return this; }
+    public EventHitBuilder SetEventAction(string eventAction) { return this; }
+    public EventHitBuilder SetEventLabel(string eventLabel) { return this; }
+    public EventHitBuilder SetEventValue(long eventValue) { return this; }
 }
 
 public class AppViewHitBuilder : HitBuilder<AppViewHitBuilder>
 {
-    string screen;
-
-    public AppViewHitBuilder SetScreenName(string screenName) { screen = screenName; return this; }
+    public AppViewHitBuilder SetScreenName(string screenName) { return this; }
 }
 
 public class TimingHitBuilder : HitBuilder<TimingHitBuilder>
 {
-    string category, name, label;
-    long interval;
-
-    public TimingHitBuilder SetTimingCategory(string timingCategory) { category = timingCategory; return this; }
-    public TimingHitBuilder SetTimingInterval(long timingInterval) { interval = timingInterval; return this; }
-    public TimingHitBuilder SetTimingName(string timingName) { name = timingName; return this; }
-    public TimingHitBuilder SetTimingLabel(string timingLabel) { label = timingLabel; return this; }
+    public TimingHitBuilder SetTimingCategory(string timingCategory) { return this; }
+    public TimingHitBuilder SetTimingInterval(long timingInterval) { return this; }
+    public TimingHitBuilder SetTimingName(string timingName) { return this; }
+    public TimingHitBuilder SetTimingLabel(string timingLabel) { return this; }
 }
 
 public class ItemHitBuilder : HitBuilder<ItemHitBuilder>
 {
-    string transactionId, name, sku, category;
-    double price;
-    long quantity;
-
-    public ItemHitBuilder SetTransactionID(string transactionID) { transactionId = transactionID; return this; }
-    public ItemHitBuilder SetName(string name) { this.name = name; return this; }
-    public ItemHitBuilder SetSKU(string sku) { this.sku = sku; return this; }
-    public ItemHitBuilder SetPrice(double price) { this.price = price; return this; }
-    public ItemHitBuilder SetCategory(string category) { this.category = category; return this; }
-    public ItemHitBuilder SetQuantity(long quantity) { this.quantity = quantity; return this; }
+    public ItemHitBuilder SetTransactionID(string transactionID) { return this; }
+    public ItemHitBuilder SetName(string name) { return this; }
+    public ItemHitBuilder SetSKU(string sku) { return this; }
+    public ItemHitBuilder SetPrice(double price) { return this; }
+    public ItemHitBuilder SetCategory(string category) { return this; }
+    public ItemHitBuilder SetQuantity(long quantity) { return this; }
 }
 
 public class TransactionHitBuilder : HitBuilder<TransactionHitBuilder>
 {
-    string transactionId, affiliation, currencyCode;
-    double revenue, tax, shipping;
-
-    public TransactionHitBuilder SetTransactionID(string transactionID) { transactionId = transactionID; return this; }
-    public TransactionHitBuilder SetAffiliation(string affiliation) { this.affiliation = affiliation; return this; }
-    public TransactionHitBuilder SetRevenue(double revenue) { this.revenue = revenue; return this; }
-    public TransactionHitBuilder SetTax(double tax) { this.tax = tax; return this; }
-    public TransactionHitBuilder SetShipping(double shipping) { this.shipping = shipping; return this; }
-    public TransactionHitBuilder SetCurrencyCode(string currencyCode) { this.currencyCode = currencyCode; return this; }
+    public TransactionHitBuilder SetTransactionID(string transactionID) { return this; }
+    public TransactionHitBuilder SetAffiliation(string affiliation) { return this; }
+    public TransactionHitBuilder SetRevenue(double revenue) { return this; }
+    public TransactionHitBuilder SetTax(double tax) { return this; }
+    public TransactionHitBuilder SetShipping(double shipping) { return this; }
+    public TransactionHitBuilder SetCurrencyCode(string currencyCode) { return this; }
 }

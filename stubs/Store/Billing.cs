@@ -11,7 +11,6 @@ namespace Store
 {
     public class Product
     {
-        public string Sku;
         public bool Consumable;
         public long PriceMicros;
         public string Currency;
@@ -38,7 +37,7 @@ namespace Store
 
         public static void AddProduct(string sku, bool consumable, long priceMicros)
         {
-            products[sku] = new Product { Sku = sku, Consumable = consumable, PriceMicros = priceMicros, Currency = CURRENCY };
+            products[sku] = new Product { Consumable = consumable, PriceMicros = priceMicros, Currency = CURRENCY };
         }
 
         public static Product GetProduct(string sku)

@@ -1,10 +1,7 @@
-// Stand-in for UniClipboard: the clipboard is a string kept in memory.
+// Stand-in for UniClipboard: there is no clipboard, so nothing is copied.
 public static class UniClipboard
 {
-    static string text = string.Empty;
-
     public static void SetText(string str)
     {
-        text = str;
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine.SocialPlatforms;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { WindowsEditor, Android, IPhonePlayer }
+    public enum RuntimePlatform { Android }
 
     public static class Application
     {
@@ -18,8 +18,6 @@ namespace UnityEngine
         public static bool isMobilePlatform => true;
         public static RuntimePlatform platform => RuntimePlatform.Android;
         public static string identifier => "com.example.factorygame";
-        // Host API: the last address given to OpenURL.
-        public static string LastOpenedURL { get; internal set; }
 
         public static string persistentDataPath
         {
@@ -51,7 +49,6 @@ namespace UnityEngine
 
         public static void OpenURL(string url)
         {
-            LastOpenedURL = url;
             Console.WriteLine("OpenURL: " + url);
         }
 

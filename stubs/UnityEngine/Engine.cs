@@ -82,7 +82,6 @@ namespace UnityEngine
             Time.elapsed = 0;
             Time.deltaTime = 0;
             QuitRequested = false;
-            Application.LastOpenedURL = null;
             Errors.Clear();
             PlayerPrefs.Reload();
         }
@@ -183,7 +182,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, C, L, S, Escape, Plus, Minus, KeypadPlus, KeypadMinus,
+        C, L, S, Escape, Plus, Minus, KeypadPlus, KeypadMinus,
         LeftControl, RightControl, LeftShift, RightShift, LeftAlt, LeftCommand, RightCommand
     }
 

@@ -34,7 +34,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isNetworkError { get; private set; }
-        public bool isHttpError { get; private set; }
         public bool isDone { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandler() };
@@ -103,7 +102,6 @@ namespace UnityEngine.Networking
                 r.responseCode = r.codeReceived;
                 r.error = r.errorReceived;
                 r.isNetworkError = r.codeReceived == 0;
-                r.isHttpError = r.codeReceived >= 400;
                 if (r.downloadHandler != null) r.downloadHandler.text = r.textReceived;
                 r.isDone = true;
                 lock (pending) pending.Remove(r);

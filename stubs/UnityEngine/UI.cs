@@ -5,20 +5,19 @@ using UnityEngine.UI;
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { }
+    public interface IInitializePotentialDragHandler : IEventSystemHandler { }
+    public interface IEndDragHandler : IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { }
+    public interface IPointerExitHandler : IEventSystemHandler { }
+    public interface IPointerDownHandler : IEventSystemHandler { }
+    public interface IPointerUpHandler : IEventSystemHandler { }
 
     public class UIBehaviour : MonoBehaviour { }
 
     public class AbstractEventData
     {
-        public bool used { get; private set; }
-        public void Use() { used = true; }
+        public void Use() { }
     }
 
     public class BaseEventData : AbstractEventData { }
@@ -74,7 +73,7 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+        protected enum SelectionState { Normal, Disabled }
 
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         protected SelectionState currentSelectionState { get; private set; }
