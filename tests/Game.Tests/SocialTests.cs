@@ -167,7 +167,8 @@ public class SocialTests
             Gems, "get " + Fr + ".Friends.0.CanInvest", "get " + Fr + ".Friends.0.Level"));
         Assert.Equal("True", next[0]);
         Assert.Equal("10", next[1]);
-        Assert.Equal(int.Parse(next[2]) - 10, int.Parse(next[3]));
+        // The reward is drawn at random from the grid, and one kind of it is 5 gems.
+        Assert.Contains(int.Parse(next[3]), new[] { int.Parse(next[2]) - 10, int.Parse(next[2]) - 5 });
         Assert.Equal(new[] { "False", "2" }, next.Skip(4));
     }
 
