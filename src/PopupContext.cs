@@ -83,19 +83,9 @@ public class PopupContext : Context
         MoveAlongPopup = true;
     }
 
-    public void OnCloseMoveAlong()
-    {
-        MoveAlongPopup = false;
-    }
-
     public void OnOpenAchievements()
     {
         AchievementsPopup = true;
-    }
-
-    public void OnCloseAchievements()
-    {
-        AchievementsPopup = false;
     }
 
     public void OnOpenGoalDetails()
@@ -103,19 +93,9 @@ public class PopupContext : Context
         GoalDetailsPopup = true;
     }
 
-    public void OnCloseGoalDetails()
-    {
-        GoalDetailsPopup = false;
-    }
-
     public void OnVideoIconClicked()
     {
         VideoPopup = true;
-    }
-
-    public void OnCloseVideoPopup()
-    {
-        VideoPopup = false;
     }
 
     /// <summary>
