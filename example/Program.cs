@@ -13,7 +13,8 @@ public static class Program
   get PATH               print the value at PATH
   call PATH.METHOD [ARG ...]  call a command method, as a button's binding does
   set PATH VALUE         set a bound value, as a toggle or slider does
-  press ShowAdButton|BuyKredsButton PATH   press a button bound to the context at PATH
+  press ShowAdButton|BuyKredsButton PATH [promo]   press a button bound to the context at PATH
+                         (promo: a buy button that may offer the conversion promo)
   key KEYCODE            press a key for one frame (Escape is the back button)
   wait SECONDS           let time pass with the game running
   away SECONDS           pause, let time pass, resume
@@ -53,7 +54,7 @@ public static class Program
                 if (result != null) Console.WriteLine(show(result));
                 break;
             case "set": scene.Set(words[1], string.Join(" ", words.Skip(2))); break;
-            case "press": scene.Press(words[1], words[2]); break;
+            case "press": scene.Press(words[1], words[2], words.Length > 3 && words[3] == "promo"); break;
             case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), words[1])); break;
             case "wait": Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture)); return;
             case "away":

@@ -132,8 +132,8 @@ public class Scene
         property.SetValue(target, convert(value, property.PropertyType));
     }
 
-    /// <summary>Presses a button component bound to the context at the path.</summary>
-    public void Press(string button, string path)
+    /// <summary>Presses a button component bound to the context at the path; "promo" marks a buy button that may offer the conversion promo.</summary>
+    public void Press(string button, string path, bool promo = false)
     {
         var go = new GameObject(button);
         go.AddComponent<ContextHolder>().Context = Get(path);
@@ -142,6 +142,7 @@ public class Scene
         } else if (button == "BuyKredsButton") {
             var buy = go.AddComponent<BuyKredsButton>();
             buy.PlatformManager = PlatformManager;
+            buy.CanTriggerConversionPromo = promo;
             buy.OnClick();
         } else {
             throw new ArgumentException("unknown button " + button);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Slash.Unity.DataBind.Core.Presentation;
 using UnityEngine;
 using Xunit;
 
@@ -77,12 +76,7 @@ public class ShopTests
         close();
 
         // A button that may offer the conversion promo offers the promoted tier instead of buying.
-        var button = new GameObject("PromoButton");
-        button.AddComponent<ContextHolder>().Context = get(Iap + ".GemPackages.0");
-        var buy = button.AddComponent<BuyKredsButton>();
-        buy.PlatformManager = scene.PlatformManager;
-        buy.CanTriggerConversionPromo = true;
-        buy.OnClick();
+        scene.Press("BuyKredsButton", Iap + ".GemPackages.0", promo: true);
         Engine.Step();
         Assert.Equal(true, get(Meta + ".ConversionPromoPopup"));
         Assert.Equal(false, get(Meta + ".TransactionInProgress"));
