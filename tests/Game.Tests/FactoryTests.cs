@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -23,8 +22,6 @@ public class FactoryTests
 
     public static string[] Cmd(params string[] commands) => commands;
 
-    public static double Num(string value) => double.Parse(value, CultureInfo.InvariantCulture);
-
     [Fact]
     public void BuildAFactoryLevelItUpAndDown()
     {
@@ -34,10 +31,10 @@ public class FactoryTests
             "call " + c + ".BuyContext.OnClick", "get " + F(1) + ".Level", Money,
             "call " + c + ".SellContext.OnClick", "get " + c + ".ShowDowngradeConfirm", "call " + c + ".OnDowngrade",
             "get " + F(1) + ".Level", "get " + c + ".ShowDowngradeConfirm", Money, "wait 5", "get " + F(1) + ".StorageContext.Amount"));
-        double m = Num(o[1]);
+        double m = GameRun.Number(o[1]);
         Assert.Equal(new[] { "False", "60", "1", "True", (m - 60).ToString(), "65", "2", (m - 125).ToString(), "True", "1", "False", (m - 125).ToString() },
             o.Take(13).Where((v, i) => i != 1));
-        Assert.True(Num(o[13]) > 0);
+        Assert.True(GameRun.Number(o[13]) > 0);
     }
 
     [Fact]
@@ -52,12 +49,12 @@ public class FactoryTests
             "get " + F(0) + ".StorageContext.PlacedVendors", "get Ingame.CoreModel.AvailableVendors", "get " + F(0) + ".StorageContext.Amount",
             "wait 3", "get " + F(0) + ".StorageContext.Amount", "call " + p + ".OnProductionDisabledToggled", "wait 3", "get " + F(0) + ".StorageContext.Amount"));
         // A tap halves the time left of the cycle (one frame runs after it).
-        Assert.Equal(Num(o[0]) + (1 - Num(o[0])) / 2 + 0.1, Num(o[1]), 3);
+        Assert.Equal(GameRun.Number(o[0]) + (1 - GameRun.Number(o[0])) / 2 + 0.1, GameRun.Number(o[1]), 3);
         Assert.Equal(new[] { "True", "1" }, o.Skip(2).Take(2));
-        Assert.Equal(Num(o[4]) + Num(o[5]), Num(o[6]));
+        Assert.Equal(GameRun.Number(o[4]) + GameRun.Number(o[5]), GameRun.Number(o[6]));
         Assert.Equal(new[] { "1", "1", "True", "True", "0", "3" }, o.Skip(7).Take(6));
         Assert.Equal(o[13], o[14]);
-        Assert.True(Num(o[15]) >= Num(o[14]) + 2);
+        Assert.True(GameRun.Number(o[15]) >= GameRun.Number(o[14]) + 2);
     }
 
     [Fact]
@@ -77,10 +74,10 @@ public class FactoryTests
             "get " + F(1) + ".StorageContext.PlacedVendors", "get " + v + ".VendorsAvailable"));
         // A new game starts with 3 vendors; the 4th costs 1000 * 3^3.
         Assert.Equal(new[] { "3", "27000" }, o.Take(2));
-        Assert.Equal(Num(o[2]) - 27000, Num(o[3]));
+        Assert.Equal(GameRun.Number(o[2]) - 27000, GameRun.Number(o[3]));
         Assert.Equal(new[] { "4", "4", "81000", "False", "4", "4", "0" }, o.Skip(4).Take(7));
         // Four vendors sell four wood a second.
-        Assert.Equal(Num(o[11]) + 4, Num(o[12]));
+        Assert.Equal(GameRun.Number(o[11]) + 4, GameRun.Number(o[12]));
         Assert.Equal(new[] { "3", "1", "1", "1", "0" }, o.Skip(13));
     }
 
@@ -97,8 +94,8 @@ public class FactoryTests
             "call " + r + ".Researchs.0.OnButtonClicked", "get " + F(1) + ".Level", "get " + G + ".SelectedFactoryContext.Name", Money));
         Assert.Equal(new[] { "20", "1", "Club", "Active", "False", "0", "True", "Ready", "Arrows", "Active", "Stone", "Stone", "1", "Club" },
             o.Where((v, i) => i != 0 && i != 2 && i != 16));
-        Assert.Equal(Num(o[0]) - 20, Num(o[2]));
-        Assert.Equal(Num(o[2]) - 60, Num(o[16]));
+        Assert.Equal(GameRun.Number(o[0]) - 20, GameRun.Number(o[2]));
+        Assert.Equal(GameRun.Number(o[2]) - 60, GameRun.Number(o[16]));
     }
 
     [Fact]
@@ -110,7 +107,7 @@ public class FactoryTests
         var o = Play(FirstSteps, Earn(100), Cmd(Money),
             modes.SelectMany(m => new[] { "set " + c + ".BuyContext.CurrentBuyMode " + m, "get " + c + ".NumLevelUps", "get " + c + ".Price" }).ToArray(),
             Cmd("call " + c + ".BuyContext.OnClick", "get " + F(0) + ".Level", Money));
-        double money = Num(o[0]);
+        double money = GameRun.Number(o[0]);
         int max = Enumerable.Range(1, 100).Last(n => price(2, n) <= money);
         Assert.Equal(new[] { "1", price(2, 1).ToString(), "10", price(2, 10).ToString(), "50", price(2, 50).ToString(),
             max.ToString(), price(2, max).ToString(), (2 + max).ToString(), (money - price(2, max)).ToString() }, o.Skip(1));
@@ -129,7 +126,7 @@ public class FactoryTests
             "call " + a + ".OnEnabledChanged", "wait 6", "get " + F(1) + ".Level", "get " + a + ".NextBuild"));
         Assert.Equal(new[] { "3", "Wood", "2", "3", "Club", "0", "null", "1", "null" }, o.Where((v, i) => i != 2 && i != 5));
         // The level costs its construction price, 5 * 1.07^2.
-        Assert.Equal(Num(o[2]) - 5 * Math.Pow(1.07, 2), Num(o[5]), 6);
+        Assert.Equal(GameRun.Number(o[2]) - 5 * Math.Pow(1.07, 2), GameRun.Number(o[5]), 6);
     }
 
     [Fact]
@@ -150,7 +147,6 @@ public class FactoryRuleTests
 {
     const string G = FactoryTests.G, Money = FactoryTests.Money;
     static string F(int i) => FactoryTests.F(i);
-    static double Num(string v) => FactoryTests.Num(v);
     static string[] Cmd(params string[] c) => c;
 
     [Fact]
@@ -189,7 +185,7 @@ public class FactoryRuleTests
             "call " + F(1) + ".ConstructionContext.IncAutoContext.OnClick", "wait 6", Money, ab + "NextBuild.Template.Name",
             ab + "NotEnoughMoney", "get " + F(1) + ".Model.Level", "get " + F(4) + ".Model.Level"), FactoryTests.Earn(100),
             Cmd("wait 0.2", ab + "NotEnoughMoney", "wait 5", "get " + F(1) + ".Model.Level", ab + "NextBuild", "get " + F(4) + ".Model.Level"));
-        Assert.True(Num(o[0]) < 60);
+        Assert.True(GameRun.Number(o[0]) < 60);
         Assert.Equal(new[] { "Club", "True", "0", "-2", "False", "1", "null", "-2" }, o.Skip(1));
     }
 
@@ -207,11 +203,11 @@ public class FactoryRuleTests
             // A vendor on the wood sells what the club does not need, one a cycle at the wood price.
             "call " + F(0) + ".StorageContext.IncContext.OnClick", "wait 1", "get " + F(0) + ".StorageContext.VendorRevenuePerCycle",
             "get " + G + ".VendorRevenuePerMinute"));
-        Assert.True(Num(o[0]) >= 4);
+        Assert.True(GameRun.Number(o[0]) >= 4);
         // A club sells at 4.
-        Assert.Equal(Num(o[1]) + 4 * Num(o[0]), Num(o[2]));
+        Assert.Equal(GameRun.Number(o[1]) + 4 * GameRun.Number(o[0]), GameRun.Number(o[2]));
         Assert.Equal(new[] { "0", "1", "NotAvailable" }, o.Skip(3).Take(3));
-        Assert.True(Num(o[6]) >= 2);
+        Assert.True(GameRun.Number(o[6]) >= 2);
         Assert.Equal(new[] { "1", "60" }, o.Skip(7));
     }
 
@@ -229,7 +225,7 @@ public class FactoryRuleTests
             "get " + r + ".Researchs.0.Name", "get " + r + ".Researchs.0.CurrentStateText", "get " + c + ".Price",
             "call " + r + ".Researchs.0.OnButtonClicked", "get " + F(1) + ".Level", "get " + F(1) + ".StorageContext.PlacedVendors", Money));
         Assert.Equal(new[] { "2", "1", o[2], "2", "0", "False", "0", "3", o[2], "Club", "Ready", "60", "1", "1" }, o.Take(14));
-        Assert.Equal(Num(o[2]) - 60, Num(o[14]));
+        Assert.Equal(GameRun.Number(o[2]) - 60, GameRun.Number(o[14]));
     }
 }
 

@@ -39,6 +39,8 @@ public class GameRun
         "away 300", "call " + F + "0.StorageContext.Sell", "wait 0.2", "call " + F + "2.OnSelect", "call " + F + "2.ConstructionContext.BuyContext.OnClick",
         "wait 3" };
 
+    public static double Number(string text) { return double.Parse(text, System.Globalization.CultureInfo.InvariantCulture); }
+
     /// <summary>Exceptions that escaped the game's scripts in the last run.</summary>
     public List<string> ScriptErrors = new List<string>();
 

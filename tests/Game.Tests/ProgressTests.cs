@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -24,8 +23,6 @@ public class ProgressTests
         "call Ingame.GameViewContext.ResearchContext.Researchs.0.OnButtonClicked", "wait 3",
     };
 
-    internal static double Number(string text) { return double.Parse(text, CultureInfo.InvariantCulture); }
-
     [Fact]
     public void MoveAlongAsGuestResetsTheWorkshopAndTheVideoBoostAddsClickAndResearchTime()
     {
@@ -36,10 +33,10 @@ public class ProgressTests
             "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ClickBonus",
             "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ResearchBonus");
         Assert.Equal(new[] { "True", "2", "2" }, output.Take(3));
-        Assert.True(Number(output[3]) < 1000, output[3]);
-        Assert.True(Number(output[4]) <= 0);
-        Assert.InRange(Number(output[5]), 800, 900);
-        Assert.InRange(Number(output[6]), 800, 900);
+        Assert.True(GameRun.Number(output[3]) < 1000, output[3]);
+        Assert.True(GameRun.Number(output[4]) <= 0);
+        Assert.InRange(GameRun.Number(output[5]), 800, 900);
+        Assert.InRange(GameRun.Number(output[6]), 800, 900);
     }
 
     [Fact]
@@ -61,14 +58,14 @@ public class ProgressTests
             "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
         }).ToArray());
         Assert.Equal("False", output[0]);
-        Assert.InRange(Number(output[1]), 0, 60);
+        Assert.InRange(GameRun.Number(output[1]), 0, 60);
         Assert.Equal(output[2], output[3]);
         Assert.Equal("490", output[4]);
         Assert.Equal(new[] { "2", "20", "-2", "True" }, output.Skip(5).Take(4));
         Assert.Equal("3", output[9]);
-        Assert.True(Number(output[10]) > 1e12);
+        Assert.True(GameRun.Number(output[10]) > 1e12);
         // The skip is paid in gems; a rolled gem reward may give a few back.
-        Assert.True(Number(output[11]) < 490);
+        Assert.True(GameRun.Number(output[11]) < 490);
     }
 
     [Fact]
@@ -102,7 +99,7 @@ public class ProgressTests
             "call Ingame.GameViewContext.PopupContext.OnCloseAllPopups",
             "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.CoreModel.LastOfflineData");
         Assert.Equal(new[] { "True", "WelcomeBack", "10m 0s", "True" }, output.Skip(1).Take(4));
-        double before = Number(output[0]), after = Number(output[5]), doubled = Number(output[6]);
+        double before = GameRun.Number(output[0]), after = GameRun.Number(output[5]), doubled = GameRun.Number(output[6]);
         Assert.True(after - before > 500, output[5]);
         Assert.InRange(doubled - after, after - before - 10, after - before + 10);
         Assert.Equal(new[] { "False", "20m 0s", "False", "null" }, output.Skip(7));
@@ -118,11 +115,11 @@ public class ProgressTests
             "get " + SPEED + ".RemainingTime", "press ShowAdButton " + SPEED, "wait 1",
             "get Ingame.GameViewContext.BonusSelectionContext.Prolonged", "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime SpeedBonus");
         Assert.Equal("Inactive", output[0]);
-        Assert.InRange(Number(output[1]), 14390, 14400);
+        Assert.InRange(GameRun.Number(output[1]), 14390, 14400);
         Assert.Equal("2", output[2]);
         Assert.Equal("<color=green>3h 59m</color>", output[3]);
         Assert.Equal("1", output[4]);
-        Assert.InRange(Number(output[5]), 28780, 28800);
+        Assert.InRange(GameRun.Number(output[5]), 28780, 28800);
     }
 
     [Fact]
@@ -144,7 +141,7 @@ public class ProgressTests
             "wait 20", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + EXP + "0.Position");
         Assert.Equal(new[] { "True", "False", "1", "2" }, output.Take(4));
         Assert.StartsWith("[[Wood, ", output[4]);
-        Assert.True(Number(output[4].Substring(8).TrimEnd(']')) < 28, output[4]);
+        Assert.True(GameRun.Number(output[4].Substring(8).TrimEnd(']')) < 28, output[4]);
         Assert.Equal("1", output[5]);
         Assert.Equal("True", output[6]);
         Assert.Equal(output[7], output[8]);
@@ -181,7 +178,7 @@ public class ProgressTests
         Assert.Equal("1", output[1]);
         Assert.Equal("9", output[2]);
         Assert.True(int.Parse(output[3]) > int.Parse(output[0]));
-        Assert.True(Number(output[4]) > 1);
+        Assert.True(GameRun.Number(output[4]) > 1);
         Assert.Equal(new[] { "Income", "Income", "Base", "MaxMoneyBase10", "null", "False" }, new[] { output[5], output[7], output[8], output[9], output[10], output[11] });
         Assert.EndsWith("%", output[6]);
     }
@@ -220,18 +217,18 @@ public class ProgressRuleTests
                 "get " + MOVE + ".CurrentReward", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency" }).ToArray();
         var output = new GameRun().Loaded(commands);
         int points = int.Parse(output[0]);
-        double min = ProgressTests.Number(output[1]);
+        double min = GameRun.Number(output[1]);
         Assert.True(points > 0);
         Assert.Equal(Math.Min(2 * points, 60), min);
         // Lore up to 15, gems to 25, a token to 35, a blueprint to 45, double lore to 60 (the stand-in's table).
         int[] edges = { 0, 15, 25, 35, 45, 60 };
         for (int i = 0; i < 5; i++) {
             double end = Math.Min(i == 4 ? 60 + 26 : edges[i + 1], min + 25), start = Math.Max(edges[i], min);
-            Assert.Equal(Math.Max(end - start, 0) / 25, ProgressTests.Number(output[2 + i]), 3);
+            Assert.Equal(Math.Max(end - start, 0) / 25, GameRun.Number(output[2 + i]), 3);
         }
-        double rolled = ProgressTests.Number(output[7]);
+        double rolled = GameRun.Number(output[7]);
         Assert.InRange(rolled, min, Math.Min(min + 25, 60));
-        Assert.Equal(rolled + 1, ProgressTests.Number(output[8]));
+        Assert.Equal(rolled + 1, GameRun.Number(output[8]));
         Assert.Equal("False", output[9]);
         Assert.Equal(output[10], output[11]);
         Assert.Equal(output[7], output[12]);
@@ -248,12 +245,12 @@ public class ProgressRuleTests
             "call " + BONUS + ".TimeToNextBonusEnd 100000", "call " + BONUS + ".TimeToNextBonusEnd 10",
             "get Ingame.CoreModel.Factories.0.AmountInStorage", "away 18000", "get Ingame.CoreModel.Factories.0.AmountInStorage",
             "call " + BONUS + ".GetMultiplier ProductionSpeed", "call " + BONUS + ".TimeToNextBonusEnd 100000");
-        double rate = (ProgressTests.Number(output[1]) - ProgressTests.Number(output[0])) / 600;
+        double rate = (GameRun.Number(output[1]) - GameRun.Number(output[0])) / 600;
         Assert.True(rate > 0);
-        Assert.InRange(ProgressTests.Number(output[2]), 14390, 14400);
+        Assert.InRange(GameRun.Number(output[2]), 14390, 14400);
         Assert.Equal("10", output[3]);
         // Four boosted hours at twice the speed, then one hour at the normal speed.
-        double produced = ProgressTests.Number(output[5]) - ProgressTests.Number(output[4]);
+        double produced = GameRun.Number(output[5]) - GameRun.Number(output[4]);
         Assert.InRange(produced, rate * (2 * 14400 + 3600) * 0.99, rate * (2 * 14400 + 3600) * 1.01);
         Assert.Equal(new[] { "1", "100000" }, output.Skip(6));
     }

@@ -23,7 +23,6 @@ public class ShopTests
         return output.Skip(1).ToList();
     }
 
-    static double num(string value) => double.Parse(value, CultureInfo.InvariantCulture);
 
     [Fact]
     public void GemShopShowsThePackagesWithStorePricesBonusAndBadge()
@@ -128,7 +127,7 @@ public class ShopTests
         Assert.Equal("<color=green>+15:00</color>", output[0]);
         Assert.Matches(@"^<color=green> 14:5\d</color>$", output[1]);
         Assert.Equal("0", output[2]);
-        Assert.True(num(output[4]) - num(output[3]) > 1000, "the time warp produced an hour's wood");
+        Assert.True(GameRun.Number(output[4]) - GameRun.Number(output[3]) > 1000, "the time warp produced an hour's wood");
         Assert.Equal(new[] { "0", "100", "True", "LorePack" }, output.Skip(5));
         // The server booked the uses: no stock is left.
         Assert.Equal(new[] { "0", "0", "0", "465" }, game.Loaded("get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock",

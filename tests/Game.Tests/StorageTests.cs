@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -11,7 +10,6 @@ public class StorageTests
     const string WOOD_LEVEL = "get Ingame.CoreGameViewContext.FactoryContexts.0.Model.Level";
     const string PLAYTIME = "get Ingame.CoreModel.Score.SecondsAfterFirstStart";
 
-    static double number(string text) { return double.Parse(text, CultureInfo.InvariantCulture); }
 
     static GameRun registered()
     {
@@ -32,7 +30,7 @@ public class StorageTests
 
         var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "get Loading.ShowLoadingScreen");
         Assert.Equal("2", output[0]);
-        Assert.InRange(number(output[1]), 3600 + 180, 3600 + 200);
+        Assert.InRange(GameRun.Number(output[1]), 3600 + 180, 3600 + 200);
         Assert.Equal("False", output[2]);
     }
 
@@ -63,7 +61,7 @@ public class StorageTests
 
         var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "away 600", PLAYTIME, "get Ingame.CoreModel.OfflineMode");
         Assert.Equal("2", output[0]);
-        Assert.InRange(number(output[2]) - number(output[1]), 600, 601);
+        Assert.InRange(GameRun.Number(output[2]) - GameRun.Number(output[1]), 600, 601);
         Assert.Equal("False", output[3]);
     }
 
@@ -77,7 +75,7 @@ public class StorageTests
         Assert.Equal(new[] { "True", "null", "False" }, output.GetRange(0, 3));
         Assert.NotEqual("0", output[3]);
         Assert.Equal(output[3], output[4]);
-        Assert.True(number(output[5]) > 0);
+        Assert.True(GameRun.Number(output[5]) > 0);
         Assert.Equal("ReadyForSave", output[6]);
 
         Assert.Equal(new[] { "False", output[3] }, run.Loaded("get Storage.BaseStorage.IsGuest", "get Storage.BaseStorage.UserId"));
@@ -95,9 +93,9 @@ public class StorageTests
             "get Loading.SaveContext.SaveMessage", "call Loading.SaveContext.OnConfirmSave", "wait 1", "get Loading.SaveContext.SaveMessage",
             "call Ingame.MetaContext.OnSaveClosed", PLAYTIME);
         Assert.Equal(new[] { "ReadyForSave", "SavedSuccessfully" }, output.GetRange(0, 2));
-        Assert.True(number(output[2]) > 100);
+        Assert.True(GameRun.Number(output[2]) > 100);
 
-        Assert.True(number(older.Loaded(PLAYTIME)[0]) >= number(output[2]));
+        Assert.True(GameRun.Number(older.Loaded(PLAYTIME)[0]) >= GameRun.Number(output[2]));
     }
 
     [Fact]
@@ -126,7 +124,7 @@ public class StorageTests
 
             output = run.Loaded(WOOD_LEVEL, PLAYTIME);
             Assert.Equal("1", output[0]);
-            Assert.True(number(output[1]) < 5);
+            Assert.True(GameRun.Number(output[1]) < 5);
         }
     }
 }
