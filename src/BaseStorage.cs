@@ -206,25 +206,19 @@ public class BaseStorage : MonoBehaviour {
     }
 
     public void SyncPopulateWrapperForSave(SaveWrapper wrapper, GameModel coreGame, GameModel eventGame) {
-        populate(wrapper, coreGame != null ? JsonConvert.SerializeObject(coreGame) : null, eventGame != null ? JsonConvert.SerializeObject(eventGame) : null);
+        string now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        wrapper.CurrentTime = wrapper.LastModified = now;
+        wrapper.LastModifiedEvent = eventGame != null ? now : null;
+        wrapper.CoreGame = coreGame != null ? zip(JsonConvert.SerializeObject(coreGame)) : null;
+        wrapper.EventGame = eventGame != null ? zip(JsonConvert.SerializeObject(eventGame)) : null;
     }
 
     /// <summary>
     /// Fills the wrapper, then yields one frame before the caller sends it.
     /// </summary>
     public IEnumerator PopulateWrapperForSave(SaveWrapper wrapper, GameModel coreGame, GameModel eventGame) {
-        string coreJson = coreGame != null ? JsonConvert.SerializeObject(coreGame) : null;
-        string eventJson = eventGame != null ? JsonConvert.SerializeObject(eventGame) : null;
-        populate(wrapper, coreJson, eventJson);
+        SyncPopulateWrapperForSave(wrapper, coreGame, eventGame);
         yield return null;
-    }
-
-    static void populate(SaveWrapper wrapper, string coreJson, string eventJson) {
-        string now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-        wrapper.CurrentTime = wrapper.LastModified = now;
-        wrapper.LastModifiedEvent = eventJson != null ? now : null;
-        wrapper.CoreGame = coreJson != null ? zip(coreJson) : null;
-        wrapper.EventGame = eventJson != null ? zip(eventJson) : null;
     }
 
     public void SyncZip(ZipWrapper wrapper) {
