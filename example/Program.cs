@@ -45,7 +45,8 @@ public static class Program
         return Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    static void Run(Scene scene, string[] words)
+    /// <summary>Runs one command line, split into words.</summary>
+    public static void Run(Scene scene, string[] words)
     {
         switch (words[0]) {
             case "get": Console.WriteLine(show(scene.Get(words[1]))); return;

@@ -72,6 +72,15 @@ public class GameRun
         return lines;
     }
 
+    /// <summary>Plays the tutorial's first part (Registered), checks that the guest is now a registered player, then runs
+    /// the commands and returns what they printed.</summary>
+    public List<string> LoadedAsRegistered(params string[] commands)
+    {
+        var output = Loaded(Registered.Append("get Storage.BaseStorage.IsGuest").Concat(commands).ToArray());
+        Assert.Equal("False", output[0]);
+        return output.Skip(1).ToList();
+    }
+
     /// <summary>Runs the commands and returns the printed lines after the load line.</summary>
     public List<string> Loaded(params string[] commands)
     {

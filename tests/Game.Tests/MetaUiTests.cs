@@ -24,10 +24,7 @@ public class MetaUiTests
     /// <summary>Runs with a copy of the game's Assets folder, changed by the caller.</summary>
     static T withAssets<T>(Action<string> change, Func<T> run)
     {
-        string source = Environment.GetEnvironmentVariable("GAME_ASSETS_PATH");
-        foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-            for (var d = new DirectoryInfo(start); string.IsNullOrEmpty(source) && d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "Assets"))) source = Path.Combine(d.FullName, "Assets");
+        string source = UnityEngine.Application.dataPath;
         string copy = Path.Combine(Path.GetTempPath(), "game-assets-" + Guid.NewGuid().ToString("N"));
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories)) {
             string target = Path.Combine(copy, Path.GetRelativePath(source, file));

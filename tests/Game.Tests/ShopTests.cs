@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -15,19 +14,10 @@ public class ShopTests
     const string Gems = "get " + Iap + ".PremiumCurrency";
     const string F = "Ingame.CoreGameViewContext.FactoryContexts.";
 
-    /// <summary>Plays as a newly registered player and returns what the commands printed after that.</summary>
-    static List<string> play(GameRun game, params string[] commands)
-    {
-        var output = game.Loaded(GameRun.Registered.Concat(new[] { "get Storage.BaseStorage.IsGuest" }).Concat(commands).ToArray());
-        Assert.Equal("False", output[0]);
-        return output.Skip(1).ToList();
-    }
-
-
     [Fact]
     public void GemShopShowsThePackagesWithStorePricesBonusAndBadge()
     {
-        var output = play(new GameRun(), "call " + Meta + ".OnIAPClicked", "get " + Meta + ".PromotionPopup", Gems,
+        var output = new GameRun().LoadedAsRegistered("call " + Meta + ".OnIAPClicked", "get " + Meta + ".PromotionPopup", Gems,
             "get " + Iap + ".GemPackages.0.PriceString", "get " + Iap + ".GemPackages.0.FinalRewardAmount", "get " + Iap + ".GemPackages.0.FreePercent",
             "get " + Iap + ".GemPackages.2.PriceString", "get " + Iap + ".GemPackages.2.FinalRewardAmount", "get " + Iap + ".GemPackages.2.FreePercent",
             "get " + Iap + ".GemPackages.2.ExtraBadge", "get " + Iap + ".GemPackages.4.PriceString", "get " + Iap + ".GemPackages.4.FreePercent",
@@ -41,18 +31,9 @@ public class ShopTests
     {
         Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N")));
         Environment.SetEnvironmentVariable("WEB_HOST_MAP", "api.gamebackend.example=http://127.0.0.1:" + GameRun.Port);
-        Environment.SetEnvironmentVariable("GAME_ASSETS_PATH", Environment.GetEnvironmentVariable("GAME_ASSETS_PATH") ?? assets());
         var scene = Scene.Build();
         Assert.True(scene.RunUntilLoaded());
-        foreach (var line in GameRun.Registered) {
-            var words = line.Split(' ');
-            if (words[0] == "call") scene.Call(words[1]);
-            else if (words[0] == "wait") Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture));
-            else if (words[0] == "away") {
-                Engine.SendFocus(false); Engine.SendPause(true); Engine.Skip(double.Parse(words[1], CultureInfo.InvariantCulture)); Engine.SendPause(false); Engine.SendFocus(true);
-            }
-            Engine.Step();
-        }
+        foreach (var line in GameRun.Registered) Program.Run(scene, line.Split(' '));
         Assert.True(Engine.RunUntil(() => !scene.BaseStorage.IsGuest, 30));
         Func<string, object> get = scene.Get;
         Func<bool> answered = () => (bool)get(Meta + ".TransactionPopup");
@@ -94,7 +75,7 @@ public class ShopTests
     public void ItemShopBuysAnItemWithGemsAndAPersistentUpgrade()
     {
         var game = new GameRun();
-        var output = play(game, "call " + Meta + ".OnItemShopClicked WorkshopItems", "get " + Meta + ".ItemShopPopup", "get " + Meta + ".ActivePremiumTab",
+        var output = game.LoadedAsRegistered("call " + Meta + ".OnItemShopClicked WorkshopItems", "get " + Meta + ".ItemShopPopup", "get " + Meta + ".ActivePremiumTab",
             "get " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.Price", "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
             "wait 1", "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems,
             "get " + Shop + ".ClickBoosterUpgrade.ProductName", "get " + Shop + ".ClickBoosterUpgrade.Price", "get " + Shop + ".ClickBoosterUpgrade.PercentChange",
@@ -109,7 +90,7 @@ public class ShopTests
     public void UseATimeWarpABoosterAndALorePackAlsoThroughTheQuickAccessButton()
     {
         var game = new GameRun();
-        play(game, "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
+        game.LoadedAsRegistered("call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
             "call " + Shop + ".ClickBoosterTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked",
             "call " + Shop + ".LorePackTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked", "wait 1");
         const string quick = Shop + ".ClickBoosterTabTimeRemaining";
@@ -138,7 +119,7 @@ public class ShopTests
     public void WatchAVideoAdForABooster()
     {
         const string video = Shop + ".ClickBoosterTab.VideoItem.CurrentTabVideoReward";
-        var output = play(new GameRun(), "get " + Shop + ".ClickBoosterTab.VideoAvailable",
+        var output = new GameRun().LoadedAsRegistered("get " + Shop + ".ClickBoosterTab.VideoAvailable",
             "press ShowAdButton " + video, "get Ingame.Running", "get Consent.PersonalizedAdsConsent.ConsentPopup.activeSelf",
             "call Consent.PersonalizedAdsConsent.OnTailoredAds", "wait 0.5", "get Ingame.Running", "get Ingame.CoreModel.BonusManager.RemainingBonusTimes",
             // Consent is asked once: the next ad plays at once and adds its time.
@@ -152,7 +133,7 @@ public class ShopTests
     public void SpecialDealsStarterBundleCrossPromoAndGemSale()
     {
         const string deal = Iap + ".CurrentSpecialDeal";
-        var output = play(new GameRun(), "away 7200", "call " + F + "0.StorageContext.Sell", "call " + F + "1.StorageContext.Sell", "call " + F + "2.StorageContext.Sell",
+        var output = new GameRun().LoadedAsRegistered("away 7200", "call " + F + "0.StorageContext.Sell", "call " + F + "1.StorageContext.Sell", "call " + F + "2.StorageContext.Sell",
             "wait 2", "get Ingame.CoreModel.FTUEManager.FTUECompleted",
             // After the tutorial the starter bundle is offered for a day, for less than its items cost.
             "get " + deal + ".DealType", "get " + deal + ".ProductName", "get " + deal + ".Bundle.Items.Count", "get " + deal + ".PurchaseItemContext.Price",
@@ -173,7 +154,7 @@ public class ShopTests
     public void DailyDealRateTheGameForATimeWarp()
     {
         const string deal = Iap + ".CurrentDailyDeal";
-        var output = play(new GameRun(), "get " + deal + ".ProductName", "get " + deal + ".Price", "get " + Iap + ".RemainingTimeString",
+        var output = new GameRun().LoadedAsRegistered("get " + deal + ".ProductName", "get " + deal + ".Price", "get " + Iap + ".RemainingTimeString",
             "call " + deal + ".OnRateClicked", "wait 1", "get " + deal, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems);
         Assert.Equal(new[] { "DailyRate", "0", "23h 59m", "OpenURL: market://details?id=com.example.factorygame", "null", "1", "500" }, output);
     }
@@ -182,7 +163,7 @@ public class ShopTests
     public void FreeGemsComeDailyAndTheOfferWallOpens()
     {
         var game = new GameRun();
-        var output = play(game, "call " + Meta + ".OnPlusGemsClicked", "get " + Meta + ".ActivePremiumTab", "get " + Meta + ".ItemShopPopup",
+        var output = game.LoadedAsRegistered("call " + Meta + ".OnPlusGemsClicked", "get " + Meta + ".ActivePremiumTab", "get " + Meta + ".ItemShopPopup",
             "get " + Meta + ".PromotionPopup", "get " + Shop + ".DailyGemsAmount", "get " + Shop + ".TimeToNextFreeGems",
             "get " + Shop + ".SupportsOfferWall", "call " + Shop + ".OpenOfferWall", "wait 1",
             "get " + Shop + ".PlusOneDailyGems.Price", "call " + Shop + ".PlusOneDailyGems.OnPurchaseClicked", "wait 1", "get " + Shop + ".DailyGemsAmount", Gems);
@@ -200,7 +181,7 @@ public class ShopTests
     [Fact]
     public void ShortOfGemsAPurchaseIsRefusedAndTheGemShopSaysHowManyAreMissing()
     {
-        var output = play(new GameRun(),
+        var output = new GameRun().LoadedAsRegistered(
             // Blocking (an upgrade for 800) and non-blocking (a lore pack for 1000): neither is sent.
             "call " + Shop + ".PlusFiveDailyGems.OnPurchaseClicked", "get " + Meta + ".PromotionPopup", "get " + Iap + ".LastPremiumPrice",
             "get " + Iap + ".LastPremiumPriceDifference", "get " + Meta + ".TransactionInProgress", "call " + Meta + ".OnIAPClosed",
@@ -211,12 +192,5 @@ public class ShopTests
             "call " + Meta + ".OnItemShopClosed", "set Ingame.Options.OneClickBuy True", "call " + Shop + ".TimeWarpTab.PremiumItems.0.UseInCurrentTab", "wait 1", Gems,
             "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock");
         Assert.Equal(new[] { "True", "800", "300", "False", "500", "0", "500", "500", "490", "0" }, output);
-    }
-
-    static string assets()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "Assets"))) return Path.Combine(dir.FullName, "Assets");
-        return null;
     }
 }

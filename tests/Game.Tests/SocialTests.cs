@@ -18,8 +18,7 @@ public class SocialTests
     static GameRun registered(params string[] more)
     {
         var game = new GameRun();
-        var output = game.Loaded(GameRun.Registered.Append("get Storage.BaseStorage.IsGuest").Concat(more).ToArray());
-        Assert.Equal("False", output[0]);
+        game.LoadedAsRegistered(more);
         return game;
     }
 

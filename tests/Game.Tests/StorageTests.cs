@@ -14,7 +14,7 @@ public class StorageTests
     static GameRun registered()
     {
         var run = new GameRun();
-        Assert.Equal(new[] { "False" }, run.Loaded(GameRun.Registered.Append("get Storage.BaseStorage.IsGuest").ToArray()));
+        Assert.Empty(run.LoadedAsRegistered());
         return run;
     }
 
