@@ -76,7 +76,7 @@ public class MetaUiTests
             "call " + Meta + ".OnPrivacy", "get " + Meta + ".PrivacyText", "call " + Meta + ".OnPrivacyWeb", "call " + Meta + ".OnClosePrivacy",
             "call " + Meta + ".OnRestorePurchasesClicked", "call " + Opt + ".OnSupportClicked", "call " + Opt + ".OnFAQClicked",
             "call " + Meta + ".OnOptionsClosed", "get " + Meta + ".OptionsPopup");
-        Assert.StartsWith("PrivacyPreamble<br>", output[0]);
+        Assert.StartsWith("This policy tells which data the game uses, why, and what you can do about it.<br>", output[0]);
         Assert.Equal("OpenURL: http://www.game-studio.example/privacy.html", output[1]);
         Assert.Equal("OpenURL: mailto:support@gamestudio.example?subject=Support&body=%0A%0AVersion%3A%201.0.0.1%0AUser%3A%200%0APlatform%3A%20Android", output[2]);
         Assert.StartsWith("OpenURL: http://www.game-studio.example/faq.html?data=Version%3A%201.0.0.1", output[3]);
@@ -90,18 +90,21 @@ public class MetaUiTests
     [Fact]
     public void ChoosingALanguageSwitchesThePhrasesAndRebuildsThePrivacyText()
     {
-        var output = withAssets(assets => {
-                var phrases = JObject.Parse(File.ReadAllText(Path.Combine(assets, "Localization", "English.json")));
-                phrases["NoInternetError"] = "Keine Internetverbindung.";
-                phrases["PrivacyPreamble"] = "Vorwort";
-                File.WriteAllText(Path.Combine(assets, "Localization", "Deutsch.json"), phrases.ToString());
-            },
-            () => new GameRun().Loaded("call " + Consent + ".OnNoAds", "get " + Opt + ".Languages.1.Language", "get " + Opt + ".Language",
-                "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".Languages.0.OnSelect", "wait 0.2",
-                "get " + Opt + ".Language", "get " + Opt + ".Languages.0.Selected", "get " + Opt + ".Languages.1.Selected",
-                "call " + Meta + ".ShowTransactionMessage NoInternetError", "get " + Meta + ".TransactionMessage", "get " + Meta + ".PrivacyText"));
-        Assert.Equal(new[] { "English", "English", "Deutsch", "True", "False", "Keine Internetverbindung." }, output.Take(6));
-        Assert.StartsWith("Vorwort<br>", output[6]);
+        // Each language's phrase file has the same keys, so no screen finds a phrase in one language only.
+        Func<string, string[]> keys = language => JObject.Parse(File.ReadAllText(Path.Combine(UnityEngine.Application.dataPath, "Localization", language + ".json")))
+            .Properties().Select(p => p.Name).ToArray();
+        Assert.Equal(keys("English"), keys("German"));
+        var output = new GameRun().Loaded("call " + Consent + ".OnNoAds", "get " + Opt + ".Languages.Count", "get " + Opt + ".Languages.1.Language",
+            "get " + Opt + ".Language", "get " + Meta + ".PrivacyText",
+            "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".Languages.1.OnSelect", "wait 0.2",
+            "get " + Opt + ".Language", "get " + Opt + ".Languages.0.Selected", "get " + Opt + ".Languages.1.Selected",
+            "call " + Meta + ".ShowTransactionMessage NoInternetError", "get " + Meta + ".TransactionMessage",
+            "get " + Meta + ".ItemShopContext.TimeWarpTab.PremiumItems.0.ItemTitle", "get " + Meta + ".PrivacyText");
+        Assert.Equal(new[] { "2", "German", "English" }, output.Take(3));
+        // Every part of the privacy text has its phrase: no key shows.
+        Assert.DoesNotContain("Privacy", output[3]);
+        Assert.Equal(new[] { "German", "False", "True", "Keine Internetverbindung.", "1 Stunde" }, output.Skip(4).Take(5));
+        Assert.StartsWith("Diese Erklärung sagt", output[9]);
     }
 
     [Fact]
