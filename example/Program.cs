@@ -16,6 +16,9 @@ public static class Program
   press ShowAdButton|BuyKredsButton PATH [promo]   press a button bound to the context at PATH
                          (promo: a buy button that may offer the conversion promo)
   key KEYCODE            press a key for one frame (Escape is the back button)
+  drag PATH DX DY        drag the board tile of the unit at PATH with a finger moved by DX DY screen pixels
+  pan DX DY              pan the board with a finger moved by DX DY screen pixels
+  pinch D                zoom the board: two fingers move D pixels apart (together when negative)
   wait SECONDS           let time pass with the game running
   away SECONDS           pause, let time pass, resume
   pause | resume | quit";
@@ -57,6 +60,9 @@ public static class Program
             case "set": scene.Set(words[1], string.Join(" ", words.Skip(2))); break;
             case "press": scene.Press(words[1], words[2], words.Length > 3 && words[3] == "promo"); break;
             case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), words[1])); break;
+            case "drag": scene.Drag(words[1], float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture)); break;
+            case "pan": scene.Pan(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture)); break;
+            case "pinch": scene.Pinch(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
             case "wait": Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture)); return;
             case "away":
                 Engine.SendFocus(false);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Slash.Unity.DataBind.Core.Presentation;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// Builds the objects the game's scene would hold and reads, calls and sets values at context paths,
@@ -51,6 +52,28 @@ public class Scene
         scene.Updater.BaseStorage = scene.BaseStorage;
         scene.Updater.LoadingContextHolder = scene.LoadingContextHolder;
         scene.Updater.TransportItemsSetter = transport;
+
+        // The board under the scaled canvas: it pans and zooms the camera; its tiles are made from the factory
+        // contexts, one from the tile prefab each (the prefab stays inactive, as it is not in the scene).
+        var canvas = new GameObject("Canvas");
+        canvas.AddComponent<DpCanvasScaler>();
+        var board = new GameObject("Board");
+        board.transform.SetParent(canvas.transform, false);
+        ((RectTransform)board.transform).sizeDelta = new Vector2(2000, 2000);
+        board.AddComponent<DraggableBoard>().Cam = Camera.current;
+        var tile = new GameObject("FactoryTile");
+        tile.SetActive(false);
+        tile.AddComponent<ContextHolder>();
+        var draggable = tile.AddComponent<DraggableFactory>();
+        draggable.Cam = Camera.current;
+        draggable.UnitBackground = (RectTransform)new GameObject("Background").transform;
+        draggable.UnitBackground.SetParent(tile.transform, false);
+        var tiles = new GameObject("Tiles");
+        tiles.transform.SetParent(board.transform, false);
+        ((RectTransform)tiles.transform).sizeDelta = ((RectTransform)board.transform).sizeDelta;
+        var positions = tiles.AddComponent<MIDEVIA.ProductionUnitPositionSetter>();
+        positions.Prefab = tile;
+        positions.Data = () => Ingame.Instance?.CoreGameViewContext?.FactoryContexts;
         return scene;
     }
 
@@ -147,5 +170,51 @@ public class Scene
         } else {
             throw new ArgumentException("unknown button " + button);
         }
+    }
+
+    const int Moves = 5;
+
+    /// <summary>Touches the target with fingers (pointer ids 0, 1, ...) and moves each by its offset over Moves frames, then
+    /// lifts them, as the event system sends it.</summary>
+    static void touch(MonoBehaviour target, Vector2[] at, Vector2[] by)
+    {
+        for (int f = 0; f < at.Length; f++)
+            ((IInitializePotentialDragHandler)target).OnInitializePotentialDrag(new PointerEventData { pointerId = f, position = at[f] });
+        for (int step = 1; step <= Moves; step++) {
+            for (int f = 0; f < at.Length; f++)
+                ((IDragHandler)target).OnDrag(new PointerEventData { pointerId = f, position = at[f] + by[f] * step / Moves, delta = by[f] / Moves });
+            Engine.Step();
+        }
+        for (int f = 0; f < at.Length; f++)
+            ((IEndDragHandler)target).OnEndDrag(new PointerEventData { pointerId = f, position = at[f] + by[f] });
+    }
+
+    /// <summary>Drags the board tile bound to the context at the path by an offset in screen pixels.</summary>
+    public void Drag(string path, float dx, float dy)
+    {
+        var context = Get(path);
+        var tile = Engine.Objects.Select(o => o.GetComponent<DraggableFactory>())
+            .FirstOrDefault(d => d != null && d.gameObject.activeInHierarchy && d.GetComponent<ContextHolder>().Context == context);
+        if (tile == null) throw new ArgumentException("no tile for " + path);
+        touch(tile, new[] { (Vector2)tile.transform.position }, new[] { new Vector2(dx, dy) });
+    }
+
+    static DraggableBoard board { get { return Engine.Objects.Select(o => o.GetComponent<DraggableBoard>()).First(b => b != null); } }
+
+    static Vector2 centre { get { return new Vector2(Camera.current.pixelWidth / 2f, Camera.current.pixelHeight / 2f); } }
+
+    /// <summary>Pans the board with one finger moved by an offset in screen pixels.</summary>
+    public void Pan(float dx, float dy)
+    {
+        touch(board, new[] { centre }, new[] { new Vector2(dx, dy) });
+    }
+
+    /// <summary>Pinches the board with two fingers, 400 pixels apart about the centre, moved apart by a distance (together
+    /// when negative).</summary>
+    public void Pinch(float distance)
+    {
+        var apart = new Vector2(200, 0);
+        var by = new Vector2(distance / 2, 0);
+        touch(board, new[] { centre - apart, centre + apart }, new[] { by * -1, by });
     }
 }

@@ -105,8 +105,9 @@ public class FTUEManager{
 
 
 		timeSinceLastStep += elapsed;
-		// Reads the positions once, so DragUnits can tell whether a factory was moved.
-		if (woodPos.x == 9999) {
+		// Reads the positions again while a factory's tile has not placed it yet, so DragUnits can tell whether a
+		// factory was moved.
+		if (woodPos.x == 9999 || clubPos.x == 9999) {
 			setFactoryPos ();
 		}
 

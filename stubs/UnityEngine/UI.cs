@@ -5,9 +5,9 @@ using UnityEngine.UI;
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IDragHandler : IEventSystemHandler { }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { }
-    public interface IEndDragHandler : IEventSystemHandler { }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { }
     public interface IPointerExitHandler : IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { }

@@ -140,6 +140,31 @@ public class FactoryTests
             "call " + F(5) + ".Select Club", sel, "call " + F(5) + ".Select Nothing", "get " + G + ".SelectedFactoryContext"));
         Assert.Equal(new[] { "Arrows", "Club", "Wood", "Arrows", "Arrows", "null", "Club", "null" }, o);
     }
+
+    [Fact]
+    public void BoardPansZoomsAndDragsTilesToTheGrid()
+    {
+        var club = F(1) + ".Model.";
+        var step = "get Ingame.CoreModel.FTUEManager.CurrentStep";
+        var cam = "get Board.DraggableBoard.Cam.";
+        var view = "get Ingame.Options.WorkshopViewPos";
+        var o = Play(Cmd(cam + "transform.position", view, "pan -100 -200", cam + "transform.position", view, "pinch 400",
+            cam + "orthographicSize", view), FirstSteps, Earn(100), Cmd("get " + club + "XPos", "call " + F(1) + ".OnSelect",
+            "call " + F(1) + ".ConstructionContext.BuyContext.OnClick", "wait 0.2", step, "get " + club + "XPos", "get " + club + "YPos",
+            "drag " + F(1) + " 47 -13", "get " + club + "XPos", "get " + club + "YPos", step,
+            // Passing the step registers the guest, which reloads the game (and deselects) meanwhile.
+            "wait 1", "call " + F(1) + ".OnSelect", "get " + G + ".SelectedFactoryContext.Name",
+            "drag " + F(1) + " 5000 -5000", "get " + G + ".SelectedFactoryContext", "get " + club + "XPos", "get " + club + "YPos"));
+        // A finger's first move starts the pan; the other four of (-20,-40) pixels move the camera 900/960 units a pixel
+        // the other way. Fingers moving from 480 to 800 pixels apart zoom 900 to 540.
+        Assert.Equal(new[] { "(0.0, 0.0, 0.0)", "null", "(75.0, 150.0, 0.0)", "75.00;150.00;900.00", "540", "75.00;150.00;540.00" },
+            o.Take(6));
+        // A tile is placed when its unit shows: the club, built, goes where the camera looks (at its spot in the holder).
+        Assert.Equal(new[] { "9999", "DragUnits", "75", "10" }, o.Skip(6).Take(4));
+        // (75,10) moved by (47,-13) snaps to (120,0); a drag deselects; the board is 2000 wide, a tile 100: a tile stays
+        // within 950 of the centre.
+        Assert.Equal(new[] { "120", "0", "BuyArrows", "Club", "null", "950", "-950" }, o.Skip(10));
+    }
 }
 
 /// <summary>The rules the factory jobs rest on.</summary>
@@ -226,68 +251,5 @@ public class FactoryRuleTests
             "call " + r + ".Researchs.0.OnButtonClicked", "get " + F(1) + ".Level", "get " + F(1) + ".StorageContext.PlacedVendors", Money));
         Assert.Equal(new[] { "2", "1", o[2], "2", "0", "False", "0", "3", o[2], "Club", "Ready", "60", "1", "1" }, o.Take(14));
         Assert.Equal(GameRun.Number(o[2]) - 60, GameRun.Number(o[14]));
-    }
-}
-
-/// <summary>The tile a player drags on the board (DraggableFactory), bound to a unit's context.</summary>
-public class DraggableFactoryTests
-{
-    class Unit : BoardUnitBaseContext
-    {
-        public readonly List<UnityEngine.Vector3> Reported = new List<UnityEngine.Vector3>();
-        public Unit(float x, float y) : base(null) { IsVisible = true; Position = new UnityEngine.Vector3(x, y); }
-        public override void OnPositionChanged(UnityEngine.Vector3 newPosition) { Position = newPosition; Reported.Add(newPosition); }
-    }
-
-    static DraggableFactory tile(Unit unit)
-    {
-        UnityEngine.Engine.Reset();
-        var board = new UnityEngine.GameObject("Board");
-        ((UnityEngine.RectTransform)board.transform).sizeDelta = new UnityEngine.Vector2(1000, 600);
-        var go = new UnityEngine.GameObject("Tile");
-        go.transform.SetParent(board.transform, false);
-        go.AddComponent<Slash.Unity.DataBind.Core.Presentation.ContextHolder>().Context = unit;
-        var drag = go.AddComponent<DraggableFactory>();
-        drag.Cam = UnityEngine.Camera.current;
-        drag.UnitBackground = (UnityEngine.RectTransform)new UnityEngine.GameObject("Background").transform;
-        UnityEngine.Engine.Step();
-        return drag;
-    }
-
-    static void drag(DraggableFactory tile, float dx, float dy)
-    {
-        var at = (UnityEngine.Vector2)tile.transform.position + new UnityEngine.Vector2(dx, dy);
-        tile.OnDrag(new UnityEngine.EventSystems.PointerEventData { position = at, delta = new UnityEngine.Vector2(dx, dy) });
-    }
-
-    [Fact]
-    public void ATileSnapsToTheGridStaysOnTheBoardAndReportsOncePerFrame()
-    {
-        var unit = new Unit(9999, 9999);
-        var t = tile(unit);
-        // A tile never placed goes where the camera looks.
-        Assert.Equal(new[] { UnityEngine.Vector3.zero }, unit.Reported);
-        drag(t, 20, -5);
-        drag(t, 13, -7);
-        Assert.Equal(new UnityEngine.Vector3(33, -12, 0), t.transform.localPosition);
-        Assert.Single(unit.Reported);
-        UnityEngine.Engine.Step();
-        Assert.Equal(new UnityEngine.Vector3(40, -20, 0), unit.Reported.Last());
-        t.OnEndDrag(new UnityEngine.EventSystems.PointerEventData());
-        Assert.Equal(new UnityEngine.Vector3(40, -20, 0), t.transform.localPosition);
-        drag(t, 5000, 5000);
-        UnityEngine.Engine.Step();
-        Assert.Equal(new UnityEngine.Vector3(450, 250, 0), unit.Reported.Last());
-    }
-
-    [Fact]
-    public void ASavedPositionIsKeptAndAHiddenUnitIsNotPlaced()
-    {
-        var saved = new Unit(120, 60);
-        tile(saved);
-        Assert.Equal(new[] { new UnityEngine.Vector3(120, 60, 0) }, saved.Reported);
-        var hidden = new Unit(9999, 9999) { IsVisible = false };
-        tile(hidden);
-        Assert.Empty(hidden.Reported);
     }
 }
