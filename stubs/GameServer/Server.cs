@@ -572,7 +572,7 @@ namespace GameServer {
         int roll(int min) { return random.Next(min, Math.Min(min + 25, 60) + 1); }
 
         /// <summary>Resets the level: Roll picks a reward index at or above the client's floor, Reroll picks again for gems,
-        /// Reset hands out the rolled reward and moves to the next level.</summary>
+        /// Reset hands out the rolled reward and moves to the next level once the points reach it.</summary>
         string resetGame(User u, JObject req) {
             bool isEvent = (string)req["GameType"] == "EventGame";
             GameMeta gm = isEvent ? u.Event : u.Core;
@@ -595,35 +595,60 @@ namespace GameServer {
                         List<JProperty> table = gm.Rewards.Properties().OrderBy(p => int.Parse(p.Name)).ToList();
                         JProperty won = table.FirstOrDefault(p => int.Parse(p.Name) >= gm.RewardIndex) ?? table.Last();
                         string type = (string)won.Value;
-                        // Lore from the points the roll was made with (the client's floor is twice its reset points).
-                        long lore = (long)Math.Round(Math.Pow(gm.MinReward / 2.0, gm.Level * 0.01 + 1) * (u.PointsToLore + (u.Bonuses.ContainsKey("PersistentBonusLore") ? u.Bonuses["PersistentBonusLore"] : 0)));
+                        // The reset points of the game sent with the roll, turned into lore as the client shows it
+                        // (MoveAlongContext.LoreOnReset).
+                        JObject game = gm.Game == null ? null : JObject.Parse(unzip(gm.Game));
+                        int fameLevel = isEvent ? Math.Min(gm.Level, (int)eventData()["Settings"]["LevelSoftCap"]) : gm.Level;
+                        int points = game == null ? 0 : resetPoints(game, fameLevel);
+                        long lore = (long)Math.Round(Math.Pow(points, gm.Level * 0.01 + 1) * (u.PointsToLore + (u.Bonuses.ContainsKey("PersistentBonusLore") ? u.Bonuses["PersistentBonusLore"] : 0)));
                         if (type == "Lore") addLore(u, lore);
                         else if (type == "DoubleLore") addLore(u, 2 * lore);
                         else if (type == "Gems") u.Gems += isEvent ? 15 : 2 + gm.Level / 4;
                         else if (type.StartsWith("Token") || type.StartsWith("Event")) grantItem(u, type);
                         else addBlueprint(u, type);
-                        gm.Level++;
-                        gm.Points = 0;
+                        // Score.GetLevelAfterReset: one level up once the banked and the reset points reach the
+                        // required experience (SCORE_CONSTS.NEEDED_XP: FameLevel + 3), else the points are banked.
+                        if (gm.Points + points >= Math.Min(fameLevel, 100) + 3) {
+                            gm.Level++;
+                            gm.Points = 0;
+                        } else {
+                            gm.Points += points;
+                        }
                         gm.RewardIndex = -1;
                         gm.MinReward = 0;
-                        if (bonus == "Skip" || gm.Game == null) return meta(u, false);
-                        // The client froze the game it sent with the roll and takes this reset copy in its place.
-                        string key = isEvent ? "EventGame" : "CoreGame", now = ((long)(Now * 1000)).ToString();
-                        JObject save = new JObject { ["CurrentTime"] = now, ["LastModified"] = now, [key] = resetLevel(JObject.Parse(unzip(gm.Game)), bonus != "None") };
                         gm.Game = null;
-                        if (u.Save != null) {
-                            u.Save[key] = save[key];
-                            u.Save[isEvent ? "LastModifiedEvent" : "LastModified"] = now;
-                        }
-                        return meta(u, false, save);
+                        if (bonus == "Skip" || game == null) return meta(u, false);
+                        // The client froze the game it sent with the roll and takes this reset copy in its place.
+                        return meta(u, false, keepReset(u, isEvent ? "EventGame" : "CoreGame", resetLevel(game, bonus != "None", isEvent ? 0 : gm.Level)));
                     }
             }
             return null;
         }
 
+        /// <summary>The client's Score.PointsOnReset: a point for each power of ten of money from 10^FameLevel on, one for
+        /// each rank of an expedition that exists, at most 110.</summary>
+        static int resetPoints(JObject game, int fameLevel) {
+            double money = (double)game["Money"];
+            int missions = game["expeditionSaveData"].Where(e => e["OriginalNeeds"].HasValues).Sum(e => (int)e["CurrentRank"]);
+            return Math.Min(Math.Max(0, (money > 99 ? (int)Math.Log10(money) : 0) - (fameLevel - 1)) + missions, 110);
+        }
+
+        /// <summary>Keeps a reset copy of a game as the user's save and gives the wrapper that answers it.</summary>
+        JObject keepReset(User u, string key, string game) {
+            string now = ((long)(Now * 1000)).ToString();
+            JObject save = new JObject { ["CurrentTime"] = now, ["LastModified"] = now, [key] = game };
+            if (u.Save != null) {
+                u.Save[key] = game;
+                u.Save[key == "EventGame" ? "LastModifiedEvent" : "LastModified"] = now;
+            }
+            return save;
+        }
+
         /// <summary>What the client's own reset does to a game (GameModel.DoLocalReset): every factory unbuilt, the first one
-        /// researched at level 0, money 20, and with a boost 15 minutes more of the click and research bonuses.</summary>
-        static string resetLevel(JObject game, bool boost) {
+        /// researched at level 0, money 20, and with a boost 15 minutes more of the click and research bonuses. A core game
+        /// past level 6 (FTUEManager.Step.ExpeditionsUnlocked) gets new expeditions up to GameModel.MAX_EXPEDITIONS, each
+        /// as ExpeditionData's constructor sets it, with the needs in data.json.</summary>
+        string resetLevel(JObject game, bool boost, int coreLevel) {
             bool first = true;
             foreach (JProperty f in ((JObject)game["factorySaveData"]).Properties()) {
                 JObject d = (JObject)f.Value;
@@ -640,11 +665,16 @@ namespace GameServer {
             foreach (string bonus in boost ? new[] { "ClickBonus", "ResearchBonus" } : new string[0]) {
                 times[bonus] = ((double?)times[bonus] ?? 0) + 15 * 60;
             }
+            JArray expeditions = (JArray)game["expeditionSaveData"];
+            for (int i = expeditions.Count; coreLevel > 6 && i < 3; i++) {
+                JToken needs = data["ExpeditionNeeds"][i];
+                expeditions.Add(new JObject { ["CurrentRank"] = 0, ["OriginalNeeds"] = needs.DeepClone(), ["RemainingNeeds"] = needs.DeepClone(), ["Flags"] = 0, ["XPos"] = 9999, ["YPos"] = 9999 });
+            }
             return game.ToString(Formatting.None);
         }
 
         /// <summary>Converts all-time lore into a better points-to-lore rate; Default goes back to level 1, Premium keeps all but
-        /// 30 levels, NoReset keeps the level.</summary>
+        /// 30 levels, NoReset keeps the level and the game; the others answer the reset copy of the game it sent.</summary>
         string resetMeta(User u, JObject req) {
             string type = (string)req["ResetType"];
             if (type == "Premium" && !pay(u, unitPrice("PremiumMetaReset"))) return null;
@@ -654,7 +684,13 @@ namespace GameServer {
             u.Core.Level = type == "Premium" ? Math.Max(1, u.Core.Level - 30) : type == "NoReset" ? u.Core.Level : 1;
             u.Core.Points = 0;
             u.Core.RewardIndex = -1;
-            return meta(u, false);
+            string sent = (string)req["WrappedSave"]?["CoreGame"];
+            if (type == "NoReset" || sent == null) return meta(u, false);
+            // The client rebuilds its workshop from the reset copy of the game it sent. It kept playing while it waited, so the
+            // copy counts one session more to be the newer game (GameLoader.isNewerGame).
+            JObject game = JObject.Parse(unzip(sent));
+            game["Score"]["NumSessions"] = (int)game["Score"]["NumSessions"] + 1;
+            return meta(u, false, keepReset(u, "CoreGame", resetLevel(game, false, u.Core.Level)));
         }
         #endregion
 

@@ -15,6 +15,8 @@ public class MetaUiTests
     const string Consent = "Consent.PersonalizedAdsConsent";
     const string Gems = "get Ingame.MetaContext.IAPPopupContext.PremiumCurrency";
     const string Level = "get Ingame.CoreModel.Score.Level";
+    // Money enough for the reset points that reach the next level.
+    const string Rich = "call Ingame.CoreModel.ChangeMoney 1e9";
 
     /// <summary>Commands that answer the tutorial's consent popup and register the player (past the tutorial's first part).</summary>
     static readonly string[] registered = new[] { "call " + Consent + ".OnNoAds" }.Concat(GameRun.Registered).ToArray();
@@ -124,7 +126,7 @@ public class MetaUiTests
     public void NoAdsAsksBeforeEveryAdTailoredIsSavedOnTheServerAndOptionsAskAgain()
     {
         var game = new GameRun();
-        var output = game.Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+        var output = game.Loaded(cmds(registered, Rich, "call " + Move + ".ExecuteRollReward", "wait 1",
             // Refused: the ad does not play, so the reset with the video bonus does not happen.
             "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnNoAds", "wait 2", Level,
             "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnTailoredAds", "wait 2", Level,
@@ -141,7 +143,7 @@ public class MetaUiTests
     [Fact]
     public void RatingPopupComesBeforeTheFirstResetAndFiveStarsOpenTheStore()
     {
-        var output = new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+        var output = new GameRun().Loaded(cmds(registered, Rich, "call " + Move + ".ExecuteRollReward", "wait 1",
             "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", "get " + Meta + ".RatingPopup", "get " + Rate + ".ShowNotAgain", Level,
             "call " + Rate + ".OnStartQuestions", "get " + Rate + ".CurrentOptions.0.Label", "call " + Rate + ".CurrentOptions.2.OnSelect",
             "get " + Rate + ".CurrentOptions.0.Label", "call " + Rate + ".CurrentOptions.0.OnSelect", "get " + Rate + ".Step",
@@ -155,13 +157,13 @@ public class MetaUiTests
     [Fact]
     public void RatingNotNowLetsTheNextResetGoAndNeverEndsTheAsking()
     {
-        var output = new GameRun().Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+        var output = new GameRun().Loaded(cmds(registered, Rich, "call " + Move + ".ExecuteRollReward", "wait 1",
             "call " + Move + ".ExecuteLevelupWithoutBonus", "call " + Rate + ".OnNotNow", "get Ingame.Options.BetaRating",
             "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1", Level, "get " + Meta + ".RatingPopup",
             // At the next level it asks again, now offering "never".
-            "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
+            Rich, "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
             "get " + Meta + ".RatingPopup", "get " + Rate + ".ShowNotAgain", Level, "call " + Rate + ".OnNever", "get " + Meta + ".RatingPopup",
-            "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
+            Rich, "call " + Move + ".ExecuteRollReward", "wait 1", "call " + Move + ".ExecuteLevelupWithoutBonus", "wait 1",
             "get " + Meta + ".RatingPopup", Level, "get Ingame.Options.BetaRating"));
         Assert.Equal(new[] { "Postponed", "2", "False", "True", "True", "2", "False", "False", "3", "Rejected" }, output);
     }
@@ -170,7 +172,7 @@ public class MetaUiTests
     public void RatingBelowFiveStarsOffersFeedbackAndIsKeptForLaterSessions()
     {
         var game = new GameRun();
-        var output = game.Loaded(cmds(registered, "call " + Move + ".ExecuteRollReward", "wait 1",
+        var output = game.Loaded(cmds(registered, Rich, "call " + Move + ".ExecuteRollReward", "wait 1",
             "call " + Move + ".ExecuteLevelupWithoutBonus", "call " + Rate + ".OnStartQuestions",
             "call " + Rate + ".CurrentOptions.0.OnSelect", "call " + Rate + ".CurrentOptions.0.OnSelect", "call " + Rate + ".Stars.2.OnSelect",
             "get " + Rate + ".Step", "call " + Rate + ".OnSendFeedback", "get " + Meta + ".RatingPopup", "get Ingame.Options.BetaRating", "wait 181"));

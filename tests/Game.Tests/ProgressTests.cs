@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>Jobs 18-24: move along, meta reset, offline popup, boosts, expeditions, tutorial, score and multipliers.</summary>
@@ -49,10 +45,13 @@ public class ProgressTests
             "get Ingame.CoreModel.Factories.0.AmountInStorage",
             "call " + MOVE + ".RerollReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnConfirm", "wait 1",
             "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
-            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNotNow",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNever",
             "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2",
             "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Ingame.CoreModel.Factories.3.Level",
             "get " + MOVE + ".ShowResetSummary",
+            "call Ingame.CoreModel.ChangeMoney 1000", "wait 1", "get " + MOVE + ".PointsOnReset", "get " + MOVE + ".EnoughXP",
+            "call " + MOVE + ".ExecuteRollReward", "wait 1", "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2",
+            "get Ingame.CoreModel.Score.Level", "get " + MOVE + ".Points", "get Ingame.CoreModel.Money",
             "call Ingame.CoreModel.ChangeMoney 1000000000000", "wait 1", "call " + MOVE + ".ExecuteRollReward", "wait 1",
             "call " + MOVE + ".SkipReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnConfirm", "wait 2",
             "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
@@ -62,26 +61,35 @@ public class ProgressTests
         Assert.Equal(output[2], output[3]);
         Assert.Equal("490", output[4]);
         Assert.Equal(new[] { "2", "20", "-2", "True" }, output.Skip(5).Take(4));
-        Assert.Equal("3", output[9]);
-        Assert.True(GameRun.Number(output[10]) > 1e12);
+        // Too few points for the next level: the workshop is reset, the level kept and the points banked.
+        Assert.Equal(new[] { "2", "False", "2", "2", "20" }, output.Skip(9).Take(5));
+        Assert.Equal("3", output[14]);
+        Assert.True(GameRun.Number(output[15]) > 1e12);
         // The skip is paid in gems; a rolled gem reward may give a few back.
-        Assert.True(GameRun.Number(output[11]) < 490);
+        Assert.True(GameRun.Number(output[16]) < 490);
     }
 
     [Fact]
     public void MetaResetConvertsLoreAndSendsThePlayerBackToLevelOne()
     {
         var output = new GameRun().Loaded(Registered.Concat(new[] {
-            "call " + MOVE + ".ExecuteRollReward", "wait 1",
+            "call " + MOVE + ".Rewards.0.MaximizeChance", "get " + MOVE + ".LoreOnReset",
+            "call " + MOVE + ".ExecuteRollReward", "wait 1", "get " + META + ".CoreGameMeta.RewardIndex",
             "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNotNow",
-            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2", "get Ingame.CoreModel.Score.Level",
+            "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2", "get " + META + ".CurrentLore", "get Ingame.CoreModel.Score.Level",
+            "call Ingame.CoreModel.ChangeMoney 5000", "call Ingame.GameViewContext.FactoryContexts.0.ConstructionContext.BuyContext.OnClick",
             "set Ingame.ActiveGameTab Dynasty", "call Ingame.MetaContext.OnMetaResetClicked", "wait 1",
             "get Ingame.MetaContext.MetaResetPopup", "get Ingame.MetaContext.MetaResetPopupContext.ShowLevelTooLow",
             "get Ingame.MetaContext.MetaResetPopupContext.CurrentLevel",
             "call Ingame.MetaContext.MetaResetPopupContext.ExecuteMetaReset", "wait 2",
             "get " + META + ".CoreGameMeta.Level", "get Ingame.CoreModel.Score.Level", "get Ingame.MetaContext.TransactionInProgress",
+            "get Ingame.CoreModel.Money", "get Ingame.CoreModel.Factories.0.Level",
         }).ToArray());
-        Assert.Equal(new[] { "2", "True", "True", "2", "1", "1", "False" }, output.Skip(output.Count - 7));
+        // Lore was targeted (the floor at 0): a roll up to 15 is the lore the popup showed, above it gems.
+        int shown = int.Parse(output[0]);
+        Assert.True(shown > 0);
+        Assert.Equal(int.Parse(output[1]) <= 15 ? shown : 0, int.Parse(output[2]));
+        Assert.Equal(new[] { "2", "True", "True", "2", "1", "1", "False", "20", "0" }, output.Skip(3));
     }
 
     [Fact]
@@ -123,29 +131,27 @@ public class ProgressTests
     }
 
     [Fact]
-    public void ExpeditionFromTheSaveCollectsProductsRanksUpAndPauses()
+    public void ExpeditionsFromTheResetToLevelSevenCollectProductsRankUpCountAndPause()
     {
-        var run = new GameRun();
-        run.Play("wait 1", "quit");
-        string path = Path.Combine(run.DataPath, "savegame.dat");
-        var wrapper = JObject.Parse(File.ReadAllText(path));
-        var game = JObject.Parse(unzip((string)wrapper["CoreGame"]));
-        game["expeditionSaveData"] = JArray.Parse("[{CurrentRank:0,OriginalNeeds:{Wood:10},RemainingNeeds:{Wood:10},Flags:0,XPos:9999,YPos:9999}]");
-        wrapper["CoreGame"] = zip(game.ToString());
-        File.WriteAllText(path, wrapper.ToString());
-
         const string EXP = "Ingame.GameViewContext.ExpeditionContexts.";
-        var output = run.Loaded("get " + EXP + "0.IsVisible", "get " + EXP + "1.IsVisible", "get " + EXP + "0.Level", "wait 30",
+        var reset = new[] { "call " + MOVE + ".ExecuteRollReward", "wait 1", "call " + MOVE + ".ExecuteLevelupWithoutBonus", "wait 2" };
+        var toLevelSeven = Enumerable.Range(0, 5).SelectMany(i => new[] { "call Ingame.CoreModel.ChangeMoney 1e15", "wait 1" }.Concat(reset));
+        var output = new GameRun().Loaded(Registered.Concat(new[] {
+            "call " + MOVE + ".ExecuteRollReward", "wait 1", "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNever",
+        }).Concat(reset.Skip(2)).Concat(toLevelSeven).Concat(new[] {
+            "get Ingame.CoreModel.Score.Level", "get " + EXP + "0.IsVisible", "get " + EXP + "1.IsVisible", "get " + EXP + "2.IsVisible",
+            "get " + EXP + "0.Level", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
+            "call Ingame.GameViewContext.FactoryContexts.0.ConstructionContext.BuyContext.OnClick", "wait 60",
             "get " + EXP + "0.Level", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + MOVE + ".PointsFromMissions",
             "call " + EXP + "0.OnProductionDisabledToggled", "get " + EXP + "0.ProductionDisabled", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
-            "wait 20", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + EXP + "0.Position");
-        Assert.Equal(new[] { "True", "False", "1", "2" }, output.Take(4));
-        Assert.StartsWith("[[Wood, ", output[4]);
-        Assert.True(GameRun.Number(output[4].Substring(8).TrimEnd(']')) < 28, output[4]);
-        Assert.Equal("1", output[5]);
-        Assert.Equal("True", output[6]);
-        Assert.Equal(output[7], output[8]);
-        Assert.Equal("(9999.0, 9999.0, 0.0)", output[9]);
+            "wait 20", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
+        }).ToArray());
+        Assert.Equal(new[] { "7", "True", "True", "True", "1", "[[Wood, 20]]", "2" }, output.Take(7));
+        Assert.StartsWith("[[Wood, ", output[7]);
+        Assert.True(GameRun.Number(output[7].Substring(8).TrimEnd(']')) < 57, output[7]);
+        Assert.Equal("1", output[8]);
+        Assert.Equal("True", output[9]);
+        Assert.Equal(output[10], output[11]);
     }
 
     [Fact]
@@ -181,23 +187,6 @@ public class ProgressTests
         Assert.True(GameRun.Number(output[4]) > 1);
         Assert.Equal(new[] { "Income", "Income", "Base", "MaxMoneyBase10", "null", "False" }, new[] { output[5], output[7], output[8], output[9], output[10], output[11] });
         Assert.EndsWith("%", output[6]);
-    }
-
-    static string unzip(string text)
-    {
-        using (var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String(text)), CompressionMode.Decompress))
-        using (var reader = new StreamReader(gzip, Encoding.UTF8)) return reader.ReadToEnd();
-    }
-
-    static string zip(string text)
-    {
-        using (var output = new MemoryStream()) {
-            using (var gzip = new GZipStream(output, CompressionMode.Compress)) {
-                byte[] bytes = Encoding.UTF8.GetBytes(text);
-                gzip.Write(bytes, 0, bytes.Length);
-            }
-            return Convert.ToBase64String(output.ToArray());
-        }
     }
 }
 
