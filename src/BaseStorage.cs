@@ -167,12 +167,12 @@ public class BaseStorage : MonoBehaviour {
     }
 
     /// <summary>
-    /// Options are always kept locally; the server gets them only when remote fields changed and
-    /// the player is registered. A local-only save does not call back.
+    /// Options are always kept locally; the server gets all of them whenever the player is
+    /// registered, since the next start takes the server's. A local-only save does not call back.
     /// </summary>
     public void SaveOptions(Options options, bool remote, OnDoneCallback callback) {
         LocalStorage.SaveOptions(options);
-        if (remote && !IsGuest) {
+        if (!IsGuest) {
             StartCoroutine(RemoteStorage.DoSaveOptions(options, callback));
         }
     }
@@ -378,7 +378,14 @@ public class BaseStorage : MonoBehaviour {
 
     public void Register(string platformName, string deviceId, string identityId, string userName, string userBucket, GameModel coreModel, OnDoneCallback callback) {
         CurrentStoreObject = coreModel;
-        StartCoroutine(RemoteStorage.DoRegister(platformName, deviceId, identityId, userName, userBucket, callback));
+        StartCoroutine(RemoteStorage.DoRegister(platformName, deviceId, identityId, userName, userBucket, (result, error) => {
+            // What a guest chose was kept only locally: the next options save sends it to the new
+            // account.
+            if (string.IsNullOrEmpty(error) && LocalStorage.LocalOptions != null) {
+                LocalStorage.LocalOptions.ChangedSinceSave = true;
+            }
+            callback(result, error);
+        }));
     }
 
     public void ValidateIAP(string orderInfo, string androidProductId, string transactionId, string purchaseJson, OnDoneCallback callback) {

@@ -410,6 +410,12 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
                 LastOfflineData.WasTimeWarp = isTimeWarp;
             }
         }
+        else
+        {
+            // No summary is recorded before the tutorial's first part is complete, so nothing of
+            // this catch-up is kept for a later doubling.
+            ClearOfflineData();
+        }
     }
 
     public void Update(float elapsed)

@@ -67,14 +67,6 @@ public class PersonalizedAdsConsent : MonoBehaviour
         // Close all popups
         instance.ConsentPopup.SetActive(false);
 
-        if (currentCallback != null)
-        {
-            // The callback gets false only for "NoAds"; generic and tailored consent both allow
-            // ads.
-            currentCallback(!consentGiven.Equals("NoAds"));
-            currentCallback = null;
-        }
-
         // Store into options
         var now = DateTime.UtcNow;
         // Only tailored consent stores a timestamp; any other choice stores null, and that empty
@@ -83,6 +75,15 @@ public class PersonalizedAdsConsent : MonoBehaviour
         Ingame.Instance.Options.ConsentTime = consentOptions;
         Debug.Log("New constent in options: "+Ingame.Instance.Options.ConsentTime);
         MetaManager.Instance.SaveOptions(); 
+
+        if (currentCallback != null)
+        {
+            // The callback gets false only for "NoAds"; generic and tailored consent both allow
+            // ads. It runs once the choice is in the options, so an ad it starts is told the new
+            // choice.
+            currentCallback(!consentGiven.Equals("NoAds"));
+            currentCallback = null;
+        }
     }
 
     void Update()

@@ -1,6 +1,7 @@
 // Stand-in for the ad network's SDK that MobileAdProvider talks to: rewarded videos per placement and an
 // offer wall. Every placement has an ad; a shown ad reports itself watched on a later frame, and the offer
-// wall reports itself closed on a later frame. One ad or wall shows at a time.
+// wall reports itself closed on a later frame. One ad or wall shows at a time. It keeps whether the player
+// allowed tailored ads and says with each ad whether it is tailored or generic.
 using System;
 using System.Collections;
 using UnityEngine;
@@ -13,6 +14,7 @@ namespace Ads
         bool showing;
 
         public static string UserId { get; set; }
+        public static bool TailoredAds { get; set; }
 
         public static bool IsAdReady(string placement)
         {
@@ -51,7 +53,7 @@ namespace Ads
         IEnumerator show(string what, Action done)
         {
             showing = true;
-            Debug.Log("[Ads] showing " + what + " to user " + UserId);
+            Debug.Log("[Ads] showing " + what + " (" + (TailoredAds ? "tailored" : "generic") + ") to user " + UserId);
             yield return null;
             showing = false;
             Debug.Log("[Ads] " + what + " done");

@@ -73,8 +73,8 @@ public class MetaUiTests
     public void OptionsTogglesAreSavedOnCloseAndThePopupOffersPrivacyRestoreAndSupport()
     {
         var game = new GameRun();
-        var output = game.Loaded("call " + Consent + ".OnNoAds", "call " + Meta + ".OnOptionsClicked", "wait 0.2",
-            "set " + Opt + ".Sound True", "set " + Opt + ".SaveEnergy True",
+        var output = game.Loaded("call " + Consent + ".OnTailoredAds", "call " + Meta + ".OnOptionsClicked", "wait 0.2",
+            "set " + Opt + ".Sound True",
             "call " + Meta + ".OnPrivacy", "get " + Meta + ".PrivacyText", "call " + Meta + ".OnPrivacyWeb", "call " + Meta + ".OnClosePrivacy",
             "call " + Meta + ".OnRestorePurchasesClicked", "call " + Opt + ".OnSupportClicked", "call " + Opt + ".OnFAQClicked",
             "call " + Meta + ".OnOptionsClosed", "get " + Meta + ".OptionsPopup");
@@ -84,9 +84,15 @@ public class MetaUiTests
         Assert.StartsWith("OpenURL: http://www.game-studio.example/faq.html?data=Version%3A%201.0.0.1", output[3]);
         Assert.Equal("False", output[4]);
         // The next session has them; the toggles also follow what the game changes (the tutorial's end turns music off).
+        // Once registered, the player turns Sound off and SaveEnergy on.
         output = game.Loaded(cmds(new[] { "get Ingame.Options.Sound", "get Ingame.Options.SaveEnergy", "wait 0.2", "get " + Opt + ".Sound", "get " + Opt + ".Music" },
-            cmds(GameRun.Registered, "call Ingame.CoreModel.ChangeMoney 20000", "wait 1", "get " + Opt + ".Music")));
-        Assert.Equal(new[] { "True", "True", "True", "True", "False" }, output);
+            cmds(GameRun.Registered, "call Ingame.CoreModel.ChangeMoney 20000", "wait 1", "get " + Opt + ".Music",
+                "call " + Meta + ".OnOptionsClicked", "wait 0.2", "set " + Opt + ".Sound False", "set " + Opt + ".SaveEnergy True", "call " + Meta + ".OnOptionsClosed", "wait 1")));
+        Assert.Equal(new[] { "True", "False", "True", "True", "False" }, output);
+        // The next start takes the server's options: they hold the toggles and the Tailored consent chosen as a guest.
+        output = game.Loaded("get Storage.BaseStorage.IsGuest", "get Ingame.Options.Sound", "get Ingame.Options.SaveEnergy", "get Ingame.Options.ConsentTime");
+        Assert.Equal(new[] { "False", "False", "True" }, output.Take(3));
+        Assert.NotEqual("null", output[3]);
     }
 
     [Fact]
@@ -130,14 +136,18 @@ public class MetaUiTests
             // Refused: the ad does not play, so the reset with the video bonus does not happen.
             "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnNoAds", "wait 2", Level,
             "press ShowAdButton " + Move + ".StartBoost", "get ConsentPopup.activeSelf", "call " + Consent + ".OnTailoredAds", "wait 2", Level,
-            "get ConsentPopup.activeSelf"));
-        Assert.Equal(new[] { "True", "1", "True", "2", "False" }, output);
+            "get ConsentPopup.activeSelf", "get AdNetwork.AdNetwork.TailoredAds"));
+        // The ad network was told that the ad after the choice may be tailored.
+        Assert.Equal(new[] { "True", "1", "True", "2", "False", "True" }, output);
         // The server has the consent time: without the local options it comes back from there.
         File.Delete(Path.Combine(game.DataPath, "options.dat"));
-        output = game.Loaded("get Ingame.Options.ConsentTime", "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".OnConsentClicked",
-            "get ConsentPopup.activeSelf", "call " + Consent + ".OnGenericAds", "get Ingame.Options.ConsentTime");
+        // An ad before and after choosing generic ads again: the ad network is told each time.
+        const string ad = "press ShowAdButton Ingame.GameViewContext.BonusSelectionContext.SpeedEntry";
+        output = game.Loaded("get Ingame.Options.ConsentTime", ad, "wait 1", "get AdNetwork.AdNetwork.TailoredAds",
+            "call " + Meta + ".OnOptionsClicked", "call " + Opt + ".OnConsentClicked",
+            "get ConsentPopup.activeSelf", "call " + Consent + ".OnGenericAds", "get Ingame.Options.ConsentTime", ad, "wait 1", "get AdNetwork.AdNetwork.TailoredAds");
         Assert.NotEqual("null", output[0]);
-        Assert.Equal(new[] { "True", "null" }, output.Skip(1));
+        Assert.Equal(new[] { "True", "True", "null", "False" }, output.Skip(1));
     }
 
     [Fact]

@@ -95,22 +95,26 @@ public class ProgressTests
     [Fact]
     public void OfflinePopupShowsTheSummaryAndTheVideoDoublesIt()
     {
-        var output = new GameRun().Loaded("call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
-            "call " + MOVE + ".ExecuteRollReward", "wait 2",
-            "get Ingame.CoreModel.Factories.0.AmountInStorage", "away 600",
-            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.GameViewContext.OfflinePopupContext.HeaderLocaKey",
-            "get Ingame.GameViewContext.OfflinePopupContext.TimeSinceLastSession", "get Ingame.GameViewContext.OfflinePopupContext.ShowDoubleBonusOffer",
-            "get Ingame.CoreModel.Factories.0.AmountInStorage",
-            "call Consent.PersonalizedAdsConsent.OnGenericAds", "press ShowAdButton Ingame.GameViewContext.OfflinePopupContext.StartBoost", "wait 0.1",
-            "get Ingame.CoreModel.Factories.0.AmountInStorage", "get Ingame.GameViewContext.OfflinePopupContext.ShowDoubleBonusOffer",
-            "get Ingame.GameViewContext.OfflinePopupContext.TimeSinceLastSession",
+        // The tutorial's first part is played with time away, which records no summary; then the player is away again.
+        const string POPUP = "Ingame.GameViewContext.OfflinePopupContext", STORED = "get Ingame.CoreModel.Factories.{0}.AmountInStorage";
+        var stored = Enumerable.Range(0, 3).Select(i => string.Format(STORED, i)).ToArray();
+        var output = new GameRun().Loaded(new[] { "call Consent.PersonalizedAdsConsent.OnGenericAds" }.Concat(GameRun.Registered).Concat(new[] {
+            "call Ingame.CoreModel.ChangeMoney 20000", "wait 1", "away 600",
+            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get " + POPUP + ".HeaderLocaKey",
+            "get " + POPUP + ".TimeSinceLastSession", "get " + POPUP + ".ShowDoubleBonusOffer",
+            "get Ingame.CoreModel.LastOfflineData.ProducedItems", "get Ingame.CoreModel.LastOfflineData.SoldItemsByVendors" }).Concat(stored)
+            .Concat(new[] { "press ShowAdButton " + POPUP + ".StartBoost", "wait 0.1" }).Concat(stored).Concat(new[] {
+            "get " + POPUP + ".ShowDoubleBonusOffer", "get " + POPUP + ".TimeSinceLastSession",
             "call Ingame.GameViewContext.PopupContext.OnCloseAllPopups",
-            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.CoreModel.LastOfflineData");
-        Assert.Equal(new[] { "True", "WelcomeBack", "10m 0s", "True" }, output.Skip(1).Take(4));
-        double before = GameRun.Number(output[0]), after = GameRun.Number(output[5]), doubled = GameRun.Number(output[6]);
-        Assert.True(after - before > 500, output[5]);
-        Assert.InRange(doubled - after, after - before - 10, after - before + 10);
-        Assert.Equal(new[] { "False", "20m 0s", "False", "null" }, output.Skip(7));
+            "get Ingame.GameViewContext.PopupContext.ShowOfflineSummary", "get Ingame.CoreModel.LastOfflineData" }).ToArray());
+        Assert.Equal(new[] { "True", "WelcomeBack", "10m 0s", "True" }, output.Take(4));
+        // The video adds to the storages what the summary shows as stored (produced less sold), give or take the
+        // frames it plays in.
+        double summaryStored = GameRun.Number(output[4]) - GameRun.Number(output[5]);
+        double added = Enumerable.Range(0, 3).Sum(i => GameRun.Number(output[9 + i]) - GameRun.Number(output[6 + i]));
+        Assert.True(summaryStored > 500, output[4]);
+        Assert.InRange(added, summaryStored - 10, summaryStored + 10);
+        Assert.Equal(new[] { "False", "20m 0s", "False", "null" }, output.Skip(12));
     }
 
     [Fact]
