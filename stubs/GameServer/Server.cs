@@ -274,6 +274,13 @@ namespace GameServer {
             double now = Now;
             foreach (Friend f in u.Friends.Values) {
                 f.TimeToNextDay = (long)(f.NextDay - now);
+                // The friend's portrait, and name unless renamed here, are the other user's own.
+                User other;
+                if (users.TryGetValue(f.FriendsId.Split('#').FirstOrDefault(id => id != u.Id) ?? string.Empty, out other)) {
+                    f.Portrait = other.Portrait;
+                    if (f.OriginalName == null) f.Name = other.Name;
+                    else f.OriginalName = other.Name;
+                }
             }
             JObject m = new JObject {
                 ["Platform"] = new JObject { ["Platform"] = "Android", ["UserId"] = u.Id, ["AuthToken"] = u.Token, ["DevicePushToken"] = u.PushToken, ["IdentId"] = u.IdentId },

@@ -140,8 +140,8 @@ public class SocialTests
         Assert.StartsWith("You are now friends with ", output[0]);
         Assert.Equal(new[] { "2", "Bob", "False", "1", "Character/05", "False" }, output.Skip(1).Where((l, i) => i != 2));
         Assert.InRange(int.Parse(output[3]), 0, 8);
-        // A sees B, under B's own name; after B deletes the friendship both lists hold only the mentor.
-        Assert.Equal("2", a.Loaded("set Ingame.ActiveGameTab Dynasty", "wait 1", "get " + Fr + ".Friends.Count")[0]);
+        // A sees B, with the portrait B picked; after B deletes the friendship both lists hold only the mentor.
+        Assert.Equal(new[] { "2", "Character/05" }, a.Loaded("set Ingame.ActiveGameTab Dynasty", "wait 1", "get " + Fr + ".Friends.Count", "get " + Fr + ".Friends.1.Portrait"));
         var deleted = b.Loaded("set Ingame.ActiveGameTab Dynasty", "wait 1", "call " + Fr + ".Friends.1.OpenInvestDetails",
             "call " + Fr + ".OnDeleteFriend", "get Ingame.MetaContext.DeleteFriendPopup", "call " + Fr + ".OnDeleteFriendConfirm", "wait 1",
             "get " + Fr + ".Friends.Count");
@@ -154,11 +154,14 @@ public class SocialTests
     {
         var game = registered();
         var first = game.Loaded("set Ingame.ActiveGameTab Dynasty", "wait 1", "get " + Fr + ".Friends.0.Name", "get " + Fr + ".Friends.0.CanInvest",
+            "call Ingame.CoreModel.BonusManager.GetMultiplier Income",
             "call " + Fr + ".Friends.0.OpenInvestDetails", "call " + Fr + ".Friends.0.OnCollectReward", "wait 1",
             "call " + Fr + ".CurrentRewardAnim.OnRemove", "wait 1", "get " + Fr + ".Friends.0.CanInvest", "get " + Fr + ".Friends.0.TimeRemaining",
-            "get " + Fr + ".RewardTimer");
-        Assert.Equal(new[] { "Your mentor", "True", "False" }, first.Take(3));
-        Assert.StartsWith("23:59:", first[3]);
+            "get " + Fr + ".RewardTimer", "call Ingame.CoreModel.BonusManager.GetMultiplier Income");
+        Assert.Equal(new[] { "Your mentor", "True", "False" }, first.Where((l, i) => i != 2).Take(3));
+        Assert.StartsWith("23:59:", first[4]);
+        // In the tutorial the reward is an income multiplier of 2 (the remote FTUEReward filter).
+        Assert.Equal(2 * GameRun.Number(first[2]), GameRun.Number(first[6]));
         // The next day the mentor can be invested in again; with gems it costs FriendInvestWithGems.
         var next = serverTime(DAY + 60, () => game.Loaded("set Ingame.ActiveGameTab Dynasty", "wait 2", "get " + Fr + ".Friends.0.CanInvest",
             "get " + Fr + ".InvestWithGemsPrice", Gems, "call " + Fr + ".Friends.0.OpenInvestDetails", "call " + Fr + ".Friends.0.InvestWithGems",
