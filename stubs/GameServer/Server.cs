@@ -1,6 +1,7 @@
 // Stand-in for the game's backend server (the endpoints RemoteStorage calls). A plain HTTP server on 127.0.0.1 that
 // answers under /mobile/ and /test/, keeps each user's state in memory (by the userid header) and applies each action
-// in its plainest form against the catalogue, blueprints, booster packs and event in data.json beside it.
+// in its plainest form against the catalogue, blueprints, booster packs, event and promotions in data.json beside it.
+// A receipt is validated only for an order the store's billing stand-in (Store.Billing) was paid for.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,7 +47,8 @@ namespace GameServer {
             public long CurrentLore, AlltimeLore;
             public bool OfferGemUpgrades;
             public string ConversionPromo, DailyReward;
-            public double NextFreeGems, DailyAt;
+            public double NextFreeGems;
+            public int DailyDay;
             public Dictionary<string, int> Bonuses, Items;
             public Dictionary<string, double> Cooldowns;
             public Dictionary<string, JObject> Blueprints;
@@ -172,8 +174,10 @@ namespace GameServer {
                 case "resetmeta": answer = resetMeta(u, req); break;
                 case "managefriends": answer = manageFriend(u, req); break;
                 case "validateiap":
-                    if (!transactions.Add((string)req["TransactionId"] ?? string.Empty)) {
-                        reply(ctx, 409, error("transaction already used"));
+                    // The store is asked whether it was paid for this order and this product; the client takes a 409 as a fraudulent order.
+                    if (!Store.Billing.IsPaid((string)req["TransactionId"], (string)product(iapProduct(req))?["GoogleSKU"])
+                        || !transactions.Add((string)req["TransactionId"])) {
+                        reply(ctx, 409, error("transaction not paid or already used"));
                         return;
                     }
                     answer = validateIAP(u, req);
@@ -206,7 +210,7 @@ namespace GameServer {
             u.OfferGemUpgrades = (bool)inv["OfferGemUpgrades"];
             u.ConversionPromo = (string)inv["ConversionPromo"];
             u.DailyReward = null;
-            u.DailyAt = 0;
+            u.DailyDay = int.MinValue;
             u.NextFreeGems = Now + DAY;
             u.Earned = u.SpentAmount = u.SpentCount = 0;
             u.LastOrderId = -1;
@@ -311,10 +315,14 @@ namespace GameServer {
                 u.Earned += u.DailyGems;
                 u.NextFreeGems += DAY;
             }
-            if (now >= u.DailyAt) {
-                u.DailyReward = (string)data["Inventory"]["DailyReward"];
-                u.DailyAt = now + DAY;
+            // One promotion and one daily deal a day of the server's clock, in turn; a daily deal once taken is gone for the day.
+            int day = today(now);
+            double dayLeft = started + (day + 1) * DAY - now;
+            if (u.DailyDay != day) {
+                u.DailyReward = (string)inTurn("DailyDeals", day);
+                u.DailyDay = day;
             }
+            JObject promotion = (JObject)inTurn("Promotions", day);
             return new JObject {
                 ["PremiumCurrency"] = u.Gems,
                 ["Bucket"] = u.Bucket,
@@ -332,10 +340,22 @@ namespace GameServer {
                 ["OfferGemUpgrades"] = u.OfferGemUpgrades,
                 ["SpentAmount"] = u.SpentAmount,
                 ["SpentCount"] = u.SpentCount,
+                ["PromotionType"] = promotion["PromotionType"],
+                ["PromotedProducts"] = promotion["PromotedProducts"],
+                ["RemainingPromotionTime"] = dayLeft,
                 ["ConversionPromo"] = u.ConversionPromo,
                 ["DailyReward"] = u.DailyReward,
-                ["RemainingDailyRewardTime"] = u.DailyAt - now
+                ["RemainingDailyRewardTime"] = dayLeft
             };
+        }
+
+        /// <summary>Days of the server's clock since its start (negative before it).</summary>
+        int today(double now) { return (int)Math.Floor((now - started) / DAY); }
+
+        /// <summary>The entry of a list in data.json whose turn it is on the given day.</summary>
+        JToken inTurn(string list, int day) {
+            JArray entries = (JArray)data[list];
+            return entries[(day % entries.Count + entries.Count) % entries.Count];
         }
 
         /// <summary>The event's times in data.json are seconds relative to the server's start; once its review ends, the
@@ -413,13 +433,14 @@ namespace GameServer {
         /// or the inventory as a correction.</summary>
         string purchase(User u, JObject req) {
             string full = (string)req["ProductName"] ?? string.Empty, name = full.Split('|')[0];
-            bool quick = req["ProductCount"] != null;
+            bool quick = req["ProductCount"] != null, daily = name.StartsWith("Daily");
             int count = quick ? (int)req["ProductCount"] : 1, price = unitPrice(full);
-            if (price < 0 || !pay(u, price * count)) {
+            // A daily deal sells only while it is the current one: offered by the inventory today and not yet taken.
+            if (price < 0 || (daily && (u.DailyDay != today(Now) || u.DailyReward?.Split('|')[0] != name)) || !pay(u, price * count)) {
                 return quick ? inventory(u).ToString(Formatting.None) : null;
             }
             grant(u, name, count);
-            if (u.DailyReward != null && u.DailyReward.Split('|')[0] == name) u.DailyReward = null;
+            if (daily) u.DailyReward = null;
             return quick && (int?)req["ProductPrice"] == price ? "\"ack\"" : inventory(u).ToString(Formatting.None);
         }
 
@@ -443,11 +464,16 @@ namespace GameServer {
             return ok ? "\"ack\"" : meta(u, false);
         }
 
+        /// <summary>The product a receipt is for: the one its order info names, else the one with the store's SKU.</summary>
+        string iapProduct(JObject req) {
+            string name = ((string)req["ProductId"] ?? string.Empty).Split('|')[0];
+            return product(name) != null ? name
+                : products.Properties().Where(p => (string)p.Value["GoogleSKU"] == (string)req["AndroidProductId"]).Select(p => p.Name).FirstOrDefault();
+        }
+
         string validateIAP(User u, JObject req) {
             string[] parts = ((string)req["ProductId"] ?? string.Empty).Split('|');
-            string name = product(parts[0]) != null ? parts[0]
-                : products.Properties().Where(p => (string)p.Value["GoogleSKU"] == (string)req["AndroidProductId"]).Select(p => p.Name).FirstOrDefault();
-            if (name == null) return null;
+            string name = iapProduct(req);
             JObject p = product(name), sale = parts.Length > 2 ? product(parts[2]) : null;
             double gems = (int)p["Reward"];
             if (sale != null && sale["Items"] != null && sale["Items"].Values<string>().Contains(name) && (int)sale["Reward"] > 0) {

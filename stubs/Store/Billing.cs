@@ -1,7 +1,8 @@
 // Stand-in for the store's in-app billing (Google Play) that MobileIAPProvider talks to. The game lists its
 // products (SKU, consumable, price); every purchase comes back unpaid (cancelled) unless a test has called
 // Billing.PayNextPurchase(). A paid purchase gets an order id and a receipt, and stays owned until it is
-// finished; a finished consumable can be bought again, a non-consumable stays owned.
+// finished; a finished consumable can be bought again, a non-consumable stays owned. The store keeps the orders
+// it was paid for, which the game's backend asks about when it validates a receipt.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -31,6 +32,7 @@ namespace Store
 
         static readonly Dictionary<string, Product> products = new Dictionary<string, Product>();
         static readonly List<Receipt> owned = new List<Receipt>();
+        static readonly Dictionary<string, string> paidOrders = new Dictionary<string, string>();
         static int paidPurchases;
 
         public static List<Receipt> Owned { get { return new List<Receipt>(owned); } }
@@ -67,7 +69,15 @@ namespace Store
                 { "orderId", orderId }, { "productId", sku },
                 { "purchaseTime", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }, { "purchaseToken", Guid.NewGuid().ToString("N") } });
             owned.Add(receipt);
+            lock (paidOrders) paidOrders[orderId] = sku;
             done(receipt);
+        }
+
+        // The backend's check: was this order paid, and for this SKU?
+        public static bool IsPaid(string orderId, string sku)
+        {
+            string paidSku;
+            lock (paidOrders) return orderId != null && paidOrders.TryGetValue(orderId, out paidSku) && paidSku == sku;
         }
 
         public static void Finish(Receipt receipt)

@@ -47,6 +47,17 @@ public class ShopTests
         Assert.Equal(500.0, get(Iap + ".PremiumCurrency"));
         close();
 
+        // The server asks the store: a receipt for an order it was not paid, or for another product than it was paid for, is refused.
+        Store.Receipt other = null;
+        Store.Billing.PayNextPurchase();
+        Store.Billing.Buy("gems.tier2", r => other = r);
+        foreach (var order in new[] { "GPA.unpaid", other.OrderId }) {
+            bool? valid = null;
+            MetaManager.Instance.ValidateIAP("GemPackageTier5|Default", "gems.tier5", order, "{}", ok => valid = ok);
+            Assert.True(Engine.RunUntil(() => valid != null, 10));
+            Assert.False(valid);
+        }
+
         // Paid: the server validates the order and its inventory brings the gems.
         Store.Billing.PayNextPurchase();
         scene.Press("BuyKredsButton", Iap + ".GemPackages.0");
@@ -68,6 +79,17 @@ public class ShopTests
         Assert.True(Engine.RunUntil(answered, 10));
         Assert.Equal(false, get(Meta + ".ConversionPromoPopup"));
         Assert.True(Engine.RunUntil(() => (double)get(Iap + ".PremiumCurrency") == 800.0, 5));
+        close();
+
+        // The first day's special deal is a package of gems and items for real money.
+        Assert.Equal("KredsPackage", get(Iap + ".CurrentSpecialDeal.DealType"));
+        Assert.Equal(1000.0, get(Iap + ".CurrentSpecialDeal.FinalRewardAmount"));
+        Assert.Equal(3, get(Iap + ".CurrentSpecialDeal.Bundle.Items.Count"));
+        Store.Billing.PayNextPurchase();
+        scene.Press("BuyKredsButton", Iap + ".CurrentSpecialDeal");
+        Assert.True(Engine.RunUntil(answered, 10));
+        Assert.True(Engine.RunUntil(() => (double)get(Iap + ".PremiumCurrency") == 1800.0, 5));
+        Assert.Equal(1, get(Shop + ".TimeWarpTab.PremiumItems.2.CurrentStock"));
         Assert.Empty(Engine.Errors);
     }
 
@@ -151,12 +173,49 @@ public class ShopTests
     }
 
     [Fact]
+    public void EachDayOfTheServerClockOffersTheNextPromotion()
+    {
+        const string deal = Iap + ".CurrentSpecialDeal";
+        var game = new GameRun();
+        game.LoadedAsRegistered();
+        Func<int, string[], List<string>> onDay = (day, commands) => {
+            GameServer.Server.TimeOffset = day * 86400;
+            try {
+                return game.Loaded(commands);
+            } finally {
+                GameServer.Server.TimeOffset = 0;
+            }
+        };
+        // The next days bring a bundle of boosts for gems, a web link, and time warps at half price in their tab (and 5 free gems a day).
+        var bundle = onDay(1, new[] { "get " + deal + ".DealType", "get " + deal + ".Bundle.Items.Count", "get " + deal + ".PurchaseItemContext.Price",
+            Gems, "call " + deal + ".PurchaseItemContext.OnPurchaseClicked", "wait 1", Gems, "get " + Shop + ".ClickBoosterTab.PremiumItems.1.CurrentStock" });
+        Assert.Equal(new[] { "PremiumPackage", "4", "60", "505", "445", "1" }, bundle);
+        var link = onDay(2, new[] { "get " + deal + ".DealType", "call " + deal + ".OnAddressClicked" });
+        Assert.Equal(new[] { "WebLink", "OpenURL: https://community.example/factorygame" }, link);
+        var sale = onDay(3, new[] { "get " + deal + ".DealType", "get " + deal + ".FreePercent", "call " + deal + ".OnPopupClicked", "get " + Meta + ".ActivePremiumTab",
+            "get " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.FinalPrice", Gems,
+            "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked", "wait 1", Gems, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock" });
+        Assert.Equal(new[] { "Sale", "0.5", "TimeWarp", "5", "455", "450", "1" }, sale);
+    }
+
+    [Fact]
     public void DailyDealRateTheGameForATimeWarp()
     {
         const string deal = Iap + ".CurrentDailyDeal";
-        var output = new GameRun().LoadedAsRegistered("get " + deal + ".ProductName", "get " + deal + ".Price", "get " + Iap + ".RemainingTimeString",
-            "call " + deal + ".OnRateClicked", "wait 1", "get " + deal, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems);
-        Assert.Equal(new[] { "DailyRate", "0", "23h 59m", "OpenURL: market://details?id=com.example.factorygame", "null", "1", "500" }, output);
+        var game = new GameRun();
+        // A second quick tap gets nothing more: the deal is gone once taken.
+        var output = game.LoadedAsRegistered("get " + deal + ".ProductName", "get " + deal + ".Price", "get " + Iap + ".RemainingTimeString",
+            "call " + deal + ".OnRateClicked", "call " + deal + ".OnRateClicked", "wait 1", "get " + deal, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock", Gems);
+        Assert.Equal(new[] { "DailyRate", "0" }, output.Take(2));
+        Assert.Matches(@"^23h \d\dm$", output[2]);
+        Assert.Equal(new[] { "OpenURL: market://details?id=com.example.factorygame", "OpenURL: market://details?id=com.example.factorygame", "null", "1", "500" }, output.Skip(3));
+        // The next day of the server's clock brings the day's deal.
+        GameServer.Server.TimeOffset = 86400;
+        try {
+            Assert.Equal(new[] { "DailyRate" }, game.Loaded("get " + deal + ".ProductName"));
+        } finally {
+            GameServer.Server.TimeOffset = 0;
+        }
     }
 
     [Fact]
