@@ -474,8 +474,9 @@ public class MobileAuthProvider : MonoBehaviour, IAuthProvider
                 Debug.Log(@"Dataset contains new user! Replacing " + UserId + @" with " + datasetUserId);
                 ForceNewUser(datasetUserId, Dataset.Get(AUTH_TOKEN));
             }
-            // Platform belongs to another user?
-            else if (!currentIdentId.Equals(existingIdentId))
+            // Platform belongs to another user? (Asked only once the game is loaded: until then
+            // the account's platform data is not known.)
+            else if (Ingame.Instance != null && !currentIdentId.Equals(existingIdentId))
             {
                 if (existingIdentId != null)
                 {

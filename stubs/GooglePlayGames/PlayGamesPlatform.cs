@@ -1,5 +1,7 @@
-// Stand-in for the Google Play Games plugin (GooglePlayGames, old API): signs in one local player whose id is kept under persistentDataPath.
+// Stand-in for the Google Play Games plugin (GooglePlayGames, old API): signs in one local player whose id is kept under persistentDataPath;
+// the sign-in answers on a later frame, as the real one does.
 using System;
+using System.Collections;
 using System.IO;
 using UnityEngine;
 using GooglePlayGames.BasicApi;
@@ -78,9 +80,20 @@ namespace GooglePlayGames
             Authenticate(callback, false);
         }
 
-        // The local player is created on the first sign-in and signs in again on every later one.
+        // Answers on the next frame: the local player is created on the first sign-in and signs in again on every later one.
         public void Authenticate(Action<bool> callback, bool silent)
         {
+            if (runner == null) runner = new GameObject("PlayGames").AddComponent<Runner>();
+            runner.StartCoroutine(signIn(callback));
+        }
+
+        static Runner runner;
+
+        class Runner : MonoBehaviour { }
+
+        IEnumerator signIn(Action<bool> callback)
+        {
+            yield return null;
             string file = Path.Combine(Application.persistentDataPath, "playgames-player.txt");
             if (!File.Exists(file)) File.WriteAllText(file, Guid.NewGuid().ToString("N"));
             playerId = File.ReadAllText(file).Trim();

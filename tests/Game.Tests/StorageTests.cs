@@ -82,20 +82,28 @@ public class StorageTests
     }
 
     [Fact]
-    public void SavePopupSavesToTheServerAndAnOlderDeviceRestoresIt()
+    public void SavePopupSavesToTheServerAndAnOlderAndASecondDeviceRestoreIt()
     {
         var device = registered();
         var older = new GameRun();
         Directory.CreateDirectory(older.DataPath);
         foreach (var file in Directory.GetFiles(device.DataPath)) File.Copy(file, Path.Combine(older.DataPath, Path.GetFileName(file)));
+        // A second device of the same account holds only the account's identity (sign-in and synced dataset).
+        var second = new GameRun();
+        Directory.CreateDirectory(second.DataPath);
+        foreach (var file in Directory.GetFiles(device.DataPath).Where(f => Path.GetFileName(f).StartsWith("cognito-") || f.EndsWith("playgames-player.txt")))
+            File.Copy(file, Path.Combine(second.DataPath, Path.GetFileName(file)));
 
+        const string ACCOUNT = "get Storage.BaseStorage.UserId";
         var output = device.Loaded("wait 100", "call Ingame.MetaContext.OnSaveClicked", "call Loading.SaveContext.OnOpenedPopup",
             "get Loading.SaveContext.SaveMessage", "call Loading.SaveContext.OnConfirmSave", "wait 1", "get Loading.SaveContext.SaveMessage",
-            "call Ingame.MetaContext.OnSaveClosed", PLAYTIME);
+            "call Ingame.MetaContext.OnSaveClosed", PLAYTIME, ACCOUNT, WOOD_LEVEL, "get Ingame.CoreModel.Money");
         Assert.Equal(new[] { "ReadyForSave", "SavedSuccessfully" }, output.GetRange(0, 2));
         Assert.True(GameRun.Number(output[2]) > 100);
 
         Assert.True(GameRun.Number(older.Loaded(PLAYTIME)[0]) >= GameRun.Number(output[2]));
+        // The second device loads the account's server game: its money and factory levels.
+        Assert.Equal(output.GetRange(3, 3), second.Loaded(ACCOUNT, WOOD_LEVEL, "get Ingame.CoreModel.Money"));
     }
 
     [Fact]
