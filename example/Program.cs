@@ -19,6 +19,7 @@ public static class Program
   drag PATH DX DY        drag the board tile of the unit at PATH with a finger moved by DX DY screen pixels
   pan DX DY              pan the board with a finger moved by DX DY screen pixels
   pinch D                zoom the board: two fingers move D pixels apart (together when negative)
+  link URL               open a link (e.g. a friend's invite link) on the phone: the game receives it
   wait SECONDS           let time pass with the game running
   away SECONDS           pause, let time pass, resume
   pause | resume | quit";
@@ -63,6 +64,7 @@ public static class Program
             case "drag": scene.Drag(words[1], float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture)); break;
             case "pan": scene.Pan(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture)); break;
             case "pinch": scene.Pinch(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+            case "link": Firebase.DynamicLinks.DynamicLinks.Open(words[1]); break;
             case "wait": Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture)); return;
             case "away":
                 Engine.SendFocus(false);

@@ -1,4 +1,5 @@
 // Stand-in for Firebase Dynamic Links (Firebase.DynamicLinks): builds the long link locally; no shortening service, so the short link is the long one.
+// An opened link (Open, the host API the start uses) reaches the app as the deep link it carries.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -96,6 +97,17 @@ namespace Firebase.DynamicLinks
         public static Task<ShortDynamicLink> GetShortLinkAsync(Uri longDynamicLink)
         {
             return Task.FromResult(new ShortDynamicLink { Url = longDynamicLink });
+        }
+
+        // What the phone does with an opened link: the dynamic link is resolved to the deep link in its link parameter
+        // (a link without one is handed on as it is) and DynamicLinkReceived is raised with it.
+        public static void Open(string url)
+        {
+            string deepLink = url;
+            foreach (string pair in new Uri(url).Query.TrimStart('?').Split('&'))
+                if (pair.StartsWith("link=")) deepLink = Uri.UnescapeDataString(pair.Substring(5));
+            if (DynamicLinkReceived != null)
+                DynamicLinkReceived(null, new ReceivedDynamicLinkEventArgs { ReceivedDynamicLink = new ReceivedDynamicLink { Url = new Uri(deepLink) } });
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>Booster packs, events, the event bundle update, friends and blueprints, as a registered player.</summary>
@@ -114,23 +112,13 @@ public class SocialTests
         });
     }
 
-    /// <summary>What the invite link handler stores when the app opens from a friend's link.</summary>
-    static void openedInviteLink(GameRun game, string inviterId)
-    {
-        string path = Path.Combine(game.DataPath, "PlayerPrefs.json");
-        var prefs = JObject.Parse(File.ReadAllText(path));
-        prefs["OutstandingInvites"] = inviterId;
-        File.WriteAllText(path, prefs.ToString());
-    }
-
     [Fact]
     public void FriendsInviteAcceptRenameInvestPortraitAndDelete()
     {
-        var a = registered("get Platform.PlatformManager.UserId", "get Platform.PlatformManager.UsernameForFriends");
-        var idA = a.Loaded("get Platform.PlatformManager.UserId")[0];
-        var b = registered("get Platform.PlatformManager.UserId");
-        openedInviteLink(b, idA);
-        var output = b.Loaded("wait 2", "set Ingame.ActiveGameTab Dynasty", "wait 2", "get Ingame.MetaContext.TransactionMessage",
+        var a = registered();
+        var linkA = a.Loaded("get Platform.PlatformManager.InviteLink")[0];
+        var b = registered();
+        var output = b.Loaded("link " + linkA, "wait 2", "set Ingame.ActiveGameTab Dynasty", "wait 2", "get Ingame.MetaContext.TransactionMessage",
             "call Ingame.MetaContext.OnCloseFail", "get " + Fr + ".Friends.Count", "call " + Fr + ".Friends.1.OpenInvestDetails",
             "call " + Fr + ".OnEditName", "set " + Fr + ".EditedName Bob", "call " + Fr + ".OnConfirmName", "wait 1", "get " + Fr + ".Friends.1.Name",
             "call " + Fr + ".Friends.1.OnCollectReward", "wait 1", "get " + Fr + ".CurrentRewardAnim.RolledReward",
