@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Slash.Unity.DataBind.Core.Presentation;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -74,7 +75,15 @@ public class Scene
         var positions = tiles.AddComponent<MIDEVIA.ProductionUnitPositionSetter>();
         positions.Prefab = tile;
         positions.Data = () => Ingame.Instance?.CoreGameViewContext?.FactoryContexts;
+        Engine.BeforeSuspend = scene.settle;
         return scene;
+    }
+
+    /// <summary>Lets what remains of one real second since the game's last save pass, as it has on a phone before a pause or quit.</summary>
+    void settle()
+    {
+        var rest = ((DateTime)member(member(Updater, "gameLoader"), "timeOfLastSave")).AddSeconds(1.01) - DateTime.Now;
+        if (rest > TimeSpan.Zero) Thread.Sleep(rest);
     }
 
     public bool IsRunning { get { return Updater.IsGameRunning; } }
@@ -118,7 +127,10 @@ public class Scene
     {
         var parts = path.Split('.');
         object obj = root(parts[0]);
-        foreach (var part in parts.Skip(1)) obj = member(obj, part);
+        foreach (var part in parts.Skip(1)) {
+            obj = member(obj, part);
+            if (obj is MemberInfo || obj is Assembly || obj is Module || obj is Delegate) throw new MemberAccessException(part + " is reflection");
+        }
         return obj;
     }
 

@@ -67,9 +67,12 @@ namespace UnityEngine
 
         public static void Skip(double seconds) { skipped += seconds; }
 
+        // Host API: runs before the application loses focus or quits (the start lets pass the real time a phone would take).
+        public static Action BeforeSuspend;
+
         public static void SendPause(bool pause) => Broadcast("OnApplicationPause", pause);
-        public static void SendFocus(bool focus) => Broadcast("OnApplicationFocus", focus);
-        public static void SendQuit() => Broadcast("OnApplicationQuit");
+        public static void SendFocus(bool focus) { if (!focus) BeforeSuspend?.Invoke(); Broadcast("OnApplicationFocus", focus); }
+        public static void SendQuit() { BeforeSuspend?.Invoke(); Broadcast("OnApplicationQuit"); }
 
         public static void Reset()
         {

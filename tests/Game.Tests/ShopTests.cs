@@ -39,7 +39,9 @@ public class ShopTests
         Func<bool> answered = () => (bool)get(Meta + ".TransactionPopup");
         Action close = () => { scene.Call(Meta + ".OnCloseAllPopups"); Engine.Step(); };
 
-        // Unpaid: the store cancels, the message shows and no gems come.
+        // Unpaid: a path reaches no reflection (nor through it the store's pay call), the store cancels, the message shows and no gems come.
+        Assert.Throws<MemberAccessException>(() => scene.Call("Updater.Updater.gameLoader.premiumManager.onOutOfSyncCallback.Method.DeclaringType.BaseType"
+            + ".Assembly.DefinedTypes.83.InvokeMember", "PayNextPurchase", "InvokeMethod,Public,Static", "null", "null", "null"));
         scene.Call(Meta + ".OnIAPClicked");
         scene.Press("BuyKredsButton", Iap + ".GemPackages.0");
         Assert.True(Engine.RunUntil(answered, 10));

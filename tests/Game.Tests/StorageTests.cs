@@ -52,17 +52,18 @@ public class StorageTests
     }
 
     [Fact]
-    public void PauseSavesAndResumeCatchesUpOffline()
+    public void PauseAndQuitSaveAndResumeCatchesUpOffline()
     {
         var run = new GameRun();
-        // A pause saves unless the last save is under a (wall clock) second old: the open save popup
-        // stops the game and its autosave while that time passes.
-        run.Loaded("call Ingame.MetaContext.OnSaveClicked", "wait 3000", "call Ingame.MetaContext.OnSaveClosed", BUY_WOOD, "pause");
+        run.Loaded(BUY_WOOD, "pause");
 
-        var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "away 600", PLAYTIME, "get Ingame.CoreModel.OfflineMode");
+        var output = run.Loaded(WOOD_LEVEL, PLAYTIME, "away 600", PLAYTIME, "get Ingame.CoreModel.OfflineMode", "wait 1",
+            "call Ingame.CoreGameViewContext.FactoryContexts.0.StorageContext.Sell", "wait 0.2", "get Ingame.CoreModel.Money", "quit");
         Assert.Equal("2", output[0]);
         Assert.InRange(GameRun.Number(output[2]) - GameRun.Number(output[1]), 600, 601);
         Assert.Equal("False", output[3]);
+        // The quit saves too.
+        Assert.Equal(output[4], run.Loaded("get Ingame.CoreModel.Money")[0]);
     }
 
     [Fact]
