@@ -175,12 +175,13 @@ namespace GameServer {
                 case "managefriends": answer = manageFriend(u, req); break;
                 case "validateiap":
                     // The store is asked whether it was paid for this order and this product; the client takes a 409 as a fraudulent order.
-                    if (!Store.Billing.IsPaid((string)req["TransactionId"], (string)product(iapProduct(req))?["GoogleSKU"])
+                    string iap = iapProduct(req);
+                    if (!Store.Billing.IsPaid((string)req["TransactionId"], (string)product(iap)?["GoogleSKU"])
                         || !transactions.Add((string)req["TransactionId"])) {
                         reply(ctx, 409, error("transaction not paid or already used"));
                         return;
                     }
-                    answer = validateIAP(u, req);
+                    answer = validateIAP(u, req, iap);
                     break;
                 case "hardreset": init(u); answer = meta(u, false); break;
                 default: reply(ctx, 404, error("unknown endpoint " + op)); return;
@@ -471,9 +472,8 @@ namespace GameServer {
                 : products.Properties().Where(p => (string)p.Value["GoogleSKU"] == (string)req["AndroidProductId"]).Select(p => p.Name).FirstOrDefault();
         }
 
-        string validateIAP(User u, JObject req) {
+        string validateIAP(User u, JObject req, string name) {
             string[] parts = ((string)req["ProductId"] ?? string.Empty).Split('|');
-            string name = iapProduct(req);
             JObject p = product(name), sale = parts.Length > 2 ? product(parts[2]) : null;
             double gems = (int)p["Reward"];
             if (sale != null && sale["Items"] != null && sale["Items"].Values<string>().Contains(name) && (int)sale["Reward"] > 0) {
