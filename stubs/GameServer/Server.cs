@@ -254,6 +254,10 @@ namespace GameServer {
             u.Bucket = string.IsNullOrEmpty((string)req["UserBucket"]) ? "Default" : (string)req["UserBucket"];
             if (u.Save == null && req["WrappedSave"] is JObject) {
                 storeSave(u, (JObject)req["WrappedSave"]);
+                // The guest's level and banked points, as its game's Score holds them.
+                JToken score = JObject.Parse(unzip((string)req["WrappedSave"]["CoreGame"]))["Score"];
+                u.Core.Level = (int)score["Achievements"]["Level"];
+                u.Core.Points = (int)score["Points"];
             }
             return meta(u, false);
         }
@@ -602,9 +606,9 @@ namespace GameServer {
         #endregion
 
         #region resets
-        int roll(int min) { return random.Next(min, Math.Min(min + 25, 60) + 1); }
+        int roll(int min) { return Math.Min(random.Next(min + 1, min + 26), 60); }
 
-        /// <summary>Resets the level: Roll picks a reward index at or above the client's floor, Reroll picks again for gems,
+        /// <summary>Resets the level: Roll picks a reward index above the client's floor, up to 25 above it (past 60 counts as 60), Reroll picks again for gems,
         /// Reset hands out the rolled reward and moves to the next level once the points reach it.</summary>
         string resetGame(User u, JObject req) {
             bool isEvent = (string)req["GameType"] == "EventGame";

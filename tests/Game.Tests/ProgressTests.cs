@@ -22,17 +22,20 @@ public class ProgressTests
     [Fact]
     public void MoveAlongAsGuestResetsTheWorkshopAndTheVideoBoostAddsClickAndResearchTime()
     {
-        var output = new GameRun().Loaded("call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
+        var run = new GameRun();
+        var output = run.Loaded("call Ingame.CoreModel.ChangeMoney 1000000000", "wait 1",
             "get " + MOVE + ".EnoughXP", "get " + MOVE + ".LevelAfterReset",
             "call Consent.PersonalizedAdsConsent.OnGenericAds", "press ShowAdButton " + MOVE + ".StartBoost", "wait 1",
             "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Ingame.CoreModel.Factories.1.Level",
             "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ClickBonus",
-            "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ResearchBonus");
+            "call Ingame.CoreModel.BonusManager.GetRemainingBonusTime ResearchBonus", "wait 3");
         Assert.Equal(new[] { "True", "2", "2" }, output.Take(3));
         Assert.True(GameRun.Number(output[3]) < 1000, output[3]);
         Assert.True(GameRun.Number(output[4]) <= 0);
         Assert.InRange(GameRun.Number(output[5]), 800, 900);
         Assert.InRange(GameRun.Number(output[6]), 800, 900);
+        // The level-up registered the guest with its game: the next start keeps the level.
+        Assert.Equal(new[] { "False", "2" }, run.Loaded("get Storage.BaseStorage.IsGuest", "get Ingame.CoreModel.Score.Level"));
     }
 
     [Fact]
@@ -220,7 +223,7 @@ public class ProgressRuleTests
             Assert.Equal(Math.Max(end - start, 0) / 25, GameRun.Number(output[2 + i]), 3);
         }
         double rolled = GameRun.Number(output[7]);
-        Assert.InRange(rolled, min, Math.Min(min + 25, 60));
+        Assert.InRange(rolled, min + 1, Math.Min(min + 25, 60));
         Assert.Equal(rolled + 1, GameRun.Number(output[8]));
         Assert.Equal("False", output[9]);
         Assert.Equal(output[10], output[11]);
