@@ -1,11 +1,34 @@
-// Stand-in for AWS Cognito identity (Amazon.CognitoIdentity): a local identity id generated once and kept under persistentDataPath.
+// Stand-in for AWS Cognito identity (Amazon.CognitoIdentity): the phone caches its identity id under persistentDataPath; the service's
+// part (which identity each login is linked to, each identity's datasets) is kept in a folder every phone shares, COGNITO_SERVICE_PATH.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Newtonsoft.Json;
 using UnityEngine;
 
 namespace Amazon.CognitoIdentity
 {
+    // The service's store: JSON files in COGNITO_SERVICE_PATH, or in the system's temporary folder when it is unset.
+    internal static class CognitoService
+    {
+        static string Folder
+        {
+            get { return Environment.GetEnvironmentVariable("COGNITO_SERVICE_PATH") ?? Path.Combine(Path.GetTempPath(), "cognito-service"); }
+        }
+
+        internal static T Read<T>(string name) where T : new()
+        {
+            string file = Path.Combine(Folder, name);
+            return File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file)) : new T();
+        }
+
+        internal static void Write(string name, object value)
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, name), JsonConvert.SerializeObject(value));
+        }
+    }
+
     public class AmazonCognitoIdentityResult<T>
     {
         internal AmazonCognitoIdentityResult(T response)
@@ -33,7 +56,6 @@ namespace Amazon.CognitoIdentity
         }
 
         readonly RegionEndpoint region;
-        readonly Dictionary<string, string> logins = new Dictionary<string, string>();
         string lastIdentityId;
 
         public CognitoAWSCredentials(string identityPoolId, RegionEndpoint region)
@@ -61,12 +83,17 @@ namespace Amazon.CognitoIdentity
             if (string.IsNullOrEmpty(id))
             {
                 id = region.SystemName + ":" + Guid.NewGuid().ToString();
-                File.WriteAllText(IdentityFile, id);
-                string old = lastIdentityId;
-                lastIdentityId = id;
-                if (IdentityChangedEvent != null) IdentityChangedEvent(this, new IdentityChangedArgs(old, id));
+                changeIdentity(id);
             }
             return id;
+        }
+
+        void changeIdentity(string id)
+        {
+            File.WriteAllText(IdentityFile, id);
+            string old = lastIdentityId;
+            lastIdentityId = id;
+            if (IdentityChangedEvent != null) IdentityChangedEvent(this, new IdentityChangedArgs(old, id));
         }
 
         public void GetIdentityIdAsync(AmazonCognitoIdentityCallback<string> callback)
@@ -74,14 +101,24 @@ namespace Amazon.CognitoIdentity
             UnityInitializer.Later(() => callback(new AmazonCognitoIdentityResult<string>(GetIdentityId())));
         }
 
+        // A login the service has not seen is linked to the phone's identity; one linked to another identity brings that identity here.
         public void AddLogin(string providerName, string token)
         {
-            logins[providerName] = token;
+            var links = CognitoService.Read<Dictionary<string, string>>("logins.json");
+            string key = providerName + " " + token, linked;
+            if (!links.TryGetValue(key, out linked))
+            {
+                links[key] = GetIdentityId();
+                CognitoService.Write("logins.json", links);
+            }
+            else if (linked != GetCachedIdentityId())
+            {
+                changeIdentity(linked);
+            }
         }
 
         public void Clear()
         {
-            logins.Clear();
             if (File.Exists(IdentityFile)) File.Delete(IdentityFile);
         }
     }

@@ -1,7 +1,7 @@
-// Stand-in for AWS Cognito Sync (Amazon.CognitoSync, .SyncManager): each dataset is a JSON file under persistentDataPath; a sync saves it and reports success on the next frame.
+// Stand-in for AWS Cognito Sync (Amazon.CognitoSync, .SyncManager): the service keeps each identity's datasets as JSON files in the
+// shared service folder (CognitoIdentity.cs); a sync, on the next frame, pushes the phone's changes to it and pulls its records.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
 using Amazon.CognitoIdentity;
@@ -66,8 +66,7 @@ namespace Amazon.CognitoSync.SyncManager
         public delegate bool SyncConflictDelegate(Dataset dataset, List<SyncConflict> conflicts);
 
         readonly CognitoAWSCredentials credentials;
-        readonly string file;
-        readonly Dictionary<string, Record> records;
+        Dictionary<string, Record> records;
         readonly Dictionary<string, Record> changed = new Dictionary<string, Record>();
 
         public event EventHandler<SyncSuccessEventArgs> OnSyncSuccess;
@@ -78,8 +77,14 @@ namespace Amazon.CognitoSync.SyncManager
         {
             this.credentials = credentials;
             Metadata = new DatasetMetadata { DatasetName = name };
-            file = Path.Combine(Application.persistentDataPath, "cognito-dataset-" + name + ".json");
-            records = File.Exists(file) ? JsonConvert.DeserializeObject<Dictionary<string, Record>>(File.ReadAllText(file)) : new Dictionary<string, Record>();
+            string id = credentials.GetCachedIdentityId();
+            records = id != null ? CognitoService.Read<Dictionary<string, Record>>(serviceFile(id)) : new Dictionary<string, Record>();
+        }
+
+        // The service's file of this dataset for an identity.
+        string serviceFile(string identityId)
+        {
+            return "dataset-" + identityId.Replace(':', '_') + "-" + Metadata.DatasetName + ".json";
         }
 
         public DatasetMetadata Metadata { get; private set; }
@@ -95,19 +100,12 @@ namespace Amazon.CognitoSync.SyncManager
             Record r = new Record { Key = key, Value = value, LastModifiedDate = Engine.Now };
             records[key] = r;
             changed[key] = r;
-            Save();
-        }
-
-        void Save()
-        {
-            File.WriteAllText(file, JsonConvert.SerializeObject(records));
         }
 
         public void Remove(string key)
         {
             records.Remove(key);
             changed[key] = new Record { Key = key, LastModifiedDate = Engine.Now };
-            Save();
         }
 
         public void Resolve(List<Record> remoteRecords)
@@ -117,20 +115,31 @@ namespace Amazon.CognitoSync.SyncManager
                 if (r.Value == null) records.Remove(r.Key);
                 else records[r.Key] = r;
             }
-            Save();
         }
 
-        // On the next frame: fetches the identity (a sync needs one), saves, and reports the records pushed since the last sync.
+        // On the next frame: fetches the identity (a sync needs one), pushes the changes since the last sync to the service's records
+        // of that identity, takes those records, and reports the ones that came from the service.
         public void SynchronizeAsync()
         {
             UnityInitializer.Later(() =>
             {
-                var updated = new List<Record>(changed.Values);
+                var updated = new List<Record>();
                 try
                 {
-                    credentials.GetIdentityId();
-                    Save();
+                    string file = serviceFile(credentials.GetIdentityId());
+                    var remote = CognitoService.Read<Dictionary<string, Record>>(file);
+                    foreach (Record r in changed.Values)
+                    {
+                        if (r.Value == null) remote.Remove(r.Key);
+                        else remote[r.Key] = r;
+                    }
+                    CognitoService.Write(file, remote);
                     changed.Clear();
+                    foreach (Record r in remote.Values)
+                    {
+                        if (Get(r.Key) != r.Value) updated.Add(r);
+                    }
+                    records = remote;
                 }
                 catch (Exception e)
                 {

@@ -89,11 +89,10 @@ public class StorageTests
         var older = new GameRun();
         Directory.CreateDirectory(older.DataPath);
         foreach (var file in Directory.GetFiles(device.DataPath)) File.Copy(file, Path.Combine(older.DataPath, Path.GetFileName(file)));
-        // A second device of the same account holds only the account's identity (sign-in and synced dataset).
+        // A second device signs in with the account's Google player and nothing else.
         var second = new GameRun();
         Directory.CreateDirectory(second.DataPath);
-        foreach (var file in Directory.GetFiles(device.DataPath).Where(f => Path.GetFileName(f).StartsWith("cognito-") || f.EndsWith("playgames-player.txt")))
-            File.Copy(file, Path.Combine(second.DataPath, Path.GetFileName(file)));
+        File.Copy(Path.Combine(device.DataPath, "playgames-player.txt"), Path.Combine(second.DataPath, "playgames-player.txt"));
 
         const string ACCOUNT = "get Storage.BaseStorage.UserId";
         var output = device.Loaded("wait 100", "call Ingame.MetaContext.OnSaveClicked", "call Loading.SaveContext.OnOpenedPopup",
@@ -118,7 +117,7 @@ public class StorageTests
             "get Platform.PlatformManager.UserId", "get Storage.BaseStorage.MetaData.Platform.UserId");
         Assert.Equal(new[] { "Google Play", "True", "PlayGames: achievements UI", "PlayGames: leaderboard UI", "False",
             "PlayGames: achievements UI (not signed in)", "True" }, output.GetRange(0, 7));
-        // Signing in again links the new identity to the same account.
+        // Signing in again brings the account's identity back: the same account.
         Assert.Equal(output[7], output[8]);
     }
 
