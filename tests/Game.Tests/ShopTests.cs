@@ -87,6 +87,8 @@ public class ShopTests
         Assert.Equal("KredsPackage", get(Iap + ".CurrentSpecialDeal.DealType"));
         Assert.Equal(1000.0, get(Iap + ".CurrentSpecialDeal.FinalRewardAmount"));
         Assert.Equal(3, get(Iap + ".CurrentSpecialDeal.Bundle.Items.Count"));
+        Assert.Equal("Gem chest", get(Iap + ".CurrentSpecialDeal.LocalizedName"));
+        Assert.StartsWith("1000 gems", (string)get(Iap + ".CurrentSpecialDeal.Description"));
         Store.Billing.PayNextPurchase();
         scene.Press("BuyKredsButton", Iap + ".CurrentSpecialDeal");
         Assert.True(Engine.RunUntil(answered, 10));
@@ -189,15 +191,19 @@ public class ShopTests
             }
         };
         // The next days bring a bundle of boosts for gems, a web link, and time warps at half price in their tab (and 5 free gems a day).
-        var bundle = onDay(1, new[] { "get " + deal + ".DealType", "get " + deal + ".Bundle.Items.Count", "get " + deal + ".PurchaseItemContext.Price",
+        // Each is shown by its name and description.
+        string named = "get " + deal + ".LocalizedName", described = "get " + deal + ".Description";
+        var bundle = onDay(1, new[] { "get " + deal + ".DealType", named, described, "get " + deal + ".Bundle.Items.Count", "get " + deal + ".PurchaseItemContext.Price",
             Gems, "call " + deal + ".PurchaseItemContext.OnPurchaseClicked", "wait 1", Gems, "get " + Shop + ".ClickBoosterTab.PremiumItems.1.CurrentStock" });
-        Assert.Equal(new[] { "PremiumPackage", "4", "60", "505", "445", "1" }, bundle);
-        var link = onDay(2, new[] { "get " + deal + ".DealType", "call " + deal + ".OnAddressClicked" });
-        Assert.Equal(new[] { "WebLink", "OpenURL: https://community.example/factorygame" }, link);
-        var sale = onDay(3, new[] { "get " + deal + ".DealType", "get " + deal + ".FreePercent", "call " + deal + ".OnPopupClicked", "get " + Meta + ".ActivePremiumTab",
+        Assert.Equal(new[] { "PremiumPackage", "Boost bundle", "Speed-ups for an hour, research and vendors for four hours, offline earnings for six hours.",
+            "4", "60", "505", "445", "1" }, bundle);
+        var link = onDay(2, new[] { "get " + deal + ".DealType", named, described, "call " + deal + ".OnAddressClicked" });
+        Assert.Equal(new[] { "WebLink", "Community", "Meet other players, share your factories and hear the news first.",
+            "OpenURL: https://community.example/factorygame" }, link);
+        var sale = onDay(3, new[] { "get " + deal + ".DealType", named, described, "get " + deal + ".FreePercent", "call " + deal + ".OnPopupClicked", "get " + Meta + ".ActivePremiumTab",
             "get " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.FinalPrice", Gems,
             "call " + Shop + ".TimeWarpTab.PremiumItems.0.PurchaseItemContext.OnPurchaseClicked", "wait 1", Gems, "get " + Shop + ".TimeWarpTab.PremiumItems.0.CurrentStock" });
-        Assert.Equal(new[] { "Sale", "0.5", "TimeWarp", "5", "455", "450", "1" }, sale);
+        Assert.Equal(new[] { "Sale", "Time warp sale", "Every time warp costs half as many gems.", "0.5", "TimeWarp", "5", "455", "450", "1" }, sale);
     }
 
     [Fact]

@@ -57,8 +57,13 @@ public class SocialTests
             "call " + Wood + ".Rewards.0.OpenReward", "wait 1", "call " + Wood + ".Rewards.1.OpenReward", "wait 1",
             "get " + Wood + ".Rewards.1.IsStillHidden", "get " + Wood + ".Tokens", Gems,
             // The event pack comes first, takes the event token and costs its own product price.
-            "get Ingame.MetaContext.BoosterPacks.0.BoosterPackTypeId", "get Ingame.MetaContext.BoosterPacks.0.TokenIcon", "get Ingame.MetaContext.BoosterPacks.0.Rewards.0.Price");
-        Assert.Equal(new[] { "20", "3", "50", "20", "4", "1", "True", "0", "500", "EventToken", "Items/EventProducts/EventToken", "20" }, output);
+            "get Ingame.MetaContext.BoosterPacks.0.BoosterPackTypeId", "get Ingame.MetaContext.BoosterPacks.0.TokenIcon", "get Ingame.MetaContext.BoosterPacks.0.Rewards.0.Price",
+            // Four large bundles leave 20 gems; the gem shop then names the fifth as the bundle it is.
+            "call " + Wood + ".LargeBundle.OnPurchaseClicked", "wait 1", "call " + Wood + ".LargeBundle.OnPurchaseClicked", "wait 1",
+            "call " + Wood + ".LargeBundle.OnPurchaseClicked", "wait 1", "call " + Wood + ".LargeBundle.OnPurchaseClicked", "wait 1", Gems,
+            "call " + Wood + ".LargeBundle.OnPurchaseClicked", "get Ingame.MetaContext.IAPPopupContext.LastPremiumName");
+        Assert.Equal(new[] { "20", "3", "50", "20", "4", "1", "True", "0", "500", "EventToken", "Items/EventProducts/EventToken", "20",
+            "20", "Large Wood token bundle" }, output);
     }
 
     [Fact]
