@@ -18,6 +18,8 @@ public class GameRun
     static readonly int port = startServer();
     public static int Port { get { return port; } }
     public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+    /// <summary>The Cognito service's folder, shared by the phones of this test run only.</summary>
+    static readonly string cognitoService = Path.Combine(Path.GetTempPath(), "cognito-test-" + Guid.NewGuid().ToString("N"));
 
     static int startServer()
     {
@@ -52,6 +54,7 @@ public class GameRun
         };
         info.Environment["PERSISTENT_DATA_PATH"] = DataPath;
         info.Environment["WEB_HOST_MAP"] = "api.gamebackend.example=http://127.0.0.1:" + port;
+        info.Environment["COGNITO_SERVICE_PATH"] = cognitoService;
         var process = Process.Start(info);
         var errors = new List<string>();
         int stack = 0;
