@@ -479,9 +479,8 @@ public class FactoryModel : IResourceSource, IResourceTarget
 
         if(updateBlueprintStats)
         {
-            // MetaManager.Instance is dereferenced here even when the other two conditions
-            // triggered the refresh.
-            metaVersion = MetaManager.Instance.MetaVersion;
+            // Without a MetaManager the version seen so far is kept.
+            metaVersion = MetaManager.Instance?.MetaVersion ?? metaVersion;
             workshopBlueprint = gameModel.Score.GetBlueprintForWorkshop(Template.Name);
 
             if(Level <= -3 && workshopBlueprint != null)

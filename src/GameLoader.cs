@@ -837,6 +837,7 @@ public class GameLoader
 		else
 		{
 			NumSaves++;
+			playerSaveInProgress = false;
 			CurrentState = LoadingState.Running;
 			UnityEngine.Debug.Log("Saved " + NumSaves + "!");
 			LastError = null;

@@ -50,6 +50,7 @@ public class HardResetContext : Context {
         } else {
             // On failure, unblocks calls and resumes the game so play can go on.
             MetaManager.Instance.SetBlockCalls(false);
+            Ingame.Instance.MetaContext.SetTransactionInProgress(false);
             Ingame.Instance.Running = true;
         }
     }

@@ -217,9 +217,8 @@ public class Ingame: Context {
 			Constants.Instance.GetRemoteBool("ConfirmationNeeded", true, true);
 		}
 		CoreModel = loadedData ?? new GameModel();
-		// The main game reads its factory definitions from a different folder depending on IsSOLVETRA.
-		string dataFolder = IsSOLVETRA ? "BaseProducts" : "EventProducts";
-	    TextAsset textAsset = AssetBundleLoader.LoadTextAsset("Assets/Items/" + dataFolder + "/Factories.json");
+		// The main game reads its factory definitions from BaseProducts, as its view reads the icons there.
+	    TextAsset textAsset = AssetBundleLoader.LoadTextAsset("Assets/Items/BaseProducts/Factories.json");
 	    List<FactoryTemplate> factoryTemplates = JsonConvert.DeserializeObject<List<FactoryTemplate>>(textAsset.text);
 	    // Factories are rebuilt from the templates when a reset is asked for or when there is no
 	    // saved game.

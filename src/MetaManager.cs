@@ -392,7 +392,6 @@ public class MetaManager
     /// </summary>
     private void onRefreshDone(object metaObject, string error)
     {
-        refreshInProgress = false;
         elapsedSinceRefresh = 0.0f;
 
         if (!string.IsNullOrEmpty(error) || metaObject == null)
@@ -623,6 +622,7 @@ public class MetaManager
     /// </summary>
     private void onLoadMetaDataDone(object data, string error)
     {
+        refreshInProgress = false;
         onRequestDone(data, error);
 
         MetaData meta = data as MetaData;
@@ -900,7 +900,7 @@ public class MetaManager
     /// </summary>
     public static string FriendToFriendsId(string friend)
     {
-        int diff = Instance.storage.UserId.CompareTo(friend);
+        int diff = string.CompareOrdinal(Instance.storage.UserId, friend);
         if (diff > 0)
             return friend + "#" + Instance.storage.UserId;
         if (diff < 0)

@@ -377,13 +377,12 @@ public class PremiumManager
     {
         if (onOutOfSyncCallback != null)
         {
-            // The non-blocking path always reports out-of-sync with tracking enabled, then shares
-            // the blocking result handling. It never sets currentProduct, so it uses whatever the
-            // blocking path left, often null.
+            // The non-blocking path always reports out-of-sync with tracking enabled. It has no
+            // product or callback of its own, so it only takes the server's inventory.
             onOutOfSyncCallback(true);
         }
 
-        onPremiumCurrencyConsumed(metaObject, error);
+        setNewInventory(metaObject as PremiumInventory);
     }
 
     //-------------------------------------------------------------------------

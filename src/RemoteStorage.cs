@@ -28,7 +28,7 @@ public class RemoteStorage : MonoBehaviour {
     public bool UseTestEnvironment;
 
     string SAVE_URL = "https://api.gamebackend.example/mobile/save";
-    string LOAD_URL;
+    string LOAD_URL = "https://api.gamebackend.example/mobile/load";
     string REGISTER_URL = "https://api.gamebackend.example/mobile/register";
     string VALIDATEIAP_URL = "https://api.gamebackend.example/mobile/validateiap";
     string LOADPREMIUM_URL = "https://api.gamebackend.example/mobile/loadpremium";
@@ -114,6 +114,7 @@ public class RemoteStorage : MonoBehaviour {
             USEITEM_URL = "https://api.gamebackend.example/test/useitem";
             UPDATEBOOSTERPACK_URL = "https://api.gamebackend.example/test/updateboosterpack";
             HARDRESET_URL = "https://api.gamebackend.example/test/hardreset";
+            GAMECENTERAUTH_URL = "https://api.gamebackend.example/test/gamecenterauth";
             MANAGEFRIENDS_URL = "https://api.gamebackend.example/test/managefriends";
         }
     }
@@ -738,8 +739,7 @@ public class RemoteStorage : MonoBehaviour {
                         entry.Parameters["ItemPrice"].Equals(newCallParameters["ItemPrice"])) {
                         int itemCount = (int)entry.Parameters["ItemCount"];
                         entry.Parameters["ItemCount"] = itemCount + (int)newCallParameters["ItemCount"];
-                        // A merged entry keeps the newest snapshot rather than the first one.
-                        entry.Parameters["WrappedSave"] = newCallParameters["WrappedSave"];
+                        // A merged entry keeps the first snapshot, taken before all of its uses.
 
                         return true;
                     }
@@ -864,9 +864,9 @@ public class RemoteStorage : MonoBehaviour {
         MetaManager.MetaData metaData = MetaManager.Instance.CurrentMetaData;
 
         foreach (NonBlockingQueueEntry entry in NonBlockingQueue) {
-            // Once one core snapshot has been restored, later UseItem entries are skipped
-            // entirely. That includes their currency and inventory refunds.
-            if(!coreGameUndone && entry.Action == NonBlockingQueueEntry.ActionType.UseItem) {
+            // Once one core snapshot has been restored, later UseItem entries restore no snapshot,
+            // but still get their currency and inventory refunds.
+            if(entry.Action == NonBlockingQueueEntry.ActionType.UseItem) {
                 string itemName = entry.Parameters["ItemName"] as string;
                 int timeInMin = PremiumManager.GetProductReward(itemName);
                 int count = (int) entry.Parameters["ItemCount"];
@@ -874,7 +874,7 @@ public class RemoteStorage : MonoBehaviour {
                 // pack was used.
                 if(itemName.StartsWith("LorePack")) {
                     MetaManager.Instance.CurrentMetaData.CurrentLore -= ItemShopContext.CalcLoreForReward(timeInMin) * count;
-                } else {
+                } else if (!coreGameUndone) {
                     coreGameUndone = undoCoreGameOperation(entry);
                 }
 
@@ -1359,7 +1359,7 @@ public class RemoteStorage : MonoBehaviour {
         // elsewhere.
         yield return baseStorage.PopulateWrapperForSave(wrapper, baseStorage.CurrentStoreObject as GameModel, null);
         string wrappedSave = JsonConvert.SerializeObject(wrapper);
-        var jsonString = "{PlatformName: \"" + platformName + "\", UserBucket: \"" + userBucket + "\", UserName: \"" + userName + "\", IdentId: \"" + identityId + "\", PushToken: \"" + deviceId + "\", WrappedSave: " + wrappedSave + ", Version: \"" + Constants.Instance.GetFullVersion() + "\"}";
+        var jsonString = "{PlatformName: \"" + platformName + "\", UserBucket: \"" + userBucket + "\", UserName: " + JsonConvert.ToString(userName) + ", IdentId: \"" + identityId + "\", PushToken: \"" + deviceId + "\", WrappedSave: " + wrappedSave + ", Version: \"" + Constants.Instance.GetFullVersion() + "\"}";
         UnityWebRequest request = UnityWebRequest.Put(REGISTER_URL, jsonString);
         request.method = "POST";
         setHeader(request);
@@ -1479,7 +1479,7 @@ public class RemoteStorage : MonoBehaviour {
 
         Stopwatch timer = Stopwatch.StartNew();
 
-        string jsonString = "{ActionType: \"" + action + "\", FriendsId: \"" + friendsId + "\", Reward: \"" + selectedReward + "\", UserData: \"" + userData + "\", Version: \"" + Constants.Instance.GetFullVersion() + "\"}";
+        string jsonString = "{ActionType: \"" + action + "\", FriendsId: \"" + friendsId + "\", Reward: \"" + selectedReward + "\", UserData: " + JsonConvert.ToString(userData) + ", Version: \"" + Constants.Instance.GetFullVersion() + "\"}";
 
         UnityWebRequest request = UnityWebRequest.Put(MANAGEFRIENDS_URL, jsonString);
         request.method = "POST";

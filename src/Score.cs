@@ -211,17 +211,17 @@ public class Score
 
     private void updateSecondsToMoneyScore(int newMoneyBase10)
     {
-        // Speed records start at 10^6. Only the bracket of the current magnitude is recorded, and
-        // setMinScore keeps the fastest time.
+        // Speed records start at 10^6. Every bracket reached is recorded, also one passed in a
+        // single jump, and setMinScore keeps the fastest time.
         if (newMoneyBase10 < 6)
             return;
 
         var roundedSecs = (int)Math.Round(SecondsSinceLastReset);
-        if (newMoneyBase10 < 12) {
-            setMinScore(ScoreType.SecondsToFirstMillion, roundedSecs);
-        } else if (newMoneyBase10 < 18) {
+        setMinScore(ScoreType.SecondsToFirstMillion, roundedSecs);
+        if (newMoneyBase10 >= 12) {
             setMinScore(ScoreType.SecondsToFirstTrillion, roundedSecs);
-        } else {
+        }
+        if (newMoneyBase10 >= 18) {
             setMinScore(ScoreType.SecondsToFirstQuintillion, roundedSecs);
         }
     }

@@ -150,7 +150,7 @@ public class Tracking : MonoBehaviour {
 		Manager = new TrackingManager(GoogleAnalytics, () => {return PlatformManager.UserId + Random.Range(1000000000f, 10000000000f);});
 		// Focus may already have arrived before Manager existed, when AppOpened was skipped. This
 		// replays it once.
-		if (!isFocused)
+		if (isFocused)
 			OnApplicationFocus(true);
     }
 

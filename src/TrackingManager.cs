@@ -38,10 +38,10 @@ public class TrackingManager
 	/// hit are never carried into the next. All callers share one instance, so a hit must be sent
 	/// before the getter is used again.
 	/// </summary>
-	EventHitBuilder EventHitBuilder { get { eventHitBuilder.SetEventAction (string.Empty).SetEventCategory (string.Empty).SetEventLabel (string.Empty).SetEventValue (0); return eventHitBuilder; } }
+	EventHitBuilder EventHitBuilder { get { eventHitBuilder.GetCustomDimensions ().Clear (); eventHitBuilder.GetCustomMetrics ().Clear (); eventHitBuilder.SetEventAction (string.Empty).SetEventCategory (string.Empty).SetEventLabel (string.Empty).SetEventValue (0); return eventHitBuilder; } }
 	AppViewHitBuilder AppViewHitBuilder { get { appViewHitBuilder.SetScreenName (null); return appViewHitBuilder; } }
 	TimingHitBuilder TimingHitBuilder { get { timingHitBuilder.SetTimingCategory (string.Empty).SetTimingInterval (0).SetTimingLabel (string.Empty).SetTimingName (string.Empty); return timingHitBuilder; } }
-	ItemHitBuilder ItemHitBuilder { get { itemHitBuilder.SetCategory (string.Empty).SetTransactionID (string.Empty).SetName (string.Empty).SetSKU(string.Empty).SetPrice (0).SetQuantity (0); return itemHitBuilder; } }
+	ItemHitBuilder ItemHitBuilder { get { itemHitBuilder.GetCustomDimensions ().Clear (); itemHitBuilder.GetCustomMetrics ().Clear (); itemHitBuilder.SetCategory (string.Empty).SetTransactionID (string.Empty).SetName (string.Empty).SetSKU(string.Empty).SetPrice (0).SetQuantity (0); return itemHitBuilder; } }
 	TransactionHitBuilder TransactionHitBuilder { get { transactionHitBuilder.SetTransactionID (string.Empty).SetRevenue (0).SetCurrencyCode ("USD").SetShipping (0).SetTax (0); return transactionHitBuilder; } }
 
 	public TrackingManager (GoogleAnalyticsV4 googleAnalytics, NextTransactionId transactionIdDelegate)

@@ -1,4 +1,4 @@
-// Stand-in for Google Analytics v4 for Unity (GoogleAnalyticsV4 and its hit builders): no network; the component counts the hits it is given.
+// Stand-in for Google Analytics v4 for Unity (GoogleAnalyticsV4 and its hit builders): no network; the component counts the hits it is given, a builder holds its custom dimensions and metrics.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -25,8 +25,13 @@ public class GoogleAnalyticsV4 : MonoBehaviour
 
 public abstract class HitBuilder<T> where T : HitBuilder<T>
 {
-    public T SetCustomDimension(int dimensionNumber, string value) { return (T)this; }
-    public T SetCustomMetric(int metricNumber, string value) { return (T)this; }
+    readonly Dictionary<int, string> customDimensions = new Dictionary<int, string>();
+    readonly Dictionary<int, string> customMetrics = new Dictionary<int, string>();
+
+    public T SetCustomDimension(int dimensionNumber, string value) { customDimensions[dimensionNumber] = value; return (T)this; }
+    public T SetCustomMetric(int metricNumber, string value) { customMetrics[metricNumber] = value; return (T)this; }
+    public Dictionary<int, string> GetCustomDimensions() { return customDimensions; }
+    public Dictionary<int, string> GetCustomMetrics() { return customMetrics; }
 }
 
 public class EventHitBuilder : HitBuilder<EventHitBuilder>
