@@ -61,12 +61,12 @@ public class Scene
         var board = new GameObject("Board");
         board.transform.SetParent(canvas.transform, false);
         ((RectTransform)board.transform).sizeDelta = new Vector2(2000, 2000);
-        board.AddComponent<DraggableBoard>().Cam = Camera.current;
+        board.AddComponent<DraggableBoard>().Cam = Camera.main;
         var tile = new GameObject("FactoryTile");
         tile.SetActive(false);
         tile.AddComponent<ContextHolder>();
         var draggable = tile.AddComponent<DraggableFactory>();
-        draggable.Cam = Camera.current;
+        draggable.Cam = Camera.main;
         draggable.UnitBackground = (RectTransform)new GameObject("Background").transform;
         draggable.UnitBackground.SetParent(tile.transform, false);
         var tiles = new GameObject("Tiles");
@@ -213,7 +213,7 @@ public class Scene
 
     static DraggableBoard board { get { return Engine.Objects.Select(o => o.GetComponent<DraggableBoard>()).First(b => b != null); } }
 
-    static Vector2 centre { get { return new Vector2(Camera.current.pixelWidth / 2f, Camera.current.pixelHeight / 2f); } }
+    static Vector2 centre { get { return new Vector2(Camera.main.pixelWidth / 2f, Camera.main.pixelHeight / 2f); } }
 
     /// <summary>Pans the board with one finger moved by an offset in screen pixels.</summary>
     public void Pan(float dx, float dy)

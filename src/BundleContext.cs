@@ -116,8 +116,8 @@ public class BundleContext : GemPurchaseRewardContext
 		public void OnOpenBoosterPack()
 		{
 			// The booster pack is opened by the template's TokenIcon, which is used here as its
-			// id.
-			Ingame.Instance.MetaContext.OpenBoosterPack(boosterTemplate.TokenIcon);
+			// id. Without a template nothing opens.
+			Ingame.Instance.MetaContext.OpenBoosterPack(boosterTemplate?.TokenIcon);
 		}
 
 		public override void OnClick()

@@ -81,14 +81,16 @@ public class DraggableBoard : MonoBehaviour, IDragHandler, IInitializePotentialD
 			oldTouchPositions [1] = null;
 		} else {
 			if (touchCount == 1) {
+				// The one pointer left may be in either slot, e.g. the second finger of a pinch.
+				int slot = newTouchesOnCanvas [0] != null ? 0 : 1;
 				// Resets when a drag starts or after a pinch, so a leftover pinch position does
 				// not jump the camera.
 				if (oldTouchPositions [0] == null || oldTouchPositions [1] != null) {
-					oldTouchPositions [0] = getTouchPosition (0);
+					oldTouchPositions [0] = getTouchPosition (slot);
 					oldTouchPositions [1] = null;
 				} else {
 					// Move camera:
-					var newTouchesPos = getTouchPosition (0);
+					var newTouchesPos = getTouchPosition (slot);
 					// The screen delta is converted to world units; dragging right moves the
 					// camera left.
 					clampCameraPos(Cam.transform.position + Cam.transform.TransformDirection ((Vector3)((oldTouchPositions [0] - newTouchesPos) * Cam.orthographicSize / Cam.pixelHeight * 2)));

@@ -218,6 +218,7 @@ public class ExpeditionUnitContext : BoardUnitBaseContext
             if (IsVisible)
             {
                 Needs.Clear();
+                Position = new Vector3(Model.XPos, Model.YPos);
                 initNeedTypes();
             }
         }

@@ -365,7 +365,7 @@ public class FactoryBaseContext : BoardUnitBaseContext
 
         // Width in scaled units, less 335 for side content, must leave at least 592, e.g. 900
         // pixels at scale 1 gives 565, which is too narrow.
-        var cameraTooNarrow = Camera.current != null && Camera.current.pixelWidth / scaleFactor - 335.0f < 592.0f;
+        var cameraTooNarrow = Camera.main != null && Camera.main.pixelWidth / scaleFactor - 335.0f < 592.0f;
 
 
         if (!HideStatsOrStorage && cameraTooNarrow)

@@ -261,6 +261,7 @@ public class FactoryStorageContext : Context
         {
             this.Price = this.Model.ModifiedProductPrice;
             this.PriceAsString = MIDEVIA.LocaHelper.AsExponentialString(this.Price, true, false, 2, 1, false, false);
+            this.SellAllPrice = Math.Round(this.Amount * this.Price);
         }
 
 		double amount = this.Model.AmountInStorage;

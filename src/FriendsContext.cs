@@ -324,13 +324,13 @@ public class FriendsContext : Context {
             if (!userFilter.Equals("Default")) {
                 rewardFilter = MIDEVIA.Constants.Instance.GetRemoteString(userFilter) ?? rewardFilter;
             }
-            // The "FirstReward" assignment below is always overwritten by the FTUE check that
-            // follows it. The result is therefore only "FTUEReward" or "All".
+            // Past the tutorial a player without friends gets "FirstReward"; in it "FTUEReward",
+            // and otherwise "All".
             if (rewardFilter.Equals("Default")) {
-                if (MetaManager.Instance.GetFriends() == null || MetaManager.Instance.GetFriends().Count == 0) {
+                if ((MetaManager.Instance.GetFriends() == null || MetaManager.Instance.GetFriends().Count == 0) && (int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep >= 13) {
                     rewardFilter = "FirstReward";
                 }
-                if ((int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep < 13) {
+                else if ((int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep < 13) {
                     rewardFilter = "FTUEReward";
                 }
                 else {
@@ -876,14 +876,15 @@ public class FriendsContext : Context {
     
     private string activeEventToken;
     private void initRewards() {
-        string token = ItemShopContext.GetIconForItem("ActiveEventToken");
+        // No active event token reads as empty, as in Update.
+        string token = ItemShopContext.GetIconForItem("ActiveEventToken") ?? string.Empty;
         Dictionary<string, BoosterPackTemplate> backlog = MetaManager.Instance.GetCurrentBoosterPacks();
-        // The reward grid is built once, or rebuilt when the active event token icon changes. The
-        // new cells are appended without first clearing the old ones. GetIconForItem may return
-        // null here, and the token.Equals call does not guard against it.
+        // The reward grid is built once, or rebuilt from scratch when the active event token icon
+        // changes.
         if (this.FriendRewards.Count == 0 || !token.Equals(this.activeEventToken)) {
             if (backlog != null && backlog.Count > 0) {
                 this.activeEventToken = token;
+                this.FriendRewards.Clear();
                 List<string> items = PremiumManager.GetProductItems("FriendRewards");
                 if (items != null) {
                     for (int i = 0; i < items.Count; i++) {
@@ -1064,7 +1065,7 @@ public class FriendsContext : Context {
                 continue;
             }
             
-            if (friendData.ContainsKey(MetaManager.FriendToFriendsId(invites[i]))) {
+            if (friendData != null && friendData.ContainsKey(MetaManager.FriendToFriendsId(invites[i]))) {
                 // Already a friend!
                 continue;
             }

@@ -16,7 +16,7 @@ public abstract class GemPurchaseRewardContext : BasePurchaseRewardContext
 
     public void TrackPurchase()
     {
-        Manager.GemsTransaction(this.RewardIdentifier, this.Price);
+        Manager.GemsTransaction(this.RewardIdentifier, this.PriceSaleActive ? this.SalePrice : this.Price);
     }
 
     protected void OnBonusBought(string error)

@@ -432,6 +432,7 @@ public class IAPPopupContext : Context
 		else
 		{
 			Debug.LogWarning("Client cannot handle promotion type " + type);
+			CurrentSpecialDeal = null;
 		}
 	}
 
@@ -755,7 +756,12 @@ public class IAPPopupContext : Context
 			this.DealString = dealString;
 			//parse dealString for real values
 			string[] dealElements = dealString.Split('|');
-			if (dealElements.Length<3) Debug.Log("Missing parts for DailyDeal! "+dealString);
+			if (dealElements.Length<4) {
+				Debug.Log("Missing parts for DailyDeal! "+dealString);
+				// A missing bonus key reads as empty and is shown as an unknown key below.
+				Array.Resize(ref dealElements, 4);
+				dealElements[3] = string.Empty;
+			}
 			this.ProductName = dealElements[0];
 			var bonusString = LeanLocalization.GetTranslationText(dealElements[3]);
 			string bonusPercentString = string.Empty;

@@ -186,6 +186,8 @@ public class ItemShopContext : Context
         WorkshopTabTypes.Add (OfflineBoosterTab);
         WorkshopTabTypes.Add (SpeedBoosterTab);
         DynastyTabTypes.Add (LorePackTab);
+        // With IAP off no upgrade entries were added, so none is bound.
+        if (!Updater.IAPEnabled) return;
         // These indices depend on the order in which setupBoosterTab added entries above: click,
         // offline, research, vendor. Reordering those calls or enabling an entry for another tab
         // shifts this mapping.

@@ -664,11 +664,16 @@ public class MetaContext : Context
             //enough space in our blueprint inventory.
             SelectedBoosterPack = null;
         }
-        else
+        else if (BoosterPacks.Count > 0)
         {
             // A null id leaves the current selection untouched, because OpenBoosterPack ignores
             // null.
             OpenBoosterPack(lastSelectedType);
+        }
+        else
+        {
+            // No packs: opening would fill the empty list again, so nothing is selected.
+            SelectedBoosterPack = null;
         }
     }
 
@@ -874,7 +879,7 @@ public class MetaContext : Context
 
         // The scroll positions run from 1 at the top to 0 at the bottom. An unrecognized placement
         // leaves the value at -1.
-        if (ActivePremiumTab.Equals("WorkshopItems") && placementName != null)
+        if ("WorkshopItems".Equals(tabName) && placementName != null)
         {
             ItemShopContext.WorkshopTabScrollPos = -1;
             if (placementName.Equals("Item_Shop_TimeWarp"))

@@ -134,9 +134,8 @@ public class MoneyContext : Context, IWaitForView
     private void updateMoney() 
     {
         this.DetailedMoney = MIDEVIA.LocaHelper.AsExponentialString(this.VisibleMoney, true, false, 6, 1, true, false);
-        // Log10 of 0 is negative infinity, so the cast result for zero money is not a meaningful
-        // magnitude; example 12345 gives 4.
-        this.OrderOfMagnitude = (int)Math.Log10(this.VisibleMoney);
+        // Money below 1, zero included, counts as magnitude 0; example 12345 gives 4.
+        this.OrderOfMagnitude = (int)Math.Log10(Math.Max(this.VisibleMoney, 1));
         string lowerString = MIDEVIA.LocaHelper.AsTextNumberString(this.VisibleMoney, true, 2, 0, false);
         // Parentheses only when the formatter returns text; an empty result leaves TextMoney null.
         this.TextMoney = string.IsNullOrEmpty(lowerString) ? null : "(" + lowerString + ")";

@@ -43,13 +43,12 @@ public class MoveAlongContext : Context
 			}
 			else
 			{
-				// The ad path sets bonusVideo and the gem path sets bonusGems, never both.
-				// isPremium is cleared after tracking so that a later ad reward is not counted as
-				// a gem purchase.
+				// The ad path sets bonusVideo and the gem path sets bonusGems, never both. The gem
+				// purchase is tracked once the server confirms the reset. isPremium is cleared so
+				// that a later ad reward is not counted as a gem purchase.
 				parent.ExecuteLevelup(false, !isPremium, isPremium);
 				if (isPremium)
 				{
-					TrackPurchase();
 					isPremium = false;
 				}
 			}
@@ -765,7 +764,7 @@ public class MoveAlongContext : Context
 				if (lastRewardType.Equals(rewardTarget))
 				{
 					// Specific target is still active.
-					SetTarget(newEntry, lastRewardType, minLength, maxLength);
+					SetTarget(newEntry, lastRewardType, newEntry.leftPos, maxLength);
 					foundTargetEntry = true;
 				}
 			}

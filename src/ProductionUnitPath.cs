@@ -185,15 +185,15 @@ public class ProductionUnitPath : MonoBehaviour, MIDEVIA.IActivatableInstance
         for (var i = 0; i < LineRenderers.Length; i++)
         {
             var source = getBoardContext(i);
-            // A target move forces every source line to be redrawn.
-            var isNewSourcePos = source != null && (isNewTargetPos || source.Position != positions[i]);
+            // A target move forces every source line to be redrawn; none is drawn before the
+            // target resolves.
+            var isNewSourcePos = source != null && target != null && (isNewTargetPos || source.Position != positions[i]);
             if (isNewSourcePos)
                 positions[i] = source.Position;
 
             if (isNewSourcePos)
             {
-                // target is non-null here: a source can only be new when a position changed, which
-                // needs a resolved context.
+                // target is non-null here: a source is only new once the target resolved.
                 float distanceToPosition = DISTANCE_TO_POSITION * (target.Diameter / 75f);
                 transformToZLine(LineRenderers[i], positions[i], positions[targetIndex], distanceToPosition);
             }

@@ -58,7 +58,7 @@ public class QuickAccessButton : SingleSetter<ItemShopContext.PremiumTabContextW
         panel.transform.localScale = START_SCALE;
         panel.SetActive(true);
     }
-    public void Destroy()
+    public void OnDestroy()
     {
         Destroy(panel);
     }

@@ -77,7 +77,8 @@ public class RewardReceivedAnimation : ComponentSingleSetter<Image, string>
 			}
 			if (currentSequence != null)
             {
-				TweenExtensions.Kill(currentSequence);
+				// Completed first, so the running animation's finish hides its icon.
+				TweenExtensions.Kill(currentSequence, true);
 				currentSequence = null;
 			}
 			Target.sprite = sprite;

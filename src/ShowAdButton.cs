@@ -29,6 +29,7 @@ public class ShowAdButton : MonoBehaviour
         else
         {
             Debug.Log("ad wasn't watched correctly");
+            LastVideoFailed = true;
             Ingame.Instance.MetaContext.ShowTransactionMessage("AdFailedMessage", null, false);
         }
         // Resumes the game paused in playVideo, whether or not the ad succeeded.

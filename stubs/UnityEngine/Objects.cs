@@ -287,15 +287,16 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        static Camera main;
+        static Camera mainCamera;
 
-        // The screen of a portrait phone; there is no rendering, so this camera always answers.
-        public static Camera current
+        // The screen of a portrait phone, the scene's one camera. There is no rendering, so there
+        // is no Camera.current.
+        public static Camera main
         {
             get
             {
-                if (!main) main = new GameObject("Main Camera").AddComponent<Camera>();
-                return main;
+                if (!mainCamera) mainCamera = new GameObject("Main Camera").AddComponent<Camera>();
+                return mainCamera;
             }
         }
 
@@ -313,7 +314,7 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public Rect pixelRect => new Rect(0f, 0f, Camera.current.pixelWidth, Camera.current.pixelHeight);
+        public Rect pixelRect => new Rect(0f, 0f, Camera.main.pixelWidth, Camera.main.pixelHeight);
     }
 
     // A blank placeholder: there is no art.

@@ -58,6 +58,8 @@ public class ProgressTests
             "call Ingame.CoreModel.ChangeMoney 1000000000000", "wait 1", "call " + MOVE + ".ExecuteRollReward", "wait 1",
             "call " + MOVE + ".SkipReset.OnPurchaseClicked", "call Ingame.MetaContext.SpendConfirmationContext.OnConfirm", "wait 2",
             "get Ingame.CoreModel.Score.Level", "get Ingame.CoreModel.Money", "get Updater.Updater.gameLoader.premiumManager.CurrentPremiumCurrency",
+            "call Ingame.CoreModel.ChangeMoney 1e40", "wait 1", "call " + MOVE + ".Rewards.4.MaximizeChance",
+            "call Updater.Updater.gameLoader.metaManager.Refresh", "wait 2", "get " + MOVE + ".MinReward",
         }).ToArray());
         Assert.Equal("False", output[0]);
         Assert.InRange(GameRun.Number(output[1]), 0, 60);
@@ -70,6 +72,8 @@ public class ProgressTests
         Assert.True(GameRun.Number(output[15]) > 1e12);
         // The skip is paid in gems; a rolled gem reward may give a few back.
         Assert.True(GameRun.Number(output[16]) < 490);
+        // A target on the last reward (45..60) keeps its window from 45 when new meta rebuilds the rewards.
+        Assert.Equal("45", output[17]);
     }
 
     [Fact]
@@ -147,18 +151,20 @@ public class ProgressTests
             "call " + MOVE + ".ExecuteRollReward", "wait 1", "call " + MOVE + ".ExecuteLevelupWithoutBonus", "call Ingame.MetaContext.RatingContext.OnNever",
         }).Concat(reset.Skip(2)).Concat(toLevelSeven).Concat(new[] {
             "get Ingame.CoreModel.Score.Level", "get " + EXP + "0.IsVisible", "get " + EXP + "1.IsVisible", "get " + EXP + "2.IsVisible",
+            "get Ingame.CoreModel.Expeditions.0.XPos",
             "get " + EXP + "0.Level", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
             "call Ingame.GameViewContext.FactoryContexts.0.ConstructionContext.BuyContext.OnClick", "wait 60",
             "get " + EXP + "0.Level", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds", "get " + MOVE + ".PointsFromMissions",
             "call " + EXP + "0.OnProductionDisabledToggled", "get " + EXP + "0.ProductionDisabled", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
             "wait 20", "get Ingame.CoreModel.Expeditions.0.RemainingNeeds",
         }).ToArray());
-        Assert.Equal(new[] { "7", "True", "True", "True", "1", "[[Wood, 20]]", "2" }, output.Take(7));
-        Assert.StartsWith("[[Wood, ", output[7]);
-        Assert.True(GameRun.Number(output[7].Substring(8).TrimEnd(']')) < 57, output[7]);
-        Assert.Equal("1", output[8]);
-        Assert.Equal("True", output[9]);
-        Assert.Equal(output[10], output[11]);
+        // The expeditions appear after the view was built and keep their stored place (9999: not placed yet).
+        Assert.Equal(new[] { "7", "True", "True", "True", "9999", "1", "[[Wood, 20]]", "2" }, output.Take(8));
+        Assert.StartsWith("[[Wood, ", output[8]);
+        Assert.True(GameRun.Number(output[8].Substring(8).TrimEnd(']')) < 57, output[8]);
+        Assert.Equal("1", output[9]);
+        Assert.Equal("True", output[10]);
+        Assert.Equal(output[11], output[12]);
     }
 
     [Fact]
