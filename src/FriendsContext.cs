@@ -324,14 +324,14 @@ public class FriendsContext : Context {
             if (!userFilter.Equals("Default")) {
                 rewardFilter = MIDEVIA.Constants.Instance.GetRemoteString(userFilter) ?? rewardFilter;
             }
-            // Past the tutorial a player without friends gets "FirstReward"; in it "FTUEReward",
-            // and otherwise "All".
+            // In the tutorial the filter is "FTUEReward"; past it a player without friends gets
+            // "FirstReward", and otherwise "All".
             if (rewardFilter.Equals("Default")) {
-                if ((MetaManager.Instance.GetFriends() == null || MetaManager.Instance.GetFriends().Count == 0) && (int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep >= 13) {
-                    rewardFilter = "FirstReward";
-                }
-                else if ((int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep < 13) {
+                if ((int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep < 13) {
                     rewardFilter = "FTUEReward";
+                }
+                else if (MetaManager.Instance.GetFriends() == null || MetaManager.Instance.GetFriends().Count == 0) {
+                    rewardFilter = "FirstReward";
                 }
                 else {
                     rewardFilter = "All";

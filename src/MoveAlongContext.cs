@@ -47,10 +47,7 @@ public class MoveAlongContext : Context
 				// purchase is tracked once the server confirms the reset. isPremium is cleared so
 				// that a later ad reward is not counted as a gem purchase.
 				parent.ExecuteLevelup(false, !isPremium, isPremium);
-				if (isPremium)
-				{
-					isPremium = false;
-				}
+				isPremium = false;
 			}
 		}
 
