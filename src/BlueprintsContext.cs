@@ -1089,12 +1089,12 @@ public class BlueprintsContext : Context
                 UpdatePricesForMode(BuyContext.CurrentBuyMode);
             }
 
-            int pI = PremiumManager.InventoryVersion;
+            int newInventoryVersion = PremiumManager.InventoryVersion;
             // Split offers are refreshed only for stage 2 or higher, and only when the premium
             // inventory has changed.
-            if (blueprintTemplate.Stage > 1 && inventoryVersion != pI)
+            if (blueprintTemplate.Stage > 1 && inventoryVersion != newInventoryVersion)
             {
-                inventoryVersion = pI;
+                inventoryVersion = newInventoryVersion;
                 if (SplitContext != null)
                 {
                     SplitContext.UpdateProduct();
