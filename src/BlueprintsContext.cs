@@ -1050,7 +1050,7 @@ public class BlueprintsContext : Context
             // The amount and price come from the buy mode, the base price, a growth factor of 1.08
             // and the current level, limited by the lore currently held. currentAmount is kept for
             // the next Upgrade call.
-            MultiBuyHelper.AmountAndPriceForBuyMode(out currentAmount, out newPrice, newMode, blueprintTemplate.BasePrice, 1.08, UpgradeLevel, currentLore);
+            MultiBuyHelper.AmountAndPriceForBuyMode(out currentAmount, out newPrice, newMode, blueprintTemplate.BasePrice, BlueprintTemplate.PRICE_FACTOR, UpgradeLevel, currentLore);
             UpgradePrice = newPrice;
 
             double revenueUpgraded = blueprintTemplate.GetUpgradedRevenue(currentAmount);
