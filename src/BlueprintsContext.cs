@@ -331,7 +331,7 @@ public class BlueprintsContext : Context
             // The score type is found by offsetting from TotalBlueprintScore by the set
             // index. This depends on the sets being declared consecutively in Score.ScoreType,
             // with TotalBlueprintScore somewhere in that run.
-            Score.ScoreType scoreType = (Score.ScoreType)(Score.ScoreType.TotalBlueprintScore + ActiveSetIndex);
+            Score.ScoreType scoreType = Score.ScoreType.TotalBlueprintScore + ActiveSetIndex;
             string scoreTag = s.ScoreToTag(scoreType);
             double setScore = s.GetSetScore(scoreTag);
             // The set score is recomputed only when it differs from the value shown, so the
@@ -390,7 +390,7 @@ public class BlueprintsContext : Context
     {
         Blueprints.Clear();
         Score s = Ingame.Instance.CoreModel.Score;
-        Score.ScoreType scoreType = (Score.ScoreType)(Score.ScoreType.TotalBlueprintScore + ActiveSetIndex);
+        Score.ScoreType scoreType = Score.ScoreType.TotalBlueprintScore + ActiveSetIndex;
         string scoreTag = s.ScoreToTag(scoreType);
         foreach (BlueprintEntryContext bp in AllBlueprints)
         {
