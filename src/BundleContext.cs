@@ -212,8 +212,8 @@ public class BundleContext : GemPurchaseRewardContext
 		Items.Clear();
 		PermaItems.Clear();
 		EventTokens = null;
-		Dictionary<string, int> dictionary = PremiumManager.CountPremiumItemsInPackage(newName);
-		foreach (KeyValuePair<string, int> item in dictionary)
+		Dictionary<string, int> itemCounts = PremiumManager.CountPremiumItemsInPackage(newName);
+		foreach (KeyValuePair<string, int> item in itemCounts)
 		{
 			string key = item.Key;
 			string iconForItem = ItemShopContext.GetIconForItem(key);
@@ -227,32 +227,32 @@ public class BundleContext : GemPurchaseRewardContext
 					EventTokens = new EventTokensContext(this, PremiumManager.GetBoosterPackForItem(key), iconForItem, item.Value);
 					continue;
 				}
-				ItemEntryContext item2 = new ItemEntryContext(this, key, iconForItem, item.Value);
+				ItemEntryContext entry = new ItemEntryContext(this, key, iconForItem, item.Value);
 				// Entries with an amount of zero or less are listed as permanent items.
 				if (item.Value > 0)
 				{
-					Items.Add(item2);
+					Items.Add(entry);
 				}
 				else
 				{
-					PermaItems.Add(item2);
+					PermaItems.Add(entry);
 				}
 			}
 		}
-		int num = PremiumManager.CalcPackageWorthInGems(newName);
-		double num2 = 1.0;
+		int worth = PremiumManager.CalcPackageWorthInGems(newName);
+		double referencePrice = 1.0;
 		// Only products with a store SKU get the reference price factor and their own reward
 		// added.
 		if (!string.IsNullOrEmpty(PremiumManager.GetProductSKU(newName)))
 		{
-			num2 = iapContext.CalcReferencePrice();
-			num += PremiumManager.GetProductReward(newName);
+			referencePrice = iapContext.CalcReferencePrice();
+			worth += PremiumManager.GetProductReward(newName);
 		}
 		// Value is worth relative to price. Example: worth 500, factor 1.0, FinalPrice 100 gives
 		// 5. A FinalPrice of zero makes the ratio infinite or NaN.
-		double num3 = (double)num * num2 / (double)FinalPrice;
-		UnityEngine.Debug.Log((object)(newName + " bundle worth: " + num + " => " + num3));
-		Value = (int)Math.Round(num3);
+		double relativeWorth = (double)worth * referencePrice / (double)FinalPrice;
+		UnityEngine.Debug.Log((object)(newName + " bundle worth: " + worth + " => " + relativeWorth));
+		Value = (int)Math.Round(relativeWorth);
 	}
 
 	public override void OnRewardValidated()
