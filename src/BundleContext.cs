@@ -250,8 +250,8 @@ public class BundleContext : GemPurchaseRewardContext
 		}
 		// Value is worth relative to price. Example: worth 500, factor 1.0, FinalPrice 100 gives
 		// 5. A FinalPrice of zero makes the ratio infinite or NaN.
-		double relativeWorth = (double)worth * referencePrice / (double)FinalPrice;
-		UnityEngine.Debug.Log((object)(newName + " bundle worth: " + worth + " => " + relativeWorth));
+		double relativeWorth = worth * referencePrice / FinalPrice;
+		UnityEngine.Debug.Log(newName + " bundle worth: " + worth + " => " + relativeWorth);
 		Value = (int)Math.Round(relativeWorth);
 	}
 
