@@ -112,7 +112,7 @@ public class MultiplierContext : Context
             }
             else
             {
-                foreach(MultiplierEntry entry in (Collection)parent.MultiplierEntries)
+                foreach(MultiplierEntry entry in parent.MultiplierEntries)
                 {
                     entry.ShowDetails = entry == this;
                 }
@@ -219,7 +219,7 @@ public class MultiplierContext : Context
             model.OnNewPremiumInventory();
         }
 
-        foreach (MultiplierEntry multiplierEntry in (Collection)this.MultiplierEntries)
+        foreach (MultiplierEntry multiplierEntry in this.MultiplierEntries)
         {
             var val = model.GetMultiplier(multiplierEntry.Effect);
 
