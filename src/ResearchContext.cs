@@ -746,8 +746,8 @@ public class ResearchContext : Context
     public void CheckForNewResearchs()
     {
         currentResearch = model.ResearchManager.CurrentResearch;
-        FactoryModel nextAutoBid = model.AutoBuildManager.NextBuild;
-        if (currentAutoBuild != nextAutoBid)
+        FactoryModel nextAutoBuild = model.AutoBuildManager.NextBuild;
+        if (currentAutoBuild != nextAutoBuild)
         {
             // The previous auto-build target is dropped from the list when the target changes. The
             // filter below re-adds it if it still qualifies.
@@ -755,7 +755,7 @@ public class ResearchContext : Context
             {
                 RemoveAsDeploy(currentAutoBuild.Template.Name);
             }
-            currentAutoBuild = nextAutoBid;
+            currentAutoBuild = nextAutoBuild;
         }
         int i = 0;
         // An entry is kept or added for level-0 factories that are not minimized, for the current
