@@ -145,7 +145,7 @@ public class VendorContext : Slash.Unity.DataBind.Core.Data.Context
 		double vendorPrice;
 		// Base price 1000 and factor 3 are passed with the current count and money to get the
 		// levels and the total price.
-		MultiBuyHelper.AmountAndPriceForBuyMode( out levels, out vendorPrice, mode, 1000, 3, this.model.VendorCount, this.model.Money );
+		MultiBuyHelper.AmountAndPriceForBuyMode( out levels, out vendorPrice, mode, GameModel.VENDOR_BASE_PRICE, GameModel.VENDOR_INCREASE_FACTOR, this.model.VendorCount, this.model.Money );
 		this.NumLevelUps = levels;
 		this.VendorPrice = vendorPrice;
 		this.HasEnoughMoney = this.model.HasEnoughMoney ( this.VendorPrice );
