@@ -34,7 +34,7 @@ public class DraggableFactory : MonoBehaviour, IDragHandler, IInitializePotentia
 		objectHalfWidth = (transform as RectTransform).rect.width * 0.5f;
 		objectHalfHeight = (transform as RectTransform).rect.height * 0.5f;
 		// 9999 on an axis marks an unset position.
-		if (context.Position.x != 9999 && context.Position.y != 9999) {
+		if (context.Position.x != FactoryModel.NEVER_MOVED_POS && context.Position.y != FactoryModel.NEVER_MOVED_POS) {
 			// Load position from model (fixed or UI)
 			transform.localPosition = clamp (context.Position.x, context.Position.y);
 		} else if (context.IsVisible) {
