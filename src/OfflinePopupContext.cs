@@ -228,10 +228,10 @@ public class OfflinePopupContext : Context
                 // they keep whatever they held before.
                 if (startupBoostPossible)
                 {
-                    this.DoubleTime = LocaHelper.AsTimeString(currentData.SecondsSinceLastSession * 2, true, false);
-                    this.DoubleItems = LocaHelper.AsExponentialString(currentData.ProducedItems * 2, false, false, 2, 1, true, false);
-                    this.DoubleSold = LocaHelper.AsExponentialString(currentData.SoldItemsByVendors * 2, false, false, 2, 1, true, false);
-                    this.DoubleRevenue = LocaHelper.AsExponentialString(currentData.VendorRevenue * 2, true, false, 2, 1, true, false);
+                    this.DoubleTime = LocaHelper.AsTimeString(currentData.SecondsSinceLastSession * STARTUP_BONUS_EFFECT, true, false);
+                    this.DoubleItems = LocaHelper.AsExponentialString(currentData.ProducedItems * STARTUP_BONUS_EFFECT, false, false, 2, 1, true, false);
+                    this.DoubleSold = LocaHelper.AsExponentialString(currentData.SoldItemsByVendors * STARTUP_BONUS_EFFECT, false, false, 2, 1, true, false);
+                    this.DoubleRevenue = LocaHelper.AsExponentialString(currentData.VendorRevenue * STARTUP_BONUS_EFFECT, true, false, 2, 1, true, false);
                 }
             }
             else
