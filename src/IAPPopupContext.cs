@@ -254,8 +254,7 @@ public class IAPPopupContext : Context
 	{
 		// Price per gem of the tier-1 package, used as the baseline value of one gem. For example,
 		// a price of 100 for 500 gems gives 0.2 per gem.
-		double referencePrice = referenceGemPackage.Price / referenceGemPackage.RewardAmount;
-		return referencePrice;
+		return referenceGemPackage.Price / referenceGemPackage.RewardAmount;
 	}
 
 	private void updatePackageWorth(SpecialDeal specialDeal)
