@@ -500,20 +500,20 @@ public class PremiumManager
     //-------------------------------------------------------------------------
     public static string GetProductUserBucket(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].UserBucket : string.Empty);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].UserBucket : string.Empty);
     }
 
     //-------------------------------------------------------------------------
     public static string GetProductBadgeAndColor(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].BadgeAndColor : string.Empty);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].BadgeAndColor : string.Empty);
     }
 
     //-------------------------------------------------------------------------
     public static string GetProductSKU(string productName)
     {
         // Seems there is a rare case where products is null after a server update
-        PremiumInventory.Product product = containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName] : null;
+        PremiumInventory.Product product = containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName] : null;
         if (product == null)
         {
             return string.Empty;
@@ -524,7 +524,7 @@ public class PremiumManager
     //-------------------------------------------------------------------------
     public static string GetProductDescription(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].Description : string.Empty);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].Description : string.Empty);
     }
 
     //-------------------------------------------------------------------------
@@ -542,19 +542,19 @@ public class PremiumManager
     //-------------------------------------------------------------------------
     public static List<string> GetProductItems(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].Items : null);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].Items : null);
     }
 
     //-------------------------------------------------------------------------
     public static string GetProductDisplayName(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].DisplayName : null);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].DisplayName : null);
     }
 
     //-------------------------------------------------------------------------
     public static string GetProductLocaKey(string productName)
     {
-        return (containsProduct(productName) ? (Instance != null ? Instance.CurrentPremiumInventory.Products : null)[productName].LocaKey : null);
+        return (containsProduct(productName) ? Instance.CurrentPremiumInventory.Products[productName].LocaKey : null);
     }
 
     //-------------------------------------------------------------------------
