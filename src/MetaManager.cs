@@ -377,8 +377,7 @@ public class MetaManager
         long factor = GetPotentialPointsToLore() - 10;
         // Geometric sum 1000 * (1.15^(f+1) - 1) / 0.15. With f = 0 this is 1000; with f = 1 it is
         // 2150. Those are the first lore totals that raise the result above.
-        long ceil = (long)Math.Ceiling(CONVERSION_BASE_VALUE * (1.0 - Math.Pow(CONVERSION_BASE_FACTOR, factor + 1)) / (1 - CONVERSION_BASE_FACTOR));
-        return ceil;
+        return (long)Math.Ceiling(CONVERSION_BASE_VALUE * (1.0 - Math.Pow(CONVERSION_BASE_FACTOR, factor + 1)) / (1 - CONVERSION_BASE_FACTOR));
     }
 
     public void SetBlockCalls(bool block)
