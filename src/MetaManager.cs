@@ -820,9 +820,9 @@ public class MetaManager
         // Register bypasses handleGuest, because it is the path out of guest mode.
         this.answerCallback = answerCallback;
 
-        var lvlUpTutorial = Constants.Instance.Ready ? Constants.Instance.GetRemoteString("UserBucket", true, true) : "Default";
+        var userBucket = Constants.Instance.Ready ? Constants.Instance.GetRemoteString("UserBucket", true, true) : "Default";
         storage.Save(Ingame.Instance.CoreModel, Ingame.Instance.EventModel);
-        storage.Register(platformName, deviceId, identityId, userName, lvlUpTutorial, Ingame.Instance.CoreModel, onRequestDone);
+        storage.Register(platformName, deviceId, identityId, userName, userBucket, Ingame.Instance.CoreModel, onRequestDone);
     }
 
     private void onIAPRequestDone(object metaObject, string error)
