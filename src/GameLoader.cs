@@ -63,7 +63,7 @@ public class GameLoader
 		// Counts as loaded once ingame init is reached, or once a forced server reload has its
 		// save. Outdated meta is ignored for guests or after a lost connection or 20 seconds in
 		// one state, so loading cannot stall on it.
-		get { return ((int)CurrentState >= (int)LoadingState.IngameInit || (forceLoadFromServer && MetaManager.ReceivedServerSave)) && ((!storage.OutdatedMeta || IsGuest || notConnectedOrTimedOut)) && MIDEVIA.AssetBundleLoader.AreAllBundlesLoaded; }
+		get { return (CurrentState >= LoadingState.IngameInit || (forceLoadFromServer && MetaManager.ReceivedServerSave)) && ((!storage.OutdatedMeta || IsGuest || notConnectedOrTimedOut)) && MIDEVIA.AssetBundleLoader.AreAllBundlesLoaded; }
 	}
 
 	public string LastError { get; private set; }
@@ -411,7 +411,7 @@ public class GameLoader
 		}
 
 		// Messages are not kept before ingame init, so no popup shows during the initial load.
-		if ((int)CurrentState < (int)LoadingState.IngameInit)
+		if (CurrentState < LoadingState.IngameInit)
 		{
 			showIntegrityError = false;
 			showTimeCheatError = false;
