@@ -717,8 +717,8 @@ public class GameLoader
 				return;
 		}
 
-		// State 0 is Error, so a failed save can be retried from the error state.
-		if (CurrentState == LoadingState.Running || (int)CurrentState == 0)
+		// A failed save can be retried from the error state.
+		if (CurrentState == LoadingState.Running || CurrentState == LoadingState.Error)
 		{
 			var eventModel = Ingame.Instance != null ? Ingame.Instance.EventModel : null;
 			if (!EventSaveFitsActiveEvent(eventModel)) eventModel = null;
