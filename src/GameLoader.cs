@@ -583,8 +583,6 @@ public class GameLoader
 			return;
 		}
 
-		var wrappedElapsed = elapsed;
-
 		var ingame = Ingame.Instance;
 		if (CurrentState == LoadingState.ProcessingOfflineProgress)
 		{
@@ -599,31 +597,31 @@ public class GameLoader
 			}
 			else
 			{
-				ingame.Update(wrappedElapsed, -1f);
+				ingame.Update(elapsed, -1f);
 			}
 			CurrentState = LoadingState.Running;
 			save(false);
 		}
 		else if (CurrentState == LoadingState.Running && ingame.Running)
 		{
-			premiumManager.Update(wrappedElapsed);
-			metaManager.Update(wrappedElapsed);
-			ingame.Update(wrappedElapsed, -1f);
+			premiumManager.Update(elapsed);
+			metaManager.Update(elapsed);
+			ingame.Update(elapsed, -1f);
 
 			// Have cleanup after Update
-			if (wrappedElapsed > 5f)
+			if (elapsed > 5f)
 			{
 				Ingame.Instance.CoreGameViewContext.Disable();
 				ingame.GameViewContext.VisibleMoney.ReloadMoney();
 				GC.Collect();
 			}
-			timeToSave -= wrappedElapsed;
+			timeToSave -= elapsed;
 			// The timer is reset inside save, and only when a save actually starts.
 			if (timeToSave < 0 || ingame.ShouldSave)
 			{
 				save(false);
 			}
-			timeSinceLastPlayerSave += wrappedElapsed;
+			timeSinceLastPlayerSave += elapsed;
 
 			Tracking.Manager.UpdateFirstDayTracking();
 		}
