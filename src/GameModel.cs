@@ -111,15 +111,15 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
     [JsonPropertyAttribute(Required = Required.Always)]
     public double Money
     {
-        get { return Obfuscator.GetDouble(0); }
-        set { Obfuscator.SetDouble(0, value); }
+        get { return Obfuscator.GetDouble((int)Obfuscator.Doubles.Money); }
+        set { Obfuscator.SetDouble((int)Obfuscator.Doubles.Money, value); }
     }
 
     [JsonPropertyAttribute(Required = Required.Always)]
     public int VendorCount
     {
-        get { return Obfuscator.GetInt(0); }
-        set { Obfuscator.SetInt(0, value); }
+        get { return Obfuscator.GetInt((int)Obfuscator.Ints.VendorCount); }
+        set { Obfuscator.SetInt((int)Obfuscator.Ints.VendorCount, value); }
     }
 
     [JsonPropertyAttribute(Required = Required.Always)]
