@@ -316,15 +316,13 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
 
     public FactoryModel GetFactory(int index)
     {
-        var factory = Factories.ElementAt(index);
-        return factory;
+        return Factories.ElementAt(index);
     }
 
     public FactoryModel GetFactory(string name)
     {
         if (String.IsNullOrEmpty(name)) return null;
-        var factory = Factories.FirstOrDefault(e => e.Template.Name.Equals(name));
-        return factory;
+        return Factories.FirstOrDefault(e => e.Template.Name.Equals(name));
     }
 
     public void H4xxMoneyToView(double amount)
