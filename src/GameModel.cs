@@ -360,19 +360,19 @@ public class GameModel : IResourceSource, IResourceTarget, IResourceTemplate
             // Outside time warp, each step ends at the next bonus expiry (capped at secondsLeft),
             // so production never runs a stretch at a bonus rate after that bonus ran out. Time
             // warp takes the whole span in one step.
-            float speed = isTimeWarp ? secondsLeft : BonusManager.TimeToNextBonusEnd(secondsLeft);
+            float stepTime = isTimeWarp ? secondsLeft : BonusManager.TimeToNextBonusEnd(secondsLeft);
             foreach (var factory in Factories)
             {
-                factory.ProduceForTime(speed, ref producedItems, ref soldByVendorsItems, ref vendorRevenue, isTimeWarp);
+                factory.ProduceForTime(stepTime, ref producedItems, ref soldByVendorsItems, ref vendorRevenue, isTimeWarp);
             }
-            ResearchManager.Update(speed);
+            ResearchManager.Update(stepTime);
             if (!isTimeWarp)
             {
-                BonusManager.Update(speed);
+                BonusManager.Update(stepTime);
             }
             // Every step subtracts a positive span, so the loop ends. A zero elapsed still runs
             // one zero-length step, because the check sits after the body.
-            secondsLeft -= speed; //To terminate the loop
+            secondsLeft -= stepTime; //To terminate the loop
         }
         while (secondsLeft > 0);
 
