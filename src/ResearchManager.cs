@@ -223,8 +223,8 @@ public class ResearchManager
                 FactoryModel f = gameModel.Factories[i];
 
                 // Factories below MISSING are skipped and do not stop the scan.
-                bool isMissingOrBelowMissing = f.Level >= (int)FactoryResearchLevel.MISSING;
-                if (!isMissingOrBelowMissing)
+                bool isMissingOrAbove = f.Level >= (int)FactoryResearchLevel.MISSING;
+                if (!isMissingOrAbove)
                 {
                     continue;
                 }
