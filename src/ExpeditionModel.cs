@@ -155,11 +155,10 @@ public class ExpeditionModel : IResourceTarget
 			return;
 		
 		TimeInvested += elapsed;
-		double duration = Duration;
-		if(TimeInvested >= duration)
+		if(TimeInvested >= Duration)
 		{
 			// Subtracts rather than resets so overshoot carries into the next cycle.
-			TimeInvested -= (float)duration;
+			TimeInvested -= Duration;
 			
 			foreach(KeyValuePair<string, FactoryModel> pair in needFactories)
 			{
