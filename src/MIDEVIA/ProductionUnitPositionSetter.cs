@@ -29,7 +29,7 @@ namespace MIDEVIA
 			base.OnItemCreated (itemContext, itemObject);
 			// Places items on a scatter grid: x cycles through ten columns 20 apart starting at
 			// column 4, and y steps 20 every three items; item 0 lands at (-20, -140).
-			itemObject.transform.localPosition = new Vector3 (-100f + ((count + 4) % 10) * 20f, (float)(-140f + Math.Floor ((float)count / 3f) * 20f));
+			itemObject.transform.localPosition = new Vector3 (-100f + ((count + 4) % 10) * 20f, (float)(-140f + Math.Floor (count / 3f) * 20f));
 			count++;
 		}
 
