@@ -327,7 +327,7 @@ public class FriendsContext : Context {
             // In the tutorial the filter is "FTUEReward"; past it a player without friends gets
             // "FirstReward", and otherwise "All".
             if (rewardFilter.Equals("Default")) {
-                if ((int)Ingame.Instance.CoreModel.FTUEManager.CurrentStep < 13) {
+                if (Ingame.Instance.CoreModel.FTUEManager.CurrentStep < FTUEManager.Step.ExpeditionsUnlocked) {
                     rewardFilter = "FTUEReward";
                 }
                 else if (MetaManager.Instance.GetFriends() == null || MetaManager.Instance.GetFriends().Count == 0) {
