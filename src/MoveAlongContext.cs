@@ -697,8 +697,8 @@ public class MoveAlongContext : Context
 
 		// Positions map to 0..1 anchors over 60 steps, with a small 0.002 offset. A zero left
 		// stays at 0 and a zero right becomes 1. For example, leftPos 15 gives 0.252.
-		float left = leftPos > 0 ? ((float)leftPos / (float)MAX_REWARD_INDEX) + 0.002f : 0;
-		float right = rightPos > 0 ? ((float)rightPos / (float)MAX_REWARD_INDEX) + 0.002f : 1f;
+		float left = leftPos > 0 ? ((float)leftPos / MAX_REWARD_INDEX) + 0.002f : 0;
+		float right = rightPos > 0 ? ((float)rightPos / MAX_REWARD_INDEX) + 0.002f : 1f;
 		newEntry.AnchorPos = new Vector2(left, right);
 
 		if (rewardType.Contains("Lore"))
