@@ -752,7 +752,7 @@ public class MoveAlongContext : Context
 			foreach (var reward in rewards.OrderBy(r => r.Key))
 			{
 				// maxLength is 60 for the last entry; every earlier entry ends at its own key.
-				var maxLength = Rewards.Count < rewardCount - 1 ? reward.Key : 60;
+				var maxLength = Rewards.Count < rewardCount - 1 ? reward.Key : (int)MAX_REWARD_INDEX;
 				lastRewardType = reward.Value;
 
 				var newEntry = addRewardEntry(minLength, maxLength, lastRewardType);
@@ -769,7 +769,7 @@ public class MoveAlongContext : Context
 		else
 		{
 			// With no rewards, a single lore entry covers the whole bar.
-			addRewardEntry(0, 60, lastRewardType);
+			addRewardEntry(0, (int)MAX_REWARD_INDEX, lastRewardType);
 		}
 
 		// A null rewardTarget means a manual slider target, which is kept. Only a named target
