@@ -724,8 +724,7 @@ public class MoveAlongContext : Context
 			// Other types are treated as blueprint factories. An unknown factory leaves the icon
 			// null.
 			var factoryModel = Ingame.Instance.CoreModel.GetFactory(rewardType);
-			var icon = factoryModel == null ? null : factoryModel.Template.Icon;
-			newEntry.Icon = icon;
+			newEntry.Icon = factoryModel == null ? null : factoryModel.Template.Icon;
 			newEntry.Color = COLOR_BLUEPRINT;
 		}
 
