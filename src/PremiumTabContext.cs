@@ -501,7 +501,7 @@ public class PremiumTabContext : Context {
 		} else if (ShortTitle.StartsWith("Lore")) {
 			OpenShopTab("DynastyItems", null);
 		} else { 
-			OpenShopTab("WorkshopItems", VideoItem == null ? (string) null : VideoItem.CoreVideoReward.Placement);
+			OpenShopTab("WorkshopItems", VideoItem == null ? null : VideoItem.CoreVideoReward.Placement);
 		}
 	}
 
