@@ -288,12 +288,12 @@ public class FactoryStorageContext : Context
 		// block must stay after this one.
 		if (soldProducts != this.SoldToMarketAmount || soldFromStorage != this.SoldFromStorageAmount)
         {
-            string p1 = MIDEVIA.LocaHelper.AsExponentialString((double)soldProducts, false, false, 2, 1, true, false);
+            string marketText = MIDEVIA.LocaHelper.AsExponentialString((double)soldProducts, false, false, 2, 1, true, false);
 			// When sellers also draw from storage, the total appears first and the market-only
 			// share follows in brackets. Example: 8 sold to market and 2 from storage show "10
 			// (8)".
-			if (soldFromStorage != 0) p1 = MIDEVIA.LocaHelper.AsExponentialString((double)(soldProducts + soldFromStorage), false, false, 2, 1, true, false) + " (" + p1 + ")";
-			this.SoldToMarket = string.Format(Lean.LeanLocalization.GetTranslationText("MarketChangeFormat"), p1);
+			if (soldFromStorage != 0) marketText = MIDEVIA.LocaHelper.AsExponentialString((double)(soldProducts + soldFromStorage), false, false, 2, 1, true, false) + " (" + marketText + ")";
+			this.SoldToMarket = string.Format(Lean.LeanLocalization.GetTranslationText("MarketChangeFormat"), marketText);
 
 			this.SoldToMarketAmount = soldProducts;
         }
@@ -309,19 +309,19 @@ public class FactoryStorageContext : Context
 
 		if (needed != this.NeededForProductionAmount)
         {
-            string p2 = MIDEVIA.LocaHelper.AsExponentialString((double)needed, false, false, 2, 1, true, false);
-			this.NeededAsResource = string.Format(Lean.LeanLocalization.GetTranslationText("ConsumersChangeFormat"), p2);
+            string neededText = MIDEVIA.LocaHelper.AsExponentialString((double)needed, false, false, 2, 1, true, false);
+			this.NeededAsResource = string.Format(Lean.LeanLocalization.GetTranslationText("ConsumersChangeFormat"), neededText);
 
 			this.NeededForProductionAmount = needed;
         }
 
         if(addedProducts!=this.AddedToStorageAmount || soldFromStorage!=this.SoldFromStorageAmount)
         {
-            string p3 = MIDEVIA.LocaHelper.AsExponentialString((double)addedProducts, false, false, 2, 1, true, false);
+            string storageText = MIDEVIA.LocaHelper.AsExponentialString((double)addedProducts, false, false, 2, 1, true, false);
 			// The net storage change is added minus taken by sellers, with the gross added amount
 			// in brackets. Example: 12 added and 2 sold from storage show "10 (12)".
-			if (soldFromStorage != 0) p3 = MIDEVIA.LocaHelper.AsExponentialString((double)(addedProducts - soldFromStorage), false, false, 2, 1, true, false) + " (" + p3 + ")";
-			this.AddedToStorage = string.Format(Lean.LeanLocalization.GetTranslationText("StorageChangeFormat"), p3);
+			if (soldFromStorage != 0) storageText = MIDEVIA.LocaHelper.AsExponentialString((double)(addedProducts - soldFromStorage), false, false, 2, 1, true, false) + " (" + storageText + ")";
+			this.AddedToStorage = string.Format(Lean.LeanLocalization.GetTranslationText("StorageChangeFormat"), storageText);
 
 			this.AddedToStorageAmount = addedProducts;
 			// This is the only place SoldFromStorageAmount is updated, which is why both change
