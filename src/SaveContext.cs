@@ -1,7 +1,6 @@
 using Lean;
 using Slash.Unity.DataBind.Core.Data;
 using UnityEngine;
-using Collection = Slash.Unity.DataBind.Core.Data.Collection;
 
 /// <summary>
 /// Shows the save state, social sign-in status and one entry per sign-in provider.
@@ -248,7 +247,7 @@ public class SaveContext : Slash.Unity.DataBind.Core.Data.Context
 			}
 		}
 
-		foreach( AuthProviderContext authProvider in (Collection)this.AuthMethods )
+		foreach( AuthProviderContext authProvider in this.AuthMethods )
 		{
 			authProvider.Update();
 		}
