@@ -238,7 +238,7 @@ public class RatingContext : Context {
 		UnityEngine.Debug.Log("User rated " + stars);
 		// Maps one star to enum value 1 up to five stars to 5, which requires the enum to follow
 		// that order.
-		model.BetaRating = (Options.RatingValue) (1 + (stars - 1));
+		model.BetaRating = Options.RatingValue.Star1 + (stars - 1);
 		if (stars == 5) {
 			Step = 6;
 		} else {
