@@ -114,13 +114,13 @@ public class DraggableBoard : MonoBehaviour, IDragHandler, IInitializePotentialD
 					float newZoom = oldZoom * oldTouchDistance / newTouchDistance;
 					if (newZoom != Cam.orthographicSize) {
 						// Calculate zoom shift center for all pointers:
-						var pointerDiff = new Vector2 (Cam.pixelWidth, Cam.pixelHeight);
+						var screenSize = new Vector2 (Cam.pixelWidth, Cam.pixelHeight);
 						// Shifts by the old pointer midpoint before resizing and back by the new
 						// midpoint after, keeping the pinch centre fixed on the board.
-						Cam.transform.position += Cam.transform.TransformDirection ((Vector3)((oldTouchPositions [0] + oldTouchPositions [1] - pointerDiff) * Cam.orthographicSize / pointerDiff.y));
+						Cam.transform.position += Cam.transform.TransformDirection ((Vector3)((oldTouchPositions [0] + oldTouchPositions [1] - screenSize) * Cam.orthographicSize / screenSize.y));
 						// Zoom limits are scaled by the canvas scale.
 						Cam.orthographicSize = Mathf.Clamp (newZoom, MIN_ZOOM * rootTransform.localScale.y, MAX_ZOOM * rootTransform.localScale.y);
-						clampCameraPos(Cam.transform.position - Cam.transform.TransformDirection ((newTouches [0] + newTouches [1] - pointerDiff) * Cam.orthographicSize / pointerDiff.y));
+						clampCameraPos(Cam.transform.position - Cam.transform.TransformDirection ((newTouches [0] + newTouches [1] - screenSize) * Cam.orthographicSize / screenSize.y));
 					}
 					// Save state:
 					oldTouchPositions [0] = newTouches [0];
