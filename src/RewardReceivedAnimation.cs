@@ -40,7 +40,7 @@ public class RewardReceivedAnimation : ComponentSingleSetter<Image, string>
 
 	void finishAnim()
     {
-		TweenExtensions.Kill(currentSequence);
+		currentSequence.Kill();
 		currentSequence = null;
 		Target.gameObject.SetActive(false);
 	}
@@ -78,7 +78,7 @@ public class RewardReceivedAnimation : ComponentSingleSetter<Image, string>
 			if (currentSequence != null)
             {
 				// Completed first, so the running animation's finish hides its icon.
-				TweenExtensions.Kill(currentSequence, true);
+				currentSequence.Kill(true);
 				currentSequence = null;
 			}
 			Target.sprite = sprite;
