@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using ItemShopContext = PremiumTabContext;
 using Slash.Unity.DataBind.Foundation.Setters;
 
 /// <summary>
@@ -33,10 +32,9 @@ public class RectTransformXAnchorSetter : ComponentSingleSetter<LayoutElement,Ve
     }
     private void setNewWidth()
     {
-        var target = Target;
         float width = currentWidthInPercent*currentParentWidth;
 
         Target.preferredWidth = width;
-        target.minWidth = width;
+        Target.minWidth = width;
     }
 }
