@@ -850,9 +850,9 @@ public class RemoteStorage : MonoBehaviour {
             return false;
         }
 
-        bool success = MetaManager.Instance.ReplaceCoreGame(coreModel, eventModel, 0, 0, force: true);
-        Debug.Log("Core game undo done: " + !success);
-        return !success;
+        bool failed = MetaManager.Instance.ReplaceCoreGame(coreModel, eventModel, 0, 0, force: true);
+        Debug.Log("Core game undo done: " + !failed);
+        return !failed;
     }
 
     void clearQueue() {
