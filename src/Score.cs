@@ -377,15 +377,15 @@ public class Score
 
     private void reportScore(ScoreType score, int value)
     {
-        var scoreString = AchievementsContext.LeaderboardIdForScore(score);
+        var leaderboardId = AchievementsContext.LeaderboardIdForScore(score);
         // Does nothing without a leaderboard id, without a signed-in user, or outside CoreGame.
         // The result arrives later through the callback.
-        if (string.IsNullOrEmpty(scoreString) || Social.localUser == null || !Social.localUser.authenticated || !gameModel.GameType.Equals("CoreGame"))
+        if (string.IsNullOrEmpty(leaderboardId) || Social.localUser == null || !Social.localUser.authenticated || !gameModel.GameType.Equals("CoreGame"))
             return;
 
-                Social.ReportScore(value, scoreString, (success) => {
+                Social.ReportScore(value, leaderboardId, (success) => {
             if (!success)
-                Debug.Log("Reporting score failed " + scoreString);
+                Debug.Log("Reporting score failed " + leaderboardId);
                         } );
 
     }
@@ -396,24 +396,24 @@ public class Score
         if (score == ScoreType.Level)
             return;
 
-        var mal = getScore(score);
+        var value = getScore(score);
         // Leaderboards only get achievement scores from the core model after Resubmit has set
         // Connected; set scores only go to the bonus manager.
         if (Connected && score < ScoreType.TotalBlueprintScore && gameModel == Ingame.Instance.CoreModel)
-            reportScore(score, mal);
+            reportScore(score, value);
 
-        bonusManager.OnAchievementUnlocked(score, mal);
+        bonusManager.OnAchievementUnlocked(score, value);
     }
 
     // for some reason the level score seemed to switch between awards and no awards for some users, submit it explicitly to make sure it does not fail
     public void SubmitLevelScore() {
         var scoreType = ScoreType.Level;
-        var mal = getScore(scoreType);
+        var value = getScore(scoreType);
 
         if (gameModel.GameType.Equals("CoreGame"))
-            reportScore(scoreType, mal);
+            reportScore(scoreType, value);
 
-        bonusManager.OnAchievementUnlocked(scoreType, mal);
+        bonusManager.OnAchievementUnlocked(scoreType, value);
     }
 
     /// <summary>
@@ -427,12 +427,12 @@ public class Score
         Debug.Log("Resubmit highscores");
         for (int i = 0; i < (int)ScoreType.Max; ++i)
         {
-            var a = (ScoreType)i;
-            var score = getScore(a);
+            var t = (ScoreType)i;
+            var score = getScore(t);
             // Scores still at -1 were never reached and are not submitted.
             if (score >= 0)
             {
-                submitScore(a);
+                submitScore(t);
             }
         }
     }
