@@ -441,9 +441,7 @@ public class Score
     {
         int result = GetLevelAfterReset(true);
 
-        // Read before GetLevelAfterReset changes Points, but after the level is worked out; Level
-        // itself is not changed here, so the caller must apply the result.
-        bool levelDifferent = result > Level;
+        // Level itself is not changed here, so the caller must apply the result.
         Tracking.Manager.SetCustomData(Tracking.Events.LevelReset.ToString(), Tracking.CustomMetrics.AdditionalLevels.ToString(), result - Level);
         Tracking.Manager.SetCustomData(Tracking.Events.LevelReset.ToString(), Tracking.CustomMetrics.ReceivedPoints.ToString(), PointsOnReset);
         Tracking.Manager.SetCustomData(Tracking.Events.LevelReset.ToString(), Tracking.CustomMetrics.SecondsSinceLastTime.ToString(), SecondsSinceLastReset);
