@@ -697,7 +697,7 @@ public class Score
 		
         public int Level { 
 			// Level is capped at 100 when read, whatever has been stored.
-			get { return Math.Min(gameModel.Obfuscator.GetInt(3), 100); }
+			get { return Math.Min(gameModel.Obfuscator.GetInt(3), SCORE_CONSTS.MAX_LEVEL); }
 			set { gameModel.Obfuscator.SetInt(3, value); }
 		}
 		
@@ -819,9 +819,9 @@ public class Score
             switch (t)
             {
                 case ScoreType.Level:
-                    return Math.Min(Level, 100);
+                    return Math.Min(Level, SCORE_CONSTS.MAX_LEVEL);
                 case ScoreType.MaxMoneyBase10:
-                    return Math.Min(MaxMoneyBase10, 250);
+                    return Math.Min(MaxMoneyBase10, SCORE_CONSTS.MAX_MONEYBASE10);
                 case ScoreType.NumVendorsBought:
                     return NumVendorsBought;
                 case ScoreType.NumScientistsBought:
