@@ -36,10 +36,6 @@ public class SCORE_CONSTS
 	public static readonly int[] MODERN_WEAPONS_SET_UPGRADE;
 	public static readonly double[] MODERN_WEAPONS_SET_BONUS;
 
-    /// <summary>
-    /// These constants are also reused as plain numbers inside the threshold tables below, so
-    /// changing one also moves those thresholds.
-    /// </summary>
     public const int MAX_LEVEL = 100;
     public const int MAX_MONEYBASE10 = 250;
 
@@ -76,11 +72,10 @@ public class SCORE_CONSTS
             20000000000000, 40000000000000, 80000000000000, 160000000000000, 320000000000000, 640000000000000, 1280000000000000, 2560000000000000, 5120000000000000, 10240000000000000,
             40000000000000000, 80000000000000000, 160000000000000000, 320000000000000000, 640000000000000000, 1280000000000000000, 2560000000000000000, 5120000000000000000, 10240000000000000000, 20480000000000000000d};
 
-        // BLUEPRINT_IRON_SET_BLUEPRINT_COUNT (12) and BLUEPRINT_SETS_ACHIEVEMENT_COUNT (20) stand
-        // in here as the seventh and ninth thresholds. The sequence must stay ascending.
+        // The sequence must stay ascending.
         EVENT_MEDALS_UPGRADE = new int[] {
             1, 2, 3, 5, 7,
-            9, BLUEPRINT_IRON_SET_BLUEPRINT_COUNT, 16, BLUEPRINT_SETS_ACHIEVEMENT_COUNT, 25,
+            9, 12, 16, 20, 25,
             30, 36, 42, 49, 56,
             65, 74, 83, 92, 101,
             110, 125, 140, 155, 170
@@ -97,14 +92,12 @@ public class SCORE_CONSTS
             18
         };
 
-        // Steps of 3 up to 36, then steps of 6. The value 12 comes from
-        // BLUEPRINT_IRON_SET_BLUEPRINT_COUNT and the value 60 from
-        // BLUEPRINT_TOTAL_BLUEPRINT_COUNT.
+        // Steps of 3 up to 36, then steps of 6.
         ORDER_OF_MAGNITUDE_UPGRADE = new int[] {
-            3, 6, 9, BLUEPRINT_IRON_SET_BLUEPRINT_COUNT,
+            3, 6, 9, 12,
             15, 18, 21, 24, 27,
             30, 33, 36, 42, 48,
-            54, BLUEPRINT_TOTAL_BLUEPRINT_COUNT, 66, 72, 78,
+            54, 60, 66, 72, 78,
             84, 90, 96, 102, 108,
             114, 120
         };
@@ -121,13 +114,12 @@ public class SCORE_CONSTS
             6.00f
         };
 
-        // The last threshold is MAX_MONEYBASE10 (250). The earlier ones mix constants worth 20, 40
-        // and 60 into a sequence that rises by 10 and then by 20.
+        // The sequence rises by 10 and then by 20.
         NUM_VENDORS_UPGRADE = new int[] {
-            10, BLUEPRINT_SETS_ACHIEVEMENT_COUNT, 30, BLUEPRINT_TOTALSCORE_ACHIEVEMENT_COUNT, 50,
-            BLUEPRINT_TOTAL_BLUEPRINT_COUNT, 70, 90, 110, 130,
+            10, 20, 30, 40, 50,
+            60, 70, 90, 110, 130,
             150, 170, 190, 210, 230,
-            MAX_MONEYBASE10
+            250
         };
 
         NUM_VENDORS_BONUS = new double[] {
@@ -137,10 +129,10 @@ public class SCORE_CONSTS
             4.75f, 5.00f
         };
 
-        // MAX_MONEYBASE10 supplies the tenth threshold, 250. 42 thresholds pair with 43 bonuses.
+        // 42 thresholds pair with 43 bonuses.
         NUM_SCIENTISTS_UPGRADE = new int[] { 
             25, 50, 75, 100, 125,
-            150, 175, 200, 225, MAX_MONEYBASE10,
+            150, 175, 200, 225, 250,
             275, 300, 325, 350, 375,
             400, 425, 450, 475, 500,
             550, 600, 650, 700, 750,
@@ -164,14 +156,12 @@ public class SCORE_CONSTS
             18.00f, 19.00f, 20.00f
         };
 
-        // 50 thresholds pair with the 51 bonuses below. BLUEPRINT_IRON_SET_BLUEPRINT_COUNT (12)
-        // and BLUEPRINT_SETS_ACHIEVEMENT_COUNT (20) fill their slots in the run of consecutive
-        // integers.
+        // 50 thresholds pair with the 51 bonuses below.
         PERSISTENCY_UPGRADE = new int[] { 
             2, 3, 4, 5, 6,
             7, 8, 9, 10, 11, 
-            BLUEPRINT_IRON_SET_BLUEPRINT_COUNT, 13, 14, 15, 16, 
-            17, 18, 19, BLUEPRINT_SETS_ACHIEVEMENT_COUNT, 21, 
+            12, 13, 14, 15, 16, 
+            17, 18, 19, 20, 21, 
             28, 35, 42, 49, 56, 
             63, 70, 77, 84, 91, 
             105, 119, 133, 147, 161, 
@@ -206,10 +196,9 @@ public class SCORE_CONSTS
             11.00f
         };
 
-        // The first threshold is MAX_LEVEL (100). The four set tables share identical thresholds
-        // and bonuses, 25 against 26.
+        // The four set tables share identical thresholds and bonuses, 25 against 26.
         RENAISSANCE_SET_UPGRADE = new int[] { 
-            MAX_LEVEL, 300, 1200, 2000, 4000, 
+            100, 300, 1200, 2000, 4000, 
             8000, 20000, 40000, 60000, 100000,
             200000, 400000, 600000, 1000000, 3000000,
             5000000, 8000000, 15000000, 30000000, 50000000,
@@ -226,7 +215,7 @@ public class SCORE_CONSTS
         };
 
         INDUSTRIAL_SET_UPGRADE = new int[] {
-            MAX_LEVEL, 300, 1200, 2000, 4000,
+            100, 300, 1200, 2000, 4000,
             8000, 20000, 40000, 60000, 100000,
             200000, 400000, 600000, 1000000, 3000000,
             5000000, 8000000, 15000000, 30000000, 50000000,
@@ -243,7 +232,7 @@ public class SCORE_CONSTS
         };
 
         EXPLORATION_SET_UPGRADE = new int[] {
-            MAX_LEVEL, 300, 1200, 2000, 4000,
+            100, 300, 1200, 2000, 4000,
             8000, 20000, 40000, 60000, 100000,
             200000, 400000, 600000, 1000000, 3000000,
             5000000, 8000000, 15000000, 30000000, 50000000,
@@ -260,7 +249,7 @@ public class SCORE_CONSTS
         };
 
         MODERN_WEAPONS_SET_UPGRADE = new int[] {
-            MAX_LEVEL, 300, 1200, 2000, 4000,
+            100, 300, 1200, 2000, 4000,
             8000, 20000, 40000, 60000, 100000,
             200000, 400000, 600000, 1000000, 3000000,
             5000000, 8000000, 15000000, 30000000, 50000000,
