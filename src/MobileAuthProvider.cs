@@ -129,10 +129,9 @@ public class MobileAuthProvider : MonoBehaviour, IAuthProvider
                 Credentials = new GameCenterAuthProvider.DeveloperAuthenticatedCredentials(IDENTITY_POOL_ID, ENDPOINT);
                 Credentials.IdentityChangedEvent += OnIdentityChanged;
 
-                CognitoAWSCredentials creds = Credentials;
                 AmazonCognitoSyncConfig config = new AmazonCognitoSyncConfig();
                 config.RegionEndpoint = ENDPOINT;
-                SyncManager = new CognitoSyncManager(creds, config);
+                SyncManager = new CognitoSyncManager(Credentials, config);
 
                 createGameDataset();
 
