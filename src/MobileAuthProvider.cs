@@ -304,16 +304,16 @@ public class MobileAuthProvider : MonoBehaviour, IAuthProvider
         var received_dynamic_link = dynamicLinkEventArgs.ReceivedDynamicLink.Url.OriginalString != null ? dynamicLinkEventArgs.ReceivedDynamicLink.Url.OriginalString : string.Empty;
         Debug.LogFormat("Received dynamic link {0}", new object[] { received_dynamic_link });
 
-        string str = string.Empty;
+        string outstandingInvites = string.Empty;
         if (PlayerPrefs.HasKey(@"OutstandingInvites"))
         {
-            str = PlayerPrefs.GetString(@"OutstandingInvites") + ";";
+            outstandingInvites = PlayerPrefs.GetString(@"OutstandingInvites") + ";";
         }
         var newUserId = received_dynamic_link.Replace(INVITE_BASE, string.Empty);
         if (!String.IsNullOrEmpty(newUserId))
         {
             Debug.Log("Add userid to new friends " + newUserId);
-            PlayerPrefs.SetString(@"OutstandingInvites", str + newUserId);
+            PlayerPrefs.SetString(@"OutstandingInvites", outstandingInvites + newUserId);
 
             openedFromLink = true;
         }
@@ -631,12 +631,12 @@ public class MobileAuthProvider : MonoBehaviour, IAuthProvider
     {
         try
         {
-            var p = authPath;
+            var path = authPath;
             var foundLocalData = false;
 
-            if (File.Exists(p))
+            if (File.Exists(path))
             {
-                var text = File.ReadAllText(p);
+                var text = File.ReadAllText(path);
                 // The file holds "UserId;Token", for example "4711;abc" gives UserId "4711" and
                 // token "abc". A file with no ';' throws on splits[1], and the catch below logs
                 // it, so the user stays a guest.
