@@ -38,7 +38,7 @@ public class FTUEManager{
 	/// </summary>
 	public FTUEManager(GameModel gameModel){
 		this.gameModel = gameModel;
-		woodPos = clubPos = new Vector2 (9999, 9999);
+		woodPos = clubPos = new Vector2 (FactoryModel.NEVER_MOVED_POS, FactoryModel.NEVER_MOVED_POS);
 	}
 
 	//State
@@ -107,7 +107,7 @@ public class FTUEManager{
 		timeSinceLastStep += elapsed;
 		// Reads the positions again while a factory's tile has not placed it yet, so DragUnits can tell whether a
 		// factory was moved.
-		if (woodPos.x == 9999 || clubPos.x == 9999) {
+		if (woodPos.x == FactoryModel.NEVER_MOVED_POS || clubPos.x == FactoryModel.NEVER_MOVED_POS) {
 			setFactoryPos ();
 		}
 
