@@ -761,9 +761,9 @@ public class MetaContext : Context
                 AvailableLore = availableLore;
             }
             
-            foreach (BoosterPackContext boosterPackTemplate in BoosterPacks)
+            foreach (BoosterPackContext boosterPack in BoosterPacks)
             {
-                boosterPackTemplate.Update(elapsed);
+                boosterPack.Update(elapsed);
             }
         }
 
