@@ -622,9 +622,8 @@ public class ItemShopContext : Context
     /// </summary>
     private PremiumTabContext setupBoosterTab (IAPPopupContext iapContext, string tab, string[] premiumItems, string[] icons, bool createPersistandItem = true, bool timeWarp = false)
     {
-        PersistentEntry persistentItem = null;
         if (createPersistandItem && Updater.IAPEnabled) {
-            persistentItem = addPersistentEntry (tab + "Effect");
+            addPersistentEntry (tab + "Effect");
         }
 
         // calculate quick acces info text
