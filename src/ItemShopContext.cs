@@ -648,15 +648,15 @@ public class ItemShopContext : Context
         foreach (PremiumTabContext.PremiumItemEntry i in result.PremiumItems) {
             // Time warps show '-' and boosters show '+'. A reward of zero or less shows the
             // inactive-bonus text instead of a time.
-            var s = remainingBonusTimeAsString (PremiumManager.GetProductReward (i.ItemName) * 60, timeWarp ? '-' : '+');
-            i.CoreButtonInfo = s;
-            i.EventButtonInfo = s;
+            var buttonInfo = remainingBonusTimeAsString (PremiumManager.GetProductReward (i.ItemName) * 60, timeWarp ? '-' : '+');
+            i.CoreButtonInfo = buttonInfo;
+            i.EventButtonInfo = buttonInfo;
             i.ShopInfoLabel = i.ItemTitle;
         }
 
-        var ss = remainingBonusTimeAsString (PremiumManager.GetProductReward (result.VideoItem.ItemName) * 60, timeWarp ? '-' : '+');
-        result.VideoItem.CoreButtonInfo = ss;
-        result.VideoItem.EventButtonInfo = ss;
+        var videoButtonInfo = remainingBonusTimeAsString (PremiumManager.GetProductReward (result.VideoItem.ItemName) * 60, timeWarp ? '-' : '+');
+        result.VideoItem.CoreButtonInfo = videoButtonInfo;
+        result.VideoItem.EventButtonInfo = videoButtonInfo;
         result.VideoItem.ShopInfoLabel = result.VideoItem.ItemTitle;
 
         return result;
@@ -777,9 +777,9 @@ public class ItemShopContext : Context
             TimeToNextFreeGems = LocaHelper.AsTimeString (PremiumManager.TimeToNextFreePremiumCurrency);
         }
 
-        var core = Ingame.Instance.CoreGameViewContext.VisibleMoney.TimeWarpIncomePerMinute;
-        if (coreMoneyPerMinute != core || changedTab) {
-            coreMoneyPerMinute = core;
+        var coreIncome = Ingame.Instance.CoreGameViewContext.VisibleMoney.TimeWarpIncomePerMinute;
+        if (coreMoneyPerMinute != coreIncome || changedTab) {
+            coreMoneyPerMinute = coreIncome;
             TimeWarpTabMoney.QuickAccessCoreDefaultValue = "+" + LocaHelper.AsExponentialString (coreMoneyPerMinute * PremiumManager.GetProductReward ("TimeWarpVideo"));
             updateMoneyForTimeWarp (TimeWarpTab.VideoItem, true);
             foreach (PremiumTabContext.PremiumItemEntry i in TimeWarpTab.PremiumItems) {
@@ -787,9 +787,9 @@ public class ItemShopContext : Context
             }
         }
         // With no event view, event income counts as 0, which clears the event money info.
-        var eve = Ingame.Instance.EventGameViewContext != null ? Ingame.Instance.EventGameViewContext.VisibleMoney.TimeWarpIncomePerMinute : 0d;
-        if (eventMoneyPerMinute != eve || changedTab) {
-            eventMoneyPerMinute = eve;
+        var eventIncome = Ingame.Instance.EventGameViewContext != null ? Ingame.Instance.EventGameViewContext.VisibleMoney.TimeWarpIncomePerMinute : 0d;
+        if (eventMoneyPerMinute != eventIncome || changedTab) {
+            eventMoneyPerMinute = eventIncome;
             TimeWarpTabMoney.QuickAccessEventDefaultValue = "+" + LocaHelper.AsExponentialString (eventMoneyPerMinute * PremiumManager.GetProductReward ("TimeWarpVideo"));
             updateMoneyForTimeWarp (TimeWarpTab.VideoItem, false);
             foreach (PremiumTabContext.PremiumItemEntry i in TimeWarpTab.PremiumItems) {
