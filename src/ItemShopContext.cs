@@ -809,7 +809,7 @@ public class ItemShopContext : Context
                 var newValue = CalcLoreForReward (PremiumManager.GetProductReward (i.ItemName));
                 i.CoreButtonInfo = string.Format (
                     LeanLocalization.GetTranslationText ("LoreItemRewardFormat"),
-                    LocaHelper.AsExponentialString ((double)newValue, false));
+                    LocaHelper.AsExponentialString (newValue, false));
                 i.ShopInfoLabel = i.CoreButtonInfo;
             }
         }
