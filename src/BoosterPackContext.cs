@@ -57,12 +57,12 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 			{
 				Amount = Items[0].Amount;
 			}
-			int num = PremiumManager.GetProductPrice(tokenType);
-			int num2 = num * Amount;
+			int unitPrice = PremiumManager.GetProductPrice(tokenType);
+			int fullPrice = unitPrice * Amount;
 			// Discount is the saving against buying the same tokens at unit price, rounded to
 			// whole tens. Example: unit price 10, Amount 5 gives 50; a Price of 35 gives 10*35/50
 			// = 7, so Discount is 100 - 70 = 30. If Amount is 0 the divisor is zero.
-			Discount = 100 - (int)Math.Round(10f * Price / (float)num2) * 10;
+			Discount = 100 - (int)Math.Round(10f * Price / (float)fullPrice) * 10;
 		}
 	}
 
@@ -306,7 +306,7 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 			}
 			// Found counts only blueprint rewards that are already visible, because hidden rewards
 			// have the type "Hidden".
-			int num = 0;
+			int found = 0;
 			for (int k = 0; k < parent.template.Rewards.Count; k++)
 			{
 				BoosterPackTemplate.BoosterPackReward reward = parent.template.Rewards[k];
@@ -315,11 +315,11 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 					FactoryTemplate item = Ingame.Instance.CoreModel.GetFactory(reward.Value).Template;
 					if (item.Tags.Contains(rule.Tag))
 					{
-						num++;
+						found++;
 					}
 				}
 			}
-			Found = num;
+			Found = found;
 		}
 
 		public class BlueprintItemContext : Slash.Unity.DataBind.Core.Data.Context
@@ -622,16 +622,16 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 		{
 			Rules.Add(new RuleEntry(this, rule));
 		}
-		// num numbers the rewards in template order, flag marks that some reward is visible (which
-		// enables discarding), and num2 counts hidden rewards.
-		int num = 0;
-		bool flag = false;
-		int num2 = 0;
+		// index numbers the rewards in template order, anyVisible marks that some reward is visible
+		// (which enables discarding), and hiddenCount counts hidden rewards.
+		int index = 0;
+		bool anyVisible = false;
+		int hiddenCount = 0;
 		GameModel coreModel = Ingame.Instance.CoreModel;
 		foreach (BoosterPackTemplate.BoosterPackReward reward in template.Rewards)
 		{
 			RewardEntry item = new RewardEntry(this);
-			item.Index = num++;
+			item.Index = index++;
 			item.ProductName = typeId;
 			if (reward.Type.Equals("Blueprint"))
 			{
@@ -639,12 +639,12 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 				item.RewardName = (Lean.LeanLocalization.GetTranslationText(reward.Value) ?? reward.Value);
 				item.Amount = reward.Amount;
 				item.IsStillHidden = false;
-				flag = true;
+				anyVisible = true;
 			}
 			else if (reward.Type.Equals("Hidden"))
 			{
 				item.IsStillHidden = true;
-				num2++;
+				hiddenCount++;
 			}
 			else
 			{
@@ -669,25 +669,25 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 				item.RewardName = (Lean.LeanLocalization.GetTranslationText(reward.Value) ?? reward.Value);
 				item.Amount = reward.Amount;
 				item.IsStillHidden = false;
-				flag = true;
+				anyVisible = true;
 			}
 			item.WasDiscarded = reward.Discarded;
 			Rewards.Add(item);
 		}
-		CanDiscard = flag;
-		RewardsLeft = (num2 > 0);
+		CanDiscard = anyVisible;
+		RewardsLeft = (hiddenCount > 0);
 		// Opening everything costs one token per hidden reward.
-		TokensToOpenAll = num2;
+		TokensToOpenAll = hiddenCount;
 		SmallBundle = new TokenBundle(typeId, iapContext);
 		LargeBundle = new TokenBundle(typeId, iapContext);
-		string remoteString = MIDEVIA.Constants.Instance.GetRemoteString("SmallTokenBundle");
-		string remoteString2 = MIDEVIA.Constants.Instance.GetRemoteString("LargeTokenBundle");
+		string smallBundleSuffix = MIDEVIA.Constants.Instance.GetRemoteString("SmallTokenBundle");
+		string largeBundleSuffix = MIDEVIA.Constants.Instance.GetRemoteString("LargeTokenBundle");
 		// Event packs share the generic event token bundles, whatever their own type id.
-		string text = typeId.StartsWith("Event") ? "ActiveEventToken" : typeId;
-		UnityEngine.Debug.Log((object)("TokenBundle " + text + remoteString2));
-		SmallBundle.UpdateProductName(text + remoteString);
+		string tokenName = typeId.StartsWith("Event") ? "ActiveEventToken" : typeId;
+		UnityEngine.Debug.Log((object)("TokenBundle " + tokenName + largeBundleSuffix));
+		SmallBundle.UpdateProductName(tokenName + smallBundleSuffix);
 		SmallBundle.UpdateAmountAndDiscount();
-		LargeBundle.UpdateProductName(text + remoteString2);
+		LargeBundle.UpdateProductName(tokenName + largeBundleSuffix);
 		LargeBundle.UpdateAmountAndDiscount();
 		// Runs a first Update so tokens, reward icons and the event state are set before the first
 		// frame.
