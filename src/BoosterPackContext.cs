@@ -62,7 +62,7 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 			// Discount is the saving against buying the same tokens at unit price, rounded to
 			// whole tens. Example: unit price 10, Amount 5 gives 50; a Price of 35 gives 10*35/50
 			// = 7, so Discount is 100 - 70 = 30. If Amount is 0 the divisor is zero.
-			Discount = 100 - (int)Math.Round(10f * Price / (float)fullPrice) * 10;
+			Discount = 100 - (int)Math.Round(10f * Price / fullPrice) * 10;
 		}
 	}
 
@@ -684,7 +684,7 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 		string largeBundleSuffix = MIDEVIA.Constants.Instance.GetRemoteString("LargeTokenBundle");
 		// Event packs share the generic event token bundles, whatever their own type id.
 		string tokenName = typeId.StartsWith("Event") ? "ActiveEventToken" : typeId;
-		UnityEngine.Debug.Log((object)("TokenBundle " + tokenName + largeBundleSuffix));
+		UnityEngine.Debug.Log("TokenBundle " + tokenName + largeBundleSuffix);
 		SmallBundle.UpdateProductName(tokenName + smallBundleSuffix);
 		SmallBundle.UpdateAmountAndDiscount();
 		LargeBundle.UpdateProductName(tokenName + largeBundleSuffix);
@@ -764,7 +764,7 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 
 	public void ResetBoosterPack()
 	{
-		UnityEngine.Debug.Log((object)("Discarding pack " + BoosterPackTypeId));
+		UnityEngine.Debug.Log("Discarding pack " + BoosterPackTypeId);
 		Tracking.Manager.TrackEvent(Tracking.Events.BoosterPackReset.ToString(), Tracking.EventCategories.Monetization.ToString(), BoosterPackTypeId, Rewards.Count((RewardEntry r) => r.IsStillHidden));
 		Ingame.Instance.MetaContext.SetTransactionInProgress(true);
 		MetaManager.Instance.DiscardBoosterPack(BoosterPackTypeId, Ingame.Instance.MetaContext.DefaultMetaRequestCallback);
@@ -797,7 +797,7 @@ public class BoosterPackContext : Slash.Unity.DataBind.Core.Data.Context
 
 	public void OpenAllBoosterPacks()
 	{
-		UnityEngine.Debug.Log((object)("Open all pack " + BoosterPackTypeId));
+		UnityEngine.Debug.Log("Open all pack " + BoosterPackTypeId);
 		// Nothing happens if there are fewer tokens than hidden rewards; no message is shown.
 		if (Tokens >= TokensToOpenAll)
 		{
