@@ -215,12 +215,12 @@ public class FactoryProductionContext : Context
 		this.ProductionDisabled = this.Model.ProductionDisabled;
 		if (model.LeftResource != null)
 		{
-			FactoryBaseContext leftFactory = parentView.FactoryContexts.FirstOrDefault((FactoryBaseContext e) => (object)e.Model == model.LeftResource);
+			FactoryBaseContext leftFactory = parentView.FactoryContexts.FirstOrDefault((FactoryBaseContext e) => e.Model == model.LeftResource);
 			leftProduction = leftFactory?.ProductionContext;
 		}
 		if (model.RightResource != null)
 		{
-			FactoryBaseContext rightFactory = parentView.FactoryContexts.FirstOrDefault((FactoryBaseContext e) => (object)e.Model == model.RightResource);
+			FactoryBaseContext rightFactory = parentView.FactoryContexts.FirstOrDefault((FactoryBaseContext e) => e.Model == model.RightResource);
 			rightProduction = rightFactory?.ProductionContext;
 		}
 	}
@@ -297,7 +297,7 @@ public class FactoryProductionContext : Context
 			}
 		}
 		FactoryBaseContext selected = parentView.SelectedFactoryContext as FactoryBaseContext;
-		bool isSelected = (object)selected != null && selected.ProductionContext == this;
+		bool isSelected = selected != null && selected.ProductionContext == this;
 		if (!this.Model.IsBuilt)
 		{
 			SpeedupEffect = Lean.LeanLocalization.GetTranslationText("SpeedupNotPossibleNotBuilt");
@@ -318,7 +318,7 @@ public class FactoryProductionContext : Context
 		}
 		ShowLeftSpeedupFinger = (leftState && this.Model.LeftResource.IsBuilt);
 		ShowRightSpeedupFinger = (rightState && this.Model.RightResource.IsBuilt);
-		ShowSpeedupFinger = (selectedIdleTime > (float)(5 + clicksThisSession) && !leftState && !rightState && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && ((int)gameModel.FTUEManager.CurrentStep < 2 || (int)gameModel.FTUEManager.CurrentStep > 5));
+		ShowSpeedupFinger = (selectedIdleTime > 5 + clicksThisSession && !leftState && !rightState && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && ((int)gameModel.FTUEManager.CurrentStep < 2 || (int)gameModel.FTUEManager.CurrentStep > 5));
 		if (mouseOverButton && this.Model.IsBuilt)
 		{
 			if (!leftState && !rightState)
