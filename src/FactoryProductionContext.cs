@@ -208,7 +208,7 @@ public class FactoryProductionContext : Context
 
 	public FactoryProductionContext(GameModel gameModel, FactoryModel model, GameViewContext parentView)
 	{
-		this.instanceNumber = INSTANCE_COUNT++ % 2;
+		this.instanceNumber = INSTANCE_COUNT++ % PROGRESS_UPDATE_INTERVAL;
 		this.Model = model;
 		this.gameModel = gameModel;
 		this.parentView = parentView;
@@ -310,7 +310,7 @@ public class FactoryProductionContext : Context
 		{
 			Progress = (float)Math.Min(this.Model.TimeInvested / this.Model.Duration, 1.0);
 		}
-		instanceNumber = (instanceNumber + 1) % 2;
+		instanceNumber = (instanceNumber + 1) % PROGRESS_UPDATE_INTERVAL;
 		selectedIdleTime = isSelected ? (selectedIdleTime + elapsed) : 0f;
 		if (AdditionalAmountOnSpeedup != this.Model.AdditionalAmountOnSpeedup)
 		{
