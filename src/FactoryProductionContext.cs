@@ -268,10 +268,10 @@ public class FactoryProductionContext : Context
 	public void Update(float elapsed)
 	{
 		int newLevel = this.Model.Level;
-		bool leftState = this.Model.LeftResourceState == FactoryModel.ResourceState.NotAvailable;
-		if (leftState != LeftResourceMissing)
+		bool leftMissing = this.Model.LeftResourceState == FactoryModel.ResourceState.NotAvailable;
+		if (leftMissing != LeftResourceMissing)
 		{
-			LeftResourceMissing = leftState;
+			LeftResourceMissing = leftMissing;
 		}
 		if (this.Model.LeftResource != null)
 		{
@@ -282,10 +282,10 @@ public class FactoryProductionContext : Context
 				ColorDirty = true;
 			}
 		}
-		bool rightState = this.Model.RightResourceState == FactoryModel.ResourceState.NotAvailable;
-		if (rightState != RightResourceMissing)
+		bool rightMissing = this.Model.RightResourceState == FactoryModel.ResourceState.NotAvailable;
+		if (rightMissing != RightResourceMissing)
 		{
-			RightResourceMissing = rightState;
+			RightResourceMissing = rightMissing;
 		}
 		if (this.Model.RightResource != null)
 		{
@@ -316,12 +316,12 @@ public class FactoryProductionContext : Context
 		{
 			AdditionalAmountOnSpeedup = this.Model.AdditionalAmountOnSpeedup;
 		}
-		ShowLeftSpeedupFinger = (leftState && this.Model.LeftResource.IsBuilt);
-		ShowRightSpeedupFinger = (rightState && this.Model.RightResource.IsBuilt);
-		ShowSpeedupFinger = (selectedIdleTime > 5 + clicksThisSession && !leftState && !rightState && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && ((int)gameModel.FTUEManager.CurrentStep < 2 || (int)gameModel.FTUEManager.CurrentStep > 5));
+		ShowLeftSpeedupFinger = (leftMissing && this.Model.LeftResource.IsBuilt);
+		ShowRightSpeedupFinger = (rightMissing && this.Model.RightResource.IsBuilt);
+		ShowSpeedupFinger = (selectedIdleTime > 5 + clicksThisSession && !leftMissing && !rightMissing && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && ((int)gameModel.FTUEManager.CurrentStep < 2 || (int)gameModel.FTUEManager.CurrentStep > 5));
 		if (mouseOverButton && this.Model.IsBuilt)
 		{
-			if (!leftState && !rightState)
+			if (!leftMissing && !rightMissing)
 			{
 				builder.Length = 0;
 				if (!this.Model.SpeedupUsed)
