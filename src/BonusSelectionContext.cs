@@ -156,9 +156,6 @@ public class BonusSelectionContext : Context
 		private readonly Property<string> errorTextProperty = new Property<string>(null);
 	}
 
-	/// <summary>
-	/// Same 720-second limit as the literal used in Update.
-	/// </summary>
 	private const float SPEED_REMAINING_TIME_THRESHOLD = 720f;
 
 	public int VideosWatched;
@@ -275,7 +272,7 @@ public class BonusSelectionContext : Context
 		// This is true only on the update where remaining speed time drops from 720 or more to
 		// below 720, so the offer fires once per crossing. It is not true on every update spent
 		// below the limit.
-		bool flag = lastRemainingSpeedTime >= 720f && remainingBonusTime < 720f;
+		bool flag = lastRemainingSpeedTime >= SPEED_REMAINING_TIME_THRESHOLD && remainingBonusTime < SPEED_REMAINING_TIME_THRESHOLD;
 		lastRemainingSpeedTime = remainingBonusTime;
 		// The video offer is skipped while a popup blocks input, while offline data is still
 		// pending, during the first 10 seconds of real time, and on tabs whose name does not end
