@@ -272,12 +272,12 @@ public class BonusSelectionContext : Context
 		// This is true only on the update where remaining speed time drops from 720 or more to
 		// below 720, so the offer fires once per crossing. It is not true on every update spent
 		// below the limit.
-		bool flag = lastRemainingSpeedTime >= SPEED_REMAINING_TIME_THRESHOLD && remainingBonusTime < SPEED_REMAINING_TIME_THRESHOLD;
+		bool crossedThreshold = lastRemainingSpeedTime >= SPEED_REMAINING_TIME_THRESHOLD && remainingBonusTime < SPEED_REMAINING_TIME_THRESHOLD;
 		lastRemainingSpeedTime = remainingBonusTime;
 		// The video offer is skipped while a popup blocks input, while offline data is still
 		// pending, during the first 10 seconds of real time, and on tabs whose name does not end
 		// in "Game". A crossing suppressed here is not retried.
-		if (flag && !Ingame.Instance.GameViewContext.PopupContext.BlockGameInput && model.LastOfflineData == null && Time.realtimeSinceStartup > 10f && Ingame.Instance.ActiveGameTab.EndsWith("Game"))
+		if (crossedThreshold && !Ingame.Instance.GameViewContext.PopupContext.BlockGameInput && model.LastOfflineData == null && Time.realtimeSinceStartup > 10f && Ingame.Instance.ActiveGameTab.EndsWith("Game"))
 		{
 			Ingame.Instance.GameViewContext.PopupContext.OnVideoIconClicked();
 		}
