@@ -135,7 +135,7 @@ public class AutoBuildContext : Slash.Unity.DataBind.Core.Data.Context {
     // TimeToNextPurchase 2 gives 1 - 2/5 = 0.6. Nothing clamps the result to the 0..1 range.
     if ( this.NextBuild != null ) {
       this.PurchaseProgress =
-          1 - (this.Model.TimeToNextPurchase / 5f);
+          1 - (this.Model.TimeToNextPurchase / AutoBuildManager.PURCHASE_INTERVAL);
     } else {
       this.PurchaseProgress = 0;
     }
