@@ -74,8 +74,7 @@ public class QuickAccessButton : SingleSetter<ItemShopContext.PremiumTabContextW
     private bool isPressedState(Button button)
     {
         Vector2 mousePos = Input.mousePosition;
-        bool pressedState =RectTransformUtility.RectangleContainsScreenPoint(button.transform as RectTransform, mousePos);
-        return pressedState;
+        return RectTransformUtility.RectangleContainsScreenPoint(button.transform as RectTransform, mousePos);
     }
     public void Update()
     {
