@@ -41,9 +41,7 @@ public class OnChangeTextAnimation : SingleSetter<string>
         var s = GetComponentInParent<DpCanvasScaler> ().transform.localScale;
         // Inverts the canvas scaler's scale, so a parent scale of 2 gives the text a local scale
         // of 0.5 and its on-screen size stays constant.
-        var s2 = new Vector3 (1/s.x, 1/s.y, 1/s.z);
-        
-        currentTarget.transform.localScale = s2;
+        currentTarget.transform.localScale = new Vector3 (1/s.x, 1/s.y, 1/s.z);
     }
      
     void playAnim()
