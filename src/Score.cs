@@ -123,10 +123,10 @@ public class Score
     {
         get
         {
-            return gameModel.Obfuscator.GetInt(2);
+            return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.LevelPoints);
         }
 
-        set { gameModel.Obfuscator.SetInt(2, value); }
+        set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.LevelPoints, value); }
     }
 
     [JsonIgnore]
@@ -697,58 +697,58 @@ public class Score
 		
         public int Level { 
 			// Level is capped at 100 when read, whatever has been stored.
-			get { return Math.Min(gameModel.Obfuscator.GetInt(3), SCORE_CONSTS.MAX_LEVEL); }
-			set { gameModel.Obfuscator.SetInt(3, value); }
+			get { return Math.Min(gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.Level), SCORE_CONSTS.MAX_LEVEL); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.Level, value); }
 		}
 		
         public int MaxMoneyBase10 { 
-			get { return gameModel.Obfuscator.GetInt(4); }
-			set { gameModel.Obfuscator.SetInt(4, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.MaxMoneyBase10); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.MaxMoneyBase10, value); }
 		}
 		
         public int NumVendorsBought { 
-			get { return gameModel.Obfuscator.GetInt(5); }
-			set { gameModel.Obfuscator.SetInt(5, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.NumVendorsBought); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.NumVendorsBought, value); }
 		}
 		
         public int NumScientistsBought { 
-			get { return gameModel.Obfuscator.GetInt(6); }
-			set { gameModel.Obfuscator.SetInt(6, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.NumScientistsBought); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.NumScientistsBought, value); }
 		}
 		
         public int Persistency { 
-			get { return gameModel.Obfuscator.GetInt(7); }
-			set { gameModel.Obfuscator.SetInt(7, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.Persistency); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.Persistency, value); }
 		}
 		
         public int SecondsToFirstMillion { 
-			get { return gameModel.Obfuscator.GetInt(8); }
-			set { gameModel.Obfuscator.SetInt(8, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToFirstMillion); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToFirstMillion, value); }
 		}
 		
         public int SecondsToFirstTrillion { 
-			get { return gameModel.Obfuscator.GetInt(9); }
-			set { gameModel.Obfuscator.SetInt(9, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToFirstTrillion); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToFirstTrillion, value); }
 		}
 		
         public int SecondsToFirstQuintillion { 
-			get { return gameModel.Obfuscator.GetInt(10); }
-			set { gameModel.Obfuscator.SetInt(10, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToFirstQuintillion); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToFirstQuintillion, value); }
 		}
 		
         public int SecondsToCopperAge { 
-			get { return gameModel.Obfuscator.GetInt(11); }
-			set { gameModel.Obfuscator.SetInt(11, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToCopperAge); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToCopperAge, value); }
 		}
 		
         public int SecondsToBronzeAge { 
-			get { return gameModel.Obfuscator.GetInt(12); }
-			set { gameModel.Obfuscator.SetInt(12, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToBronzeAge); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToBronzeAge, value); }
 		}
 		
         public int SecondsToIronAge { 
-			get { return gameModel.Obfuscator.GetInt(13); }
-			set { gameModel.Obfuscator.SetInt(13, value); }
+			get { return gameModel.Obfuscator.GetInt((int)Obfuscator.Ints.SecondsToIronAge); }
+			set { gameModel.Obfuscator.SetInt((int)Obfuscator.Ints.SecondsToIronAge, value); }
 		}
 		
         public void SetEventMedals(string eventName, int value) {
