@@ -318,7 +318,7 @@ public class FactoryProductionContext : Context
 		}
 		ShowLeftSpeedupFinger = (leftMissing && this.Model.LeftResource.IsBuilt);
 		ShowRightSpeedupFinger = (rightMissing && this.Model.RightResource.IsBuilt);
-		ShowSpeedupFinger = (selectedIdleTime > 5 + clicksThisSession && !leftMissing && !rightMissing && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && ((int)gameModel.FTUEManager.CurrentStep < 2 || (int)gameModel.FTUEManager.CurrentStep > 5));
+		ShowSpeedupFinger = (selectedIdleTime > 5 + clicksThisSession && !leftMissing && !rightMissing && clicksThisSession < CLICKS_TO_HIDE_FINGER && MetaManager.Instance.GetPointsToLore() <= 10 && (gameModel.FTUEManager.CurrentStep < FTUEManager.Step.SellStorage || gameModel.FTUEManager.CurrentStep > FTUEManager.Step.DragUnits));
 		if (mouseOverButton && this.Model.IsBuilt)
 		{
 			if (!leftMissing && !rightMissing)
