@@ -24,8 +24,8 @@ public class ExpeditionModel : IResourceTarget
 			CurrentRank = 0;
 
 			// Sentinel position for an expedition that has never been placed.
-			XPos = 9999;
-			YPos = 9999;
+			XPos = FactoryModel.NEVER_MOVED_POS;
+			YPos = FactoryModel.NEVER_MOVED_POS;
 
 			OriginalNeeds = new Dictionary<string, double>();
 			RemainingNeeds = new Dictionary<string, double>();
